@@ -1,0 +1,28 @@
+using REDLib.Networking;
+using REDLib.Networking.Messages.Structures.Party;
+using REDLib.World;
+using ZoneServer.Engines;
+
+namespace ZoneServer.Services
+{
+    internal class PartyService
+    {
+        internal static void Spawn(Client Client, PartyMember PartyMember)
+        {
+            new PROTO_NC_PARTY_SPAWN_INFO_CMD(PartyMember).Send(Client);
+        }
+
+        internal static bool Invite(Client Client, Client Target)
+        {
+            var PlayerCharacter = Client.Connection.ActiveCharacter;
+            var TargetCharacter = PlayerCharacter.VisibleObjects.Filter(CharacterEngine.ByHandle, Target)[0] as PlayerCharacter;
+
+            if(TargetCharacter.Party.ID != 0)
+            {
+                new PROTO_NC_PARTY_INVITE_ACK(TargetCharacter.Name, -1).Send(Client);
+                return false;
+            }
+            return true;
+        }
+    }
+}

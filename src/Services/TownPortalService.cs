@@ -1,0 +1,21 @@
+using REDLib.GameObjects.Characters;
+using REDLib.Networking.Messages.Structures.Local;
+using REDLib.Networking.Messages.Structures.Map;
+using REDLib.World;
+using ZoneServer.Networking;
+
+namespace ZoneServer.Services
+{
+    internal static class TownPortalService
+    {
+        internal static void TownPortalLink(Character character, byte indx)
+        {
+            if (!Program.TownPortal.TryGetValue(indx, out TownPortalInfo info))
+                return;
+
+            new PROTO_NC_MAP_TOWNPORTAL_ACK(REDLib.TownPortalErrorCode.Success).Send(character);
+
+            new PROTO_NC_LOCAL_MAP_LINK_REQ(character.Name, info.MapIndx, (int)info.Location.X, (int)info.Location.Y, 180).SendLocal(Program.ServerInstance.WMServer);
+        }
+    }
+}

@@ -1,0 +1,103 @@
+using System.IO.Compression;
+using System.Net.NetworkInformation;
+using System.Text;
+
+using ZoneServer;
+using ZoneServer.Logging;
+using ZoneServer.Packets.BriefInfo;
+using ZoneServer.Packets.Guild;
+using ZoneServer.Packets.Item;
+using ZoneServer.Packets.Log;
+using ZoneServer.Packets.Map;
+using ZoneServer.Packets.Mobs;
+using ZoneServer.Packets.Mover;
+using ZoneServer.Packets.Player;
+using ZoneServer.Packets.Quest;
+using ZoneServer.Packets.Shout;
+using ZoneServer.Packets.System;
+using ZoneServer.Threading;
+
+using REDLib;
+using REDLib.Collections;
+using REDLib.GameObjects;
+using REDLib.GameObjects.Characters;
+using REDLib.GameObjects.Items;
+using REDLib.GameObjects.Mobs;
+using REDLib.GameObjects.Shouts;
+using REDLib.GameObjects.Quest;
+using REDLib.GameObjects.Quest.Data;
+using REDLib.Mathematics;
+using REDLib.Memory;
+using REDLib.Network;
+using REDLib.Networking;
+using REDLib.Networking.Encoding;
+using REDLib.Networking.Errors;
+using REDLib.Networking.Messages;
+using REDLib.Networking.Messages.Structures;
+using REDLib.Networking.Messages.Structures.KQ;
+using REDLib.Networking.Messages.Structures.BriefInfo;
+using REDLib.Networking.Messages.Structures.Guild;
+using REDLib.Networking.Messages.Structures.Damage;
+using REDLib.Networking.Messages.Structures.Shout;
+using REDLib.Networking.Messages.Structures.Item;
+using REDLib.Networking.Messages.Structures.Skill;
+using REDLib.Networking.Messages.Structures.Login;
+using REDLib.Networking.Messages.Structures.Log;
+using REDLib.Networking.Messages.Structures.Quest;
+using REDLib.Networking.Messages.Structures.Charge;
+using REDLib.Networking.Messages.Structures.System;
+using REDLib.Networking.Messages.Structures.Map;
+using REDLib.Networking.Messages.Structures.Mover;
+using REDLib.Networking.Messages.Structures.Mob;
+using REDLib.Networking.Messages.Structures.Player;
+using REDLib.Networking.Signals;
+using REDLib.Networking.Signals.Data.World;
+using REDLib.Parties;
+using REDLib.Platform;
+using REDLib.Services.GFx;
+using REDLib.Services.StringService;
+using REDLib.SQL;
+using REDLib.Storages;
+using REDLib.World;
+using REDLib.World.Maps;
+
+namespace ZoneServer.Services
+{
+    static class ChargedService
+    {
+        #region Methods
+
+        internal static FastList<UserChargedItem> GetChargedItems(int userNo)
+        {
+            FastList<UserChargedItem> list = new FastList<UserChargedItem>();
+
+            using (var sp = new StoredProcedure(string.Format("{0}.dbo.usp_Charge_ItemSelectList",
+            Program.ServerInstance.Config.GetString("ODBC", "AccountDBName")),
+            Program.ServerInstance.ODBCConnection))
+            {
+                sp.AddParameter("userNo", userNo);
+                using (var reader = sp.RunReader())
+                {
+                    if (reader.HasRows)
+                    {
+                        while (reader.Read())
+                        {
+                            list.Add(new UserChargedItem
+                            {
+                                Row = reader.GetInt32(0),
+                                Order = reader.GetInt32(1),
+                                Goods = reader.GetInt32(2),
+                                Amount = reader.GetInt32(3),
+                                RegisterDate = reader.GetDateTime(4)
+                            });
+                        }
+                    }
+                }
+            }
+
+            return list;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,99 @@
+#region Using Directives
+
+
+using System.Data.Odbc;
+using System.Net.NetworkInformation;
+
+using ZoneServer;
+using ZoneServer.Logging;
+using ZoneServer.Synchronization;
+using ZoneServer.Tasks.Queue;
+using ZoneServer.Packets.BriefInfo;
+using ZoneServer.Packets.Char;
+using ZoneServer.Packets.Guild;
+using ZoneServer.Packets.Item;
+using ZoneServer.Packets.Log;
+using ZoneServer.Packets.Map;
+using ZoneServer.Packets.Mobs;
+using ZoneServer.Packets.Party;
+using ZoneServer.Packets.Player;
+using ZoneServer.Packets.Quest;
+using ZoneServer.Packets.Shout;
+using ZoneServer.Packets.System;
+using ZoneServer.Threading;
+
+using REDLib;
+using REDLib.Collections;
+using REDLib.GameObjects;
+using REDLib.GameObjects.Characters;
+using REDLib.GameObjects.Doors;
+using REDLib.GameObjects.Items;
+using REDLib.GameObjects.Mobs;
+using REDLib.GameObjects.Shouts;
+using REDLib.GameObjects.Quest;
+using REDLib.GameObjects.Quest.Data;
+using REDLib.Mathematics;
+using REDLib.Memory;
+using REDLib.Network;
+using REDLib.Networking;
+using REDLib.Networking.Encoding;
+using REDLib.Networking.Messages;
+using REDLib.Networking.Messages.Structures;
+using REDLib.Networking.Messages.Structures.Guild;
+using REDLib.Networking.Messages.Structures.Log;
+using REDLib.Networking.Messages.Structures.Quest;
+using REDLib.Networking.Signals.Data.World;
+using REDLib.Networking.Storages;
+using REDLib.Platform;
+using REDLib.Services.Cryptography;
+using REDLib.Services.StringService;
+using REDLib.Parties;
+using REDLib.Security.Cryptography;
+using REDLib.Services.Log;
+using REDLib.SQL;
+using REDLib.Streams;
+using REDLib.World;
+using REDLib.World.Maps;
+using REDLib.Storages;
+using REDLib.Networking.Errors;
+using REDLib.Networking.Messages.Structures.ME;
+
+
+#endregion
+
+
+namespace ZoneServer.Services
+{
+    static class DoorService
+    {
+        #region Methods
+
+        internal static Door Build(string indxName, MapInstance map, double x, double y, double dir, ushort scale)
+        {
+            Mob mob;
+
+            if (!Program.MobInfo.TryGetValue(indxName, out mob))
+                return null;
+
+            Door instance = new Door
+            {
+                Handle = GameObjectAllocator.Allocate(GameObjectType.Door),
+                Mob = mob,
+                Position = new Position(map, x, y, dir),
+                Scale = scale,
+                Block = ""
+            };
+
+            instance.VisibleObjects = instance.Position.GetSurroundingObjects(map.Map.Sight);
+
+            map.ActiveObjects.Add(instance);
+
+            // Broadcast new door creation message.
+            new PROTO_NC_BRIEFINFO_BUILDDOOR_CMD(instance).Broadcast(instance);
+
+            return instance;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,129 @@
+using System;
+using System.Linq;
+using System.Collections.Concurrent;
+using System.Net.Sockets;
+
+using REDLib.GameObjects;
+using REDLib.GameObjects.Characters;
+using REDLib.GameObjects.Mobs;
+using REDLib.GameObjects.Items;
+using REDLib.Collections;
+using REDLib.GameObjects.Stats;
+using REDLib.World.Maps;
+using REDLib.Platform;
+using REDLib.GameObjects.Doors;
+using REDLib.Networking.Messages.Structures.BriefInfo;
+using REDLib.Services.StringService;
+using REDLib.GameObjects.Quest;
+
+using ZoneServer.Addons;
+using ZoneServer.Engines;
+using ZoneServer.Logging;
+using ZoneServer.Packets.BriefInfo;
+using ZoneServer.Packets.Char;
+using ZoneServer.Packets.Guild;
+using ZoneServer.Packets.Item;
+using ZoneServer.Packets.Log;
+using ZoneServer.Packets.Mobs;
+using ZoneServer.Packets.Party;
+using ZoneServer.Packets.Player;
+using ZoneServer.Packets.Quest;
+using ZoneServer.Packets.Shout;
+using ZoneServer.Packets.System;
+using ZoneServer.Questing;
+using ZoneServer.Recording;
+using ZoneServer.Tasks.Structures;
+
+using REDLib;
+using REDLib.Mathematics;
+using REDLib.Memory;
+using REDLib.Networking;
+using REDLib.Networking.Encoding;
+using REDLib.Networking.Errors;
+using REDLib.Networking.Messages;
+using REDLib.Networking.Messages.Structures;
+using REDLib.Networking.Messages.Structures.Be;
+using REDLib.Networking.Messages.Structures.Guild;
+using REDLib.Networking.Messages.Structures.Me;
+using REDLib.Networking.Messages.Structures.Quest;
+using REDLib.Networking.Messages.Structures.Login;
+using REDLib.Networking.Messages.Structures.KQ;
+using REDLib.Networking.Messages.Structures.Charge;
+using REDLib.Networking.Messages.Structures.System;
+using REDLib.Networking.Messages.Structures.ME;
+using REDLib.Networking.Messages.Structures.Mob;
+using REDLib.Networking.Messages.Structures.Mover;
+using REDLib.Networking.Signals;
+using REDLib.Parties;
+using REDLib.Services.Cryptography;
+using REDLib.Services.GFx;
+using REDLib.Security.Cryptography;
+using REDLib.Storages;
+using REDLib.Tasks.Structures;
+using REDLib.World;
+using REDLib.Recording.Structures;
+using REDLib.Recording.Enumerations;
+using REDLib.Statistics;
+using REDLib.Statistics.Trackers;
+using REDLib.Recording;
+using REDLib.Recording.Streams;
+using REDLib.Plugins;
+
+namespace ZoneServer.Services
+{
+    static class GatherService
+    {
+        #region Methods
+
+        internal static ushort CanGather(MobInstance mob, Character character, out ushort tool)
+        {
+            tool = ushort.MaxValue;
+
+            switch (mob.Mob.Type)
+            {
+                case MobType.MINING_DATA:
+                case MobType.MINING_DATA_B:
+                    {
+                        return CheckGather(character, GatherType.Digging, out tool);
+                    }
+                case MobType.GATHER_DATA:
+                case MobType.GATHER_DATA_B:
+                    {
+                        return CheckGather(character, GatherType.Harvesting, out tool);
+                    }
+                case MobType.FISHING_DATA:
+                    {
+                        return CheckGather(character, GatherType.Fishing, out tool);
+                    }
+            }
+
+            return 2818;
+        }
+
+        internal static ushort CheckGather(Character character, GatherType type, out ushort tool)
+        {
+            tool = ushort.MaxValue;
+            Gather gather = Program.Gather.First(g => g.Type == type && HasAllItems(character, g));
+
+            if (gather == null)
+                return 2828; // GATHER_ACK_FAIL_LACK_GATHER_ITEM
+
+            tool = (gather.Tools.Count <= 0 ? ushort.MaxValue : gather.Tools.Last());
+
+            return 2817; // GATHER_ACK_SUCC
+        }
+
+        internal static bool HasAllItems(Character character, Gather gather)
+        {
+            for (int i = gather.Tools.UpperBound; i >= 0; i--)
+            {
+                if (!character.GetInventory(InventoryType.Quest).HasItem(gather.Tools[i]))
+                    return false;
+            }
+
+            return true;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,236 @@
+using System.Linq;
+using REDLib;
+using REDLib.Networking;
+using REDLib.Networking.Messages;
+using REDLib.GameObjects.Characters;
+using REDLib.User.Extensions;
+using ZoneServer.Services;
+using ZoneServer.Logic;
+using REDLib.GameObjects;
+using REDLib.GameObjects.Guilds;
+using REDLib.GameObjects.Parties;
+using REDLib.User;
+using REDLib.World;
+using ZoneServer.Maps;
+
+namespace ZoneServer.Handlers
+{
+	public static class LocalHandlers
+	{
+		[MessageHandler(NETCOMMAND.NC_LOCAL_REGISTERZONE_ACK)]
+		public static void NC_LOCAL_REGISTERZONE_ACK(NetworkMessage msg)
+		{
+			WMServerLogic.DidZoneRegister(msg.ReadBoolean());
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_REGISTERZONE_CMD)]
+		public static void NC_LOCAL_REGISTERZONE_CMD(NetworkMessage Msg)
+		{
+			byte zoneID = Msg.ReadByte();
+			string address = Msg.ReadString(16);
+			int port = Msg.ReadInt32();
+			ZoneLogic.RegisterZone(zoneID, address, port);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_REGISTEROTHERZONE_CMD)]
+		public static void NC_LOCAL_REGISTEROTHERZONE_CMD(NetworkMessage Msg)
+		{
+			byte zoneID = Msg.ReadByte();
+			string address = Msg.ReadString(16);
+			int port = Msg.ReadInt32();
+			ZoneService.RegisterZone(zoneID, address, port);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_UES_FRIEND_POINT_ACK)]
+		public static void NC_LOCAL_UES_FRIEND_POINT_ACK(NetworkMessage msg)
+		{
+			string consumerName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			ushort index = msg.ReadUInt16();
+			string itemName = msg.ReadString(REDLib.Constants.ITEM_NAME_LENGTH);
+			int points = msg.ReadInt32();
+			FriendLogic.UseFriendPoints(consumerName, index, itemName, points);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_CHAR_SUB_MONEY_CMD)]
+		public static void NC_LOCAL_CHAR_SUB_MONEY_CMD(NetworkMessage msg)
+		{
+			string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			long value = msg.ReadInt64();
+
+			Character character;
+			if (!CharacterService.TryGetCharacter(name, out character))
+				return;
+
+			CharacterService.ChangeCen(character, character.Cen - value);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_GUILD_MEMBER_CHANGE_CMD)]
+		public static void NC_LOCAL_GUILD_MEMBER_CHANGE_CMD(NetworkMessage msg)
+		{
+			GuildLogic.Change(msg.ReadString(REDLib.Constants.NAME_LENGTH));
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_PARTY_CREATE_CMD)]
+		public static void NC_LOCAL_PARTY_CREATE_CMD(NetworkMessage msg)
+		{
+			string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			byte serverIndex = msg.ReadByte();
+			byte channelIndex = msg.ReadByte();
+			PartyLogic.Create(name, serverIndex, channelIndex);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_PARTY_MEMBER_JOIN_CMD)]
+		public static void NC_LOCAL_PARTY_MEMBER_JOIN_CMD(NetworkMessage msg)
+		{
+			string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			string joinee = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			byte serverIndex = msg.ReadByte();
+			byte channelIndex = msg.ReadByte();
+			PartyLogic.Join(name, joinee, serverIndex, channelIndex);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_PARTY_MEMBER_LEAVE_CMD)]
+		public static void NC_LOCAL_PARTY_MEMBER_LEAVE_CMD(NetworkMessage msg)
+		{
+			PartyLogic.Leave(msg.ReadString(REDLib.Constants.NAME_LENGTH));
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_PLAYERFIND_REQ)]
+		public static void NC_LOCAL_PLAYERFIND_REQ(NetworkMessage msg)
+		{
+			string senderName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			string querName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			CharacterLogic.Find(msg.Client, senderName, querName);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_PLAYERFIND_ACK)]
+		public static void NC_LOCAL_PLAYERFIND_ACK(NetworkMessage msg)
+		{
+			bool isOnline = msg.ReadBoolean();
+			string senderName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			string querName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			string instance = msg.ReadString(REDLib.Constants.IDENTIFIER_LENGTH);
+			int channel = msg.ReadInt32();
+			int field = msg.ReadInt32();
+			CharacterLogic.Found(isOnline, senderName, querName, instance, channel, field);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_PLAYERSUMMON_REQ)]
+		public static void NC_LOCAL_PLAYERSUMMON_REQ(NetworkMessage msg)
+		{
+			string senderName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			string querName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			string instance = msg.ReadString(REDLib.Constants.IDENTIFIER_LENGTH);
+			int channel = msg.ReadInt32();
+			int field = msg.ReadInt32();
+			CharacterLogic.Summon(msg.Client, senderName, querName, instance, channel, field);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_PLAYERSUMMON_ACK)]
+		public static void NC_LOCAL_PLAYERSUMMON_ACK(NetworkMessage msg)
+		{
+			string senderName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			string querName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			CharacterLogic.Summoned(msg.ReadBoolean(), senderName, querName);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_PARTY_CHANGEMASTER_CMD)]
+		public static void NC_LOCAL_PARTY_CHANGEMASTER_CMD(NetworkMessage msg)
+		{
+			PartyLogic.ChangeMaster(msg.ReadString(REDLib.Constants.NAME_LENGTH));
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_MAP_DECSUB_CMD)]
+		public static void NC_LOCAL_MAP_DECSUB_CMD(NetworkMessage msg)
+		{
+			string mapName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+
+			Field map = Program.Field[mapName];
+			if (map != null)
+			{
+				int subMapHandle;
+				map.SubHandles.TryDequeue(out subMapHandle);
+			}
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_MAP_LINKINSTANCE_CMD)]
+		public static void NC_LOCAL_MAP_LINKINSTANCE_CMD(NetworkMessage msg)
+		{
+			string mapName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			int mapHandle = msg.ReadInt32();
+			byte channel = msg.ReadByte();
+			TransferService.InstanceLinks[mapName] = new InstanceLink(mapHandle, channel);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_MAP_LINK_ACK)]
+		public static void NC_LOCAL_MAP_LINK_ACK(NetworkMessage msg)
+		{
+			ushort result = msg.ReadUInt16();
+			string destination = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			string field = msg.ReadString(REDLib.Constants.IDENTIFIER_LENGTH);
+			int handle = msg.ReadInt32();
+			int x = msg.ReadInt32();
+			int y = msg.ReadInt32();
+			int charges = msg.ReadInt32();
+			byte channel = msg.ReadByte();
+			LinkService.TryLink(result, destination, field, handle, x, y, charges, channel);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD)]
+		public static void NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(NetworkMessage msg)
+		{
+			int guildUID = msg.ReadInt32();
+			byte[] data = msg.ReadBytes(msg.RemainingBytes);
+
+			GuildLogic.BroadcastMovedItem(guildUID, data);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_GUILD_STORAGE_NOTIFY_DEPOSIT)]
+		public static void NC_LOCAL_GUILD_STORAGE_NOTIFY_DEPOSIT(NetworkMessage msg)
+		{
+			int guildUID = msg.ReadInt32();
+			byte[] data = msg.ReadBytes(msg.RemainingBytes);
+
+			GuildLogic.BroadcastDepositItem(guildUID, data);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_GUILD_STORAGE_NOTIFY_WITHDRAW)]
+		public static void NC_LOCAL_GUILD_STORAGE_NOTIFY_WITHDRAW(NetworkMessage msg)
+		{
+			int guildUID = msg.ReadInt32();
+			byte[] data = msg.ReadBytes(msg.RemainingBytes);
+
+			GuildLogic.BroadcastWithdrawItem(guildUID, data);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_CHAR_BLOCKDATA_ERR)]
+		public static void NC_LOCAL_CHAR_BLOCKDATA_ERR(NetworkMessage msg)
+		{
+			string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			CharacterLogic.BlockInfoError(name);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_HOLY_PROMISE_REWARD_CMD)]
+		public static void NC_LOCAL_HOLY_PROMISE_REWARD_CMD(NetworkMessage msg)
+		{
+			string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			string item = msg.ReadString(REDLib.Constants.ITEM_NAME_LENGTH);
+			byte section = msg.ReadByte();
+			byte type = msg.ReadByte();
+			int id = msg.ReadInt32();
+			int plus = msg.ReadInt32();
+			int magicLimit = msg.ReadInt32();
+			int magicHandle = msg.ReadInt32();
+			int magicValue = msg.ReadInt32();
+			ItemLogic.HolyPromiseReward(name, item, section, type, id, plus, magicLimit, magicHandle, magicValue);
+		}
+
+		[MessageHandler(NETCOMMAND.NC_LOCAL_LINKING_MOUNT_CMD)]
+		public static void NC_LOCAL_LINKING_MOUNT_CMD(NetworkMessage msg)
+		{
+			string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			byte type = msg.ReadByte();
+			MoverService.AddMountLink(name, type);
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace ZoneServer.Scripting
+{
+    public enum InterruptType
+    {
+        HPLow,
+        PlayerEliminate,
+        TimeOut,
+        DeadIndex
+    }
+}

@@ -1,0 +1,32 @@
+using REDLib;
+using REDLib.Collections;
+using REDLib.Comparers;
+using REDLib.GameObjects;
+using REDLib.GameStructs;
+using REDLib.GameStructs.Parsers;
+using REDLib.Networking;
+using REDLib.Networking.Messages;
+using REDLib.Networking.Messages.Structures.Move;
+using REDLib.Platform;
+using ZoneServer.Controllers;
+using ZoneServer.Services;
+
+namespace ZoneServer.Engines
+{
+    public class MoveEngine : IEngine
+    {
+        public static volatile FastList<MoveController> MoveControllers = new FastList<MoveController>();
+
+        private static long LastMoveCall = 0;
+
+        public void Main(long now)
+        {
+            for (int x = MoveControllers.UpperBound; x >= 0; x--)
+            {
+                MoveControllers[x].Main((now - LastMoveCall) / (double)1000);
+            }
+
+            LastMoveCall = now;
+        }
+    }
+}
