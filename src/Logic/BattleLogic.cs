@@ -139,7 +139,7 @@ namespace ZoneServer.Logic
         {
             if (character.Gathering != null)
             {
-                new PROTO_PROTO_NC_ACT_GATHERSTART_ACK(ushort.MaxValue, objHandle, (ushort)0xb05).Send(character);
+                new PROTO_NC_ACT_GATHERSTART_ACK(ushort.MaxValue, objHandle, (ushort)0xb05).Send(character);
 
                 return;
             }
@@ -157,17 +157,17 @@ namespace ZoneServer.Logic
                         case (ushort)REDLib.GameObjects.GatherType.Gatherable:
                             character.Gathering = obj as MobInstance;
                             character.CancelledGather = false;
-                            new PROTO_PROTO_NC_ACT_GATHERSTART_ACK(newGatherTime, objHandle, (ushort)canGather).Send(character);
+                            new PROTO_NC_ACT_GATHERSTART_ACK(newGatherTime, objHandle, (ushort)canGather).Send(character);
                             new PROTO_NC_ACT_SOMEONEGATHERSTART_CMD(character.Handle, objHandle, newGatherTime).Broadcast(character, character.Client);
                             REDLib.DelayedAction.Add(() => CompleteGather(character), character.IsLightningPick ? 3500 : 7000);
                             break;
                         default:
-                            new PROTO_PROTO_NC_ACT_GATHERSTART_ACK(ushort.MaxValue, objHandle, (ushort)REDLib.GameObjects.GatherType.NoGatherable).Send(character);
+                            new PROTO_NC_ACT_GATHERSTART_ACK(ushort.MaxValue, objHandle, (ushort)REDLib.GameObjects.GatherType.NoGatherable).Send(character);
                             break;
                     }
                 }
                 else
-                    new PROTO_PROTO_NC_ACT_GATHERSTART_ACK(ushort.MaxValue, objHandle, (ushort)REDLib.GameObjects.GatherType.NoGatherable).Send(character);
+                    new PROTO_NC_ACT_GATHERSTART_ACK(ushort.MaxValue, objHandle, (ushort)REDLib.GameObjects.GatherType.NoGatherable).Send(character);
             }
         }
 

@@ -33,7 +33,6 @@ using REDLib.Networking.Messages.Structures.Menu;
 using REDLib.Networking.Messages.Structures.Trade;
 using REDLib.Threading;
 using ZoneServer.Engines;
-using ZoneServer.Providers;
 using ZoneServer.Services;
 
 namespace ZoneServer.Logic

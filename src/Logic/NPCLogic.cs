@@ -1,6 +1,4 @@
-using ZoneServer.Miscellaneous;
 using ZoneServer.Services;
-using ZoneServer.Miscellaneous.Types;
 using ZoneServer.Controllers;
 using REDLib.GameObjects.Characters;
 using REDLib.GameObjects.NPC;

@@ -2,7 +2,6 @@ using REDLib.GameObjects.Characters;
 using REDLib.Party;
 using REDLib.GameObjects;
 using REDLib.Networking.Messages.Structures.Party;
-using ZoneServer.Miscellaneous;
 using ZoneServer.Services;
 using REDLib.GameObjects.Mobs;
 using REDLib.GameObjects.NPC;

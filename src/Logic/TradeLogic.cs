@@ -7,7 +7,6 @@ using REDLib.Debugging;
 using ZoneServer.Controllers;
 using REDLib.Mathematics;
 using ZoneServer.Services;
-using ZoneServer.Miscellaneous;
 using REDLib.Networking.Messages.Structures.Soulstone;
 using REDLib;
 

@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace ZoneServer.Services
 {
-    internal class DoorService
+    internal static partial class DoorService
     {
         internal static void AppearDoor(Client Client, Door Door)
         {

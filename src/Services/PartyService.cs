@@ -5,7 +5,7 @@ using ZoneServer.Engines;
 
 namespace ZoneServer.Services
 {
-    internal class PartyService
+    internal static partial class PartyService
     {
         internal static void Spawn(Client Client, PartyMember PartyMember)
         {

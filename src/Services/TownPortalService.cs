@@ -2,7 +2,6 @@ using REDLib.GameObjects.Characters;
 using REDLib.Networking.Messages.Structures.Local;
 using REDLib.Networking.Messages.Structures.Map;
 using REDLib.World;
-using ZoneServer.Networking;
 
 namespace ZoneServer.Services
 {

@@ -17,10 +17,10 @@ namespace ZoneServer.AI
     using REDLib.Networking.Messages.Structures.Action;
     using REDLib.Networking.Messages.Structures.Battle;
 
-    using ZoneServer.Controllers;
-    using ZoneServer.Engines;
-    using ZoneServer.Scripting;
-    using ZoneServer.Services;
+    using global::ZoneServer.Controllers;
+    using global::ZoneServer.Engines;
+    using global::ZoneServer.Scripting;
+    using global::ZoneServer.Services;
 
     using Time = REDLib.Platform.Time;
 

@@ -11,7 +11,6 @@ using REDLib.GameObjects.Guilds;
 using REDLib.GameObjects.Parties;
 using REDLib.User;
 using REDLib.World;
-using ZoneServer.Maps;
 
 namespace ZoneServer.Handlers
 {

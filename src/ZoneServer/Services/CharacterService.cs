@@ -22,8 +22,6 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Linq;
 using ZoneServer.Engines;
-using ZoneServer.Extensions;
-using ZoneServer.Game;
 
 namespace ZoneServer.Services
 {

@@ -11,8 +11,6 @@ using REDLib.Guild;
 using REDLib.Networking;
 using REDLib.SQL;
 using REDLib.Threading;
-using ZoneServer.Models;
-using ZoneServer.Networking.Packets.Structures.Guilds;
 
 namespace ZoneServer.Services
 {

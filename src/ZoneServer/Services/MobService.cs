@@ -15,7 +15,7 @@ using REDLib.Party;
 using REDLib.World;
 using REDLib;
 
-using ZoneServer.Engines;
+using global::ZoneServer.Engines;
 
 using System;
 

@@ -10,7 +10,7 @@ using REDLib.Networking;
 using REDLib.Networking.Messages.Structures.Action;
 using REDLib.Networking.Messages.Structures.Mover;
 
-using ZoneServer.Engines;
+using global::ZoneServer.Engines;
 using REDLib.Networking.Messages.Structures.BriefInfo;
 using REDLib.Networking.Messages.Structures.Skill;
 using REDLib.Networking.Messages.Structures.Map;

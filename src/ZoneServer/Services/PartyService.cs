@@ -8,10 +8,11 @@ using REDLib.Networking;
 using REDLib.Networking.Messages.Structures.Party;
 using REDLib.Networking.Messages;
 using REDLib.Party;
+using REDLib.Mathematics;
 
 using System;
 
-internal static class PartyService
+internal static partial class PartyService
 {
     public static FastList<Party> Parties = new();
     public static FastDictionary<string, PartyMember> PartyMembers = new();

@@ -7,21 +7,6 @@ using System.Data.Odbc;
 using System.Net.NetworkInformation;
 
 using ZoneServer;
-using ZoneServer.Logging;
-using ZoneServer.Synchronization;
-using ZoneServer.Tasks.Queue;
-using ZoneServer.Packets.BriefInfo;
-using ZoneServer.Packets.CT;
-using ZoneServer.Packets.Guild;
-using ZoneServer.Packets.Item;
-using ZoneServer.Packets.Map;
-using ZoneServer.Packets.Mobs;
-using ZoneServer.Packets.Party;
-using ZoneServer.Packets.Player;
-using ZoneServer.Packets.Quest;
-using ZoneServer.Packets.Shout;
-using ZoneServer.Packets.System;
-using ZoneServer.Threading;
 
 using REDLib;
 using REDLib.Collections;

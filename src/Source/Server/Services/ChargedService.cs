@@ -3,19 +3,6 @@ using System.Net.NetworkInformation;
 using System.Text;
 
 using ZoneServer;
-using ZoneServer.Logging;
-using ZoneServer.Packets.BriefInfo;
-using ZoneServer.Packets.Guild;
-using ZoneServer.Packets.Item;
-using ZoneServer.Packets.Log;
-using ZoneServer.Packets.Map;
-using ZoneServer.Packets.Mobs;
-using ZoneServer.Packets.Mover;
-using ZoneServer.Packets.Player;
-using ZoneServer.Packets.Quest;
-using ZoneServer.Packets.Shout;
-using ZoneServer.Packets.System;
-using ZoneServer.Threading;
 
 using REDLib;
 using REDLib.Collections;

@@ -5,22 +5,6 @@ using System.Data.Odbc;
 using System.Net.NetworkInformation;
 
 using ZoneServer;
-using ZoneServer.Logging;
-using ZoneServer.Synchronization;
-using ZoneServer.Tasks.Queue;
-using ZoneServer.Packets.BriefInfo;
-using ZoneServer.Packets.Char;
-using ZoneServer.Packets.Guild;
-using ZoneServer.Packets.Item;
-using ZoneServer.Packets.Log;
-using ZoneServer.Packets.Map;
-using ZoneServer.Packets.Mobs;
-using ZoneServer.Packets.Party;
-using ZoneServer.Packets.Player;
-using ZoneServer.Packets.Quest;
-using ZoneServer.Packets.Shout;
-using ZoneServer.Packets.System;
-using ZoneServer.Threading;
 
 using REDLib;
 using REDLib.Collections;
@@ -64,7 +48,7 @@ using REDLib.Networking.Messages.Structures.ME;
 
 namespace ZoneServer.Services
 {
-    static class DoorService
+    static partial class DoorService
     {
         #region Methods
 

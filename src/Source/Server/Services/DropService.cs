@@ -5,27 +5,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 using ZoneServer;
-using ZoneServer.Addons;
-using ZoneServer.Logging;
-using ZoneServer.Chat;
 using ZoneServer.Engines;
-using ZoneServer.Synchronization;
-using ZoneServer.Tasks.Queue;
-using ZoneServer.Packets.BriefInfo;
-using ZoneServer.Packets.Char;
-using ZoneServer.Packets.Guild;
-using ZoneServer.Packets.Item;
-using ZoneServer.Packets.Log;
-using ZoneServer.Packets.Map;
-using ZoneServer.Packets.Mobs;
-using ZoneServer.Packets.Mover;
-using ZoneServer.Packets.Party;
-using ZoneServer.Packets.Player;
-using ZoneServer.Packets.Quest;
-using ZoneServer.Packets.Shout;
-using ZoneServer.Packets.SingleCrypt;
-using ZoneServer.Packets.System;
-using ZoneServer.Threading;
 
 using REDLib;
 using REDLib.GameObjects;

@@ -16,23 +16,7 @@ using REDLib.Networking.Messages.Structures.BriefInfo;
 using REDLib.Services.StringService;
 using REDLib.GameObjects.Quest;
 
-using ZoneServer.Addons;
 using ZoneServer.Engines;
-using ZoneServer.Logging;
-using ZoneServer.Packets.BriefInfo;
-using ZoneServer.Packets.Char;
-using ZoneServer.Packets.Guild;
-using ZoneServer.Packets.Item;
-using ZoneServer.Packets.Log;
-using ZoneServer.Packets.Mobs;
-using ZoneServer.Packets.Party;
-using ZoneServer.Packets.Player;
-using ZoneServer.Packets.Quest;
-using ZoneServer.Packets.Shout;
-using ZoneServer.Packets.System;
-using ZoneServer.Questing;
-using ZoneServer.Recording;
-using ZoneServer.Tasks.Structures;
 
 using REDLib;
 using REDLib.Mathematics;

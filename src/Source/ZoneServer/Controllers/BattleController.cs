@@ -30,7 +30,6 @@ using REDLib.Networking.Messages.Structures.Action;
 using REDLib.ExternalServers;
 using REDLib.Networking.Messages.Structures.Skill;
 using REDLib.Debugging;
-using ZoneServer.Structures.Extensions.Results;
 
 namespace ZoneServer.Controllers
 {
