@@ -18,6 +18,8 @@ if ! mysqladmin ping --silent >/dev/null 2>&1; then
     for _ in $(seq 60); do mysqladmin ping --silent >/dev/null 2>&1 && break; sleep 1; done
 fi
 
+python3 scripts/makeshn.py
+
 for f in sql/*.sql; do
     mysql < "$f"
 done

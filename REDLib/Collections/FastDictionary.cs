@@ -11,6 +11,13 @@ namespace REDLib.Collections
         public FastDictionary(IDictionary<TKey, TValue> dictionary) : base(dictionary) { }
 
         public FastDictionary(IEqualityComparer<TKey> comparer) : base(comparer) { }
+
+        /// <summary>The value of a key, or default where the key is missing.</summary>
+        public new TValue this[TKey key]
+        {
+            get => TryGetValue(key, out var value) ? value : default;
+            set => base[key] = value;
+        }
     }
 
     /// <summary>A thread-safe dictionary with the Add and Remove of a plain one.</summary>
@@ -29,5 +36,14 @@ namespace REDLib.Collections
         }
 
         public bool Remove(TKey key) => TryRemove(key, out _);
+
+        public bool Remove(TKey key, out TValue value) => TryRemove(key, out value);
+
+        /// <summary>The value of a key, or default where the key is missing.</summary>
+        public new TValue this[TKey key]
+        {
+            get => TryGetValue(key, out var value) ? value : default;
+            set => base[key] = value;
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace REDLib.Collections
 {
@@ -26,6 +27,28 @@ namespace REDLib.Collections
 
         public FastList<T> Filter(Predicate<T> match) => new FastList<T>(FindAll(match));
 
+        /// <summary>The items of type TResult that match.</summary>
+        public FastList<TResult> Filter<TResult>(Predicate<T> match) => new FastList<TResult>(FindAll(match).OfType<TResult>());
+
+        /// <summary>The first count items.</summary>
+        public FastList<T> Take(int count) => new FastList<T>(GetRange(0, Math.Min(Math.Max(count, 0), Count)));
+
+        /// <summary>The first item that matches, or default where none does.</summary>
+        public T First(Func<T, bool> match)
+        {
+            foreach (T item in this)
+                if (match(item))
+                    return item;
+            return default;
+        }
+
+        /// <summary>A copy of the list, for walking it while it changes.</summary>
+        public void Copy(out FastList<T> copy)
+        {
+            lock (SyncRoot)
+                copy = new FastList<T>(this);
+        }
+
         public void AddSafe(T item)
         {
             lock (SyncRoot)
@@ -38,7 +61,8 @@ namespace REDLib.Collections
                 return Remove(item);
         }
 
-        public void Shuffle()
+        /// <summary>Puts the items in a random order; returns the list itself.</summary>
+        public FastList<T> Shuffle()
         {
             var rnd = new Random();
             for (int i = Count - 1; i > 0; i--)
@@ -48,11 +72,7 @@ namespace REDLib.Collections
                 base[i] = base[j];
                 base[j] = t;
             }
+            return this;
         }
-    }
-
-    public static class FastListExtensions
-    {
-        public static FastList<T> ToFastList<T>(this IEnumerable<T> source) => new FastList<T>(source);
     }
 }

@@ -42,7 +42,8 @@ namespace REDLib.IO
                 case 1: case 12: case 16: return typeof(byte);
                 case 2: return typeof(ushort);
                 case 3: case 11: case 18: case 27: return typeof(uint);
-                case 4: case 29: return typeof(ulong);
+                case 4: return typeof(ulong);
+                case 29: return typeof(GameObjects.Pair<uint, uint>);
                 case 5: return typeof(float);
                 case 9: case 24: case 26: return typeof(string);
                 case 13: case 21: return typeof(short);
@@ -91,7 +92,7 @@ namespace REDLib.IO
                             case 2: values[c] = reader.ReadUInt16(); break;
                             case 3: case 11: case 18: case 27: values[c] = reader.ReadUInt32(); break;
                             case 4: values[c] = reader.ReadUInt64(); break;
-                            case 29: values[c] = reader.ReadUInt32() | ((ulong)reader.ReadUInt32() << 32); break;
+                            case 29: values[c] = new GameObjects.Pair<uint, uint>(reader.ReadUInt32(), reader.ReadUInt32()); break;
                             case 5: values[c] = reader.ReadSingle(); break;
                             case 9: case 24: values[c] = ReadFixedString(reader, sizes[c]); break;
                             case 13: case 21: values[c] = reader.ReadInt16(); break;

@@ -10,6 +10,10 @@ namespace REDLib.Mathematics
 
         /// <summary>True with the given chance in percent.</summary>
         public static bool Odds(double percent) => Rnd.NextDouble() * 100d < percent;
+
+        public static bool Odds(decimal percent) => Odds((double)percent);
+
+        public static bool Odds(int percent) => Odds((double)percent);
     }
 
     public class MinMax<TMin, TMax>

@@ -22,6 +22,8 @@ namespace REDLib.Mathematics
 
         public double DistanceTo(Vector2 other) => Distance(this, other);
 
+        public double Distance(Vector2 other) => Distance(this, other);
+
         public double DistanceTo(int x, int y) => Distance(X, Y, x, y);
 
         public static double Distance(Vector2 a, Vector2 b) => Distance(a.X, a.Y, b.X, b.Y);
@@ -48,8 +50,8 @@ namespace REDLib.Mathematics
             return deg < 0 ? deg + 360d : deg;
         }
 
-        /// <summary>The direction from a to b as the client's byte (degrees / 2).</summary>
-        public static byte Fangle(Vector2 a, Vector2 b) => (byte)(Angle(a, b, true) / 2d);
+        /// <summary>The direction from a to b in degrees (0..360).</summary>
+        public static double Fangle(Vector2 a, Vector2 b) => Angle(a, b, true);
 
         /// <summary>The point at a distance from origin along an angle in degrees.</summary>
         public static Vector2 Point(Vector2 origin, double distance, double angle)

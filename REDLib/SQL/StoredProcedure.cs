@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Odbc;
 using System.Linq;
-using System.Threading;
 
 namespace REDLib.SQL
 {
-    /// <summary>Calls a stored procedure over the ODBC connection: CALL name(?, ..., @out) with the inputs bound in order,
-    /// then SELECT of the OUT variables on the same connection. The connection is held for this object's lifetime.</summary>
+    /// <summary>Calls a stored procedure: CALL name(?, ..., @out) with the inputs bound in order, then SELECT of the OUT
+    /// variables. Each call has a connection of its own to the server's database, so that a procedure can run while
+    /// another's reader is open, and from any thread.</summary>
     public class StoredProcedure : IDisposable
     {
         private readonly string Name;
@@ -23,9 +23,9 @@ namespace REDLib.SQL
         {
             // SQL Server's database.dbo.name is database.name in MariaDB
             Name = name.Replace(".dbo.", ".");
-            Connection = connection;
-            Monitor.Enter(Connection);
-            Command = connection.CreateCommand();
+            Connection = new OdbcConnection(connection.ConnectionString);
+            Connection.Open();
+            Command = Connection.CreateCommand();
         }
 
         public void AddParameter(string name, object value)
@@ -40,7 +40,8 @@ namespace REDLib.SQL
             Command.Parameters[Command.Parameters.Count - 1].Size = size;
         }
 
-        public void AddOutput<T>(string name, T initial = default)
+        /// <summary>An OUT value of type T (read with GetOutput), set to initial before the call.</summary>
+        public void AddOutput<T>(string name, object initial = null)
         {
             Arguments.Add("@" + name);
             Outputs.Add(new KeyValuePair<string, object>(name, initial));
@@ -106,7 +107,7 @@ namespace REDLib.SQL
         {
             Reader?.Dispose();
             Command.Dispose();
-            Monitor.Exit(Connection);
+            Connection.Dispose();
         }
     }
 }

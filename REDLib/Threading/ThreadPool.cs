@@ -17,7 +17,7 @@ namespace REDLib.Threading
                 }
                 catch (Exception e)
                 {
-                    Debugging.Log.Error(e);
+                    Debugging.Log.Error(e.ToString());
                 }
             });
         }

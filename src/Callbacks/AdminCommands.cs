@@ -337,7 +337,7 @@ namespace ZoneServer.Callbacks
 
         public static void chartitle(Character character, string[] args)
         {
-            CharacterTitles.CHARACTER_TITLE_TYPE Type = (CharacterTitles.CHARACTER_TITLE_TYPE)int.Parse(args[1]);
+            REDLib.CharacterTitles.CHARACTER_TITLE_TYPE Type = (REDLib.CharacterTitles.CHARACTER_TITLE_TYPE)int.Parse(args[1]);
             byte                                 Kills = byte.Parse(args[2]);
 
             CharacterTitleService.Give(Type, Kills, character);

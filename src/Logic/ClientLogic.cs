@@ -1,5 +1,4 @@
 using REDLib.Networking;
-using REDLib.Networking.Messages.Structures.Login;
 using ZoneServer.Services;
 
 namespace ZoneServer.Logic

@@ -10,7 +10,6 @@ using REDLib.Networking.Messages.Structures.Menu;
 using REDLib.Extensions;
 using REDLib;
 using REDLib.Debugging;
-using REDLib.Meta;
 
 namespace ZoneServer.Logic
 {

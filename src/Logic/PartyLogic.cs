@@ -6,7 +6,6 @@ using ZoneServer.Services;
 using REDLib.GameObjects.Mobs;
 using REDLib.GameObjects.NPC;
 using REDLib.Extensions;
-using REDLib.Constants;
 using REDLib.World;
 using System.Collections.Generic;
 using System;

@@ -2,7 +2,6 @@ using REDLib.Collections;
 using REDLib.Debugging;
 using REDLib.GameObjects.Mobs;
 using REDLib.World;
-using REDLib.World.Maps;
 using System;
 using System.CodeDom.Compiler;
 using System.IO;

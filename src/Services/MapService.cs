@@ -7,14 +7,11 @@ using REDLib.World;
 using REDLib.Collections;
 using REDLib.Networking;
 using REDLib.KQ;
-using REDLib.Enginex;
-using REDLib.Common;
 using REDLib.Networking.Messages.Structures.Party;
 using REDLib.GameObjects.Mobs;
 using REDLib.GameObjects;
 using REDLib.GameObjects.Characters;
 using REDLib.GameObjects.NPC;
-using REDLib.GameObjects.Quest;
 using REDLib.Networking.Messages;
 using REDLib.Networking.Messages.Structures.Map;
 

@@ -14,8 +14,8 @@ namespace ZoneServer.Services
 
         internal static bool Invite(Client Client, Client Target)
         {
-            var PlayerCharacter = Client.Connection.ActiveCharacter;
-            var TargetCharacter = PlayerCharacter.VisibleObjects.Filter(CharacterEngine.ByHandle, Target)[0] as PlayerCharacter;
+            var PlayerCharacter = Client.Character;
+            var TargetCharacter = PlayerCharacter.VisibleObjects.Find(o => CharacterEngine.ByHandle(o, Target)) as REDLib.GameObjects.Characters.Character;
 
             if(TargetCharacter.Party.ID != 0)
             {

@@ -5,7 +5,7 @@ using System.Text;
 namespace REDLib.Networking.Messages
 {
     /// <summary>One packet: read from what a Client received, or written to be sent.</summary>
-    public class NetworkMessage : IDisposable
+    public partial class NetworkMessage : IDisposable
     {
         private readonly MemoryStream Stream;
         private readonly BinaryReader Reader;
@@ -60,8 +60,11 @@ namespace REDLib.Networking.Messages
         {
             byte[] bytes = ReadBytes(length);
             int end = Array.IndexOf(bytes, (byte)0);
-            return Encoding.UTF8.GetString(bytes, 0, end < 0 ? bytes.Length : end);
+            return System.Text.Encoding.UTF8.GetString(bytes, 0, end < 0 ? bytes.Length : end);
         }
+
+        /// <summary>Reads a structure: T is made by its constructor that takes the message.</summary>
+        public T Construct<T>() => (T)Activator.CreateInstance(typeof(T), this);
 
         #endregion
 
@@ -84,7 +87,7 @@ namespace REDLib.Networking.Messages
         {
             var bytes = new byte[length];
             if (value != null)
-                Encoding.UTF8.GetBytes(value, 0, value.Length, bytes, 0);
+                System.Text.Encoding.UTF8.GetBytes(value, 0, value.Length, bytes, 0);
             Writer.Write(bytes);
         }
 

@@ -1,7 +1,6 @@
 using REDLib.KQ;
 using REDLib.Networking.Messages;
 using REDLib.Platform;
-using REDLib.Platform.IO;
 using REDLib.World;
 
 using ZoneServer.Services;

@@ -11,6 +11,7 @@ using REDLib.GameObjects.Doors;
 using REDLib.GameObjects.Effects;
 using REDLib.GameObjects.Items;
 using REDLib.GameObjects.Mobs;
+using REDLib.GameObjects.NPC;
 using REDLib.Mathematics;
 using REDLib.Networking.Messages;
 using REDLib.Networking.Messages.Structures.Action;
@@ -547,7 +548,7 @@ namespace ZoneServer.Scripting
             if (target == null || target.IsDead)
                 return;
 
-            BattleService.Die(target);
+            BattleService.Die(target, null);
         }
 
         public object cGetPlayerName(int handle)
@@ -617,7 +618,7 @@ namespace ZoneServer.Scripting
             for (var i = mobList.GetUpperBound(); i >= 0; i--)
             {
                 if (!mobList[i].IsDead)
-                    BattleService.Die(mobList[i]);
+                    BattleService.Die(mobList[i], null);
             }
         }
 

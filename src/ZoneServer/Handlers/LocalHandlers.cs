@@ -3,13 +3,9 @@ using REDLib;
 using REDLib.Networking;
 using REDLib.Networking.Messages;
 using REDLib.GameObjects.Characters;
-using REDLib.User.Extensions;
 using ZoneServer.Services;
 using ZoneServer.Logic;
 using REDLib.GameObjects;
-using REDLib.GameObjects.Guilds;
-using REDLib.GameObjects.Parties;
-using REDLib.User;
 using REDLib.World;
 
 namespace ZoneServer.Handlers

@@ -42,7 +42,7 @@ namespace ZoneServer.Handlers
 
 			Character c;
 			if (CharacterService.TryGetCharacter(name, out c))
-				LinkService.LinkTo(c, dstMap, magicHandle, x, 180.0, y, spawnIndex);
+				LinkService.LinkTo(c, dstMap, x, y, 180.0, magicHandle, spawnIndex);
 		}
 	}
 }

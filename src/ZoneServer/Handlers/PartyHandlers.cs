@@ -1,6 +1,5 @@
 using ZoneServer.Services;
 using REDLib.Networking.Messages;
-using REDLib.GameObjects.Parties;
 using REDLib;
 
 namespace ZoneServer.Handlers

@@ -3,7 +3,6 @@ using REDLib.Networking.Messages.Structures.Item;
 using REDLib.GameObjects.Characters;
 using REDLib.GameObjects.Items;
 using REDLib.GameObjects;
-using REDLib.Util;
 using ZoneServer.Services;
 using System;
 using System.Linq;

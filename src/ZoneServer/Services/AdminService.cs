@@ -1,6 +1,5 @@
 using REDLib;
 using REDLib.GameObjects.Characters;
-using REDLib.Networking.Messages.Structures.Guilds;
 using REDLib.Threading;
 using System;
 using System.Collections.Generic;

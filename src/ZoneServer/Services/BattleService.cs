@@ -8,7 +8,6 @@ using REDLib.Mathematics;
 using REDLib.Networking.Messages.Structures.Battle;
 using REDLib.Networking.Messages.Structures.Characters;
 using REDLib.Networking.Messages.Structures.Local;
-using REDLib.Networking.Messages.Structures.Skills;
 using REDLib.Platform;
 using REDLib.Skills;
 using REDLib.Threading;

@@ -7,7 +7,6 @@ using REDLib.GameObjects.Items;
 using REDLib.Mathematics;
 using REDLib.Networking.Messages.Structures.Characters;
 using REDLib.Networking.Messages.Structures.Gamble;
-using REDLib.Networking.Messages.Structures.Items;
 using REDLib.SQL;
 using Math = System.Math;
 using REDLib.CharacterTitles;

@@ -4,7 +4,6 @@ using REDLib.Collections;
 using REDLib.GameObjects.Characters;
 using REDLib.GameObjects.Mobs;
 using REDLib.GameObjects;
-using REDLib.Lua;
 using REDLib.Mathematics;
 using REDLib.Networking.Messages.Structures.Action;
 using REDLib.Networking.Messages.Structures.BriefInfo;

@@ -24,6 +24,10 @@ namespace ZoneServer
             Program.ShinePath = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + Config.GetString("DATA", "Path")).Replace("\\", "/");
             Program.LoadData();
 
+            // Open the zone's maps, with their scripts, NPCs and mobs
+            foreach (var map in Program.MapInfo.Keys)
+                MapService.Find(map, 0);
+
             // Load guilds
             GuildService.LoadAllGuilds();
 

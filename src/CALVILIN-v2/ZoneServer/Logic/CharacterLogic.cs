@@ -16,7 +16,6 @@ using REDLib.Networking.Messages.Structures.Action;
 using REDLib.Networking.Messages.Structures.Battle;
 using REDLib.Networking.Messages.Structures.BriefInfo;
 using REDLib.Networking.Messages.Structures.Characters;
-using REDLib.Networking.Messages.Structures.HolyPromise;
 using REDLib.Networking.Messages.Structures.KQ;
 using REDLib.Networking.Messages.Structures.Local;
 using REDLib.Networking.Messages.Structures.Log;

@@ -13,34 +13,15 @@ using REDLib.GameObjects.Characters;
 using REDLib.GameObjects.Doors;
 using REDLib.GameObjects.Items;
 using REDLib.GameObjects.Mobs;
-using REDLib.GameObjects.Shouts;
-using REDLib.GameObjects.Quest;
-using REDLib.GameObjects.Quest.Data;
 using REDLib.Mathematics;
-using REDLib.Memory;
-using REDLib.Network;
 using REDLib.Networking;
-using REDLib.Networking.Encoding;
 using REDLib.Networking.Messages;
-using REDLib.Networking.Messages.Structures;
 using REDLib.Networking.Messages.Structures.Guild;
 using REDLib.Networking.Messages.Structures.Log;
 using REDLib.Networking.Messages.Structures.Quest;
-using REDLib.Networking.Signals.Data.World;
-using REDLib.Networking.Storages;
 using REDLib.Platform;
-using REDLib.Services.Cryptography;
-using REDLib.Services.StringService;
-using REDLib.Parties;
-using REDLib.Security.Cryptography;
-using REDLib.Services.Log;
 using REDLib.SQL;
-using REDLib.Streams;
 using REDLib.World;
-using REDLib.World.Maps;
-using REDLib.Storages;
-using REDLib.Networking.Errors;
-using REDLib.Networking.Messages.Structures.ME;
 
 
 #endregion

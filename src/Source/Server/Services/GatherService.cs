@@ -8,50 +8,21 @@ using REDLib.GameObjects.Characters;
 using REDLib.GameObjects.Mobs;
 using REDLib.GameObjects.Items;
 using REDLib.Collections;
-using REDLib.GameObjects.Stats;
-using REDLib.World.Maps;
 using REDLib.Platform;
 using REDLib.GameObjects.Doors;
 using REDLib.Networking.Messages.Structures.BriefInfo;
-using REDLib.Services.StringService;
-using REDLib.GameObjects.Quest;
 
 using ZoneServer.Engines;
 
 using REDLib;
 using REDLib.Mathematics;
-using REDLib.Memory;
 using REDLib.Networking;
-using REDLib.Networking.Encoding;
-using REDLib.Networking.Errors;
 using REDLib.Networking.Messages;
-using REDLib.Networking.Messages.Structures;
-using REDLib.Networking.Messages.Structures.Be;
 using REDLib.Networking.Messages.Structures.Guild;
-using REDLib.Networking.Messages.Structures.Me;
 using REDLib.Networking.Messages.Structures.Quest;
-using REDLib.Networking.Messages.Structures.Login;
 using REDLib.Networking.Messages.Structures.KQ;
-using REDLib.Networking.Messages.Structures.Charge;
-using REDLib.Networking.Messages.Structures.System;
-using REDLib.Networking.Messages.Structures.ME;
-using REDLib.Networking.Messages.Structures.Mob;
 using REDLib.Networking.Messages.Structures.Mover;
-using REDLib.Networking.Signals;
-using REDLib.Parties;
-using REDLib.Services.Cryptography;
-using REDLib.Services.GFx;
-using REDLib.Security.Cryptography;
-using REDLib.Storages;
-using REDLib.Tasks.Structures;
 using REDLib.World;
-using REDLib.Recording.Structures;
-using REDLib.Recording.Enumerations;
-using REDLib.Statistics;
-using REDLib.Statistics.Trackers;
-using REDLib.Recording;
-using REDLib.Recording.Streams;
-using REDLib.Plugins;
 
 namespace ZoneServer.Services
 {

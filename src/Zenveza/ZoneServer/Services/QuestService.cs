@@ -356,7 +356,7 @@ namespace ZoneServer.Services
                     AbStateService.Set(me, me, Program.AbStateIndxs[reward.Value.AbStateID], reward.Value.AbStateStrength, reward.Value.AbStateKeepTime);
                     break;
                 case QuestRewardType.EXP:
-                    BattleService.GainEXP(me, reward.Value.EXP);
+                    BattleService.GainEXP(me, reward.Value.EXP, null);
                     break;
                 case QuestRewardType.MONEY:
                     CharacterService.ChangeCen(me, me.Cen + reward.Value.Money);

@@ -34,7 +34,7 @@ namespace ZoneServer.Engines
                         }
                         else if(now - Mob.TimeOfRemoval >= RESPAWN_TIME_DEFAULT)
                         {
-                            MobService.Respawn(Mob, Mob.Position.Map);
+                            MobService.Respawn(Mob, Mob.Position.Map, Mob.Regen, Mob.Regen != null);
                         }
                     }
                 }

@@ -1,12 +1,8 @@
 using REDLib;
 using REDLib.Collections;
-using REDLib.Comparers;
 using REDLib.GameObjects;
-using REDLib.GameStructs;
-using REDLib.GameStructs.Parsers;
 using REDLib.Networking;
 using REDLib.Networking.Messages;
-using REDLib.Networking.Messages.Structures.Move;
 using REDLib.Platform;
 using ZoneServer.Controllers;
 using ZoneServer.Services;

@@ -1,0 +1,6 @@
+using REDLib.GameObjects.Characters;
+
+namespace REDLib
+{
+    public delegate void AdminCommandDelegate(Character character, string[] args);
+}

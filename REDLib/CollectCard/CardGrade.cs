@@ -1,0 +1,6 @@
+namespace REDLib.CollectCard
+{
+    public enum CardGrade
+    {
+    }
+}

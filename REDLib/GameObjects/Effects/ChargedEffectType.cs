@@ -1,0 +1,7 @@
+namespace REDLib.GameObjects.Effects
+{
+    public enum ChargedEffectType : uint
+    {
+        ChatColorDice = 1
+    }
+}

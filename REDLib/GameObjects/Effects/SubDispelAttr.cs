@@ -1,0 +1,6 @@
+namespace REDLib.GameObjects.Effects
+{
+    public enum SubDispelAttr : uint
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace REDLib.GameObjects.Items
+{
+    public enum EquippedPosition : byte
+    {
+        LHWeapon = 10,
+        RHWeapon = 12
+    }
+}

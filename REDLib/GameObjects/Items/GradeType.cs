@@ -1,0 +1,7 @@
+namespace REDLib.GameObjects.Items
+{
+    /// <summary>ItemInfo.shn item grade type (normal, named, ...); keys the socket rates.</summary>
+    public enum GradeType : byte
+    {
+    }
+}

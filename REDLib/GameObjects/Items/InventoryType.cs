@@ -1,0 +1,44 @@
+namespace REDLib.GameObjects.Items
+{
+    /// <summary>Inventory box as the client protocol numbers it (the high 6 bits of an item cell; the forks' aliases share a value).</summary>
+    public enum InventoryType : byte
+    {
+        Storage = 6,
+        Account = Storage,
+
+        Equip = 8,
+        Equipped = Equip,
+        PlayerEquipment = Equip,
+        Wear = Equip,
+
+        ItemBag = 9,
+        INVEN = ItemBag,
+        Inventory = ItemBag,
+        PlayerInventory = ItemBag,
+        Normal = ItemBag,
+        Sell = ItemBag,
+        Quest = ItemBag,
+
+        GuildStorage = 10,
+        Guild = GuildStorage,
+
+        MiniHouse = 12,
+        PlayerHousingItems = MiniHouse,
+
+        RewardBag = 13,
+        Premium = RewardBag,
+        Cash = RewardBag,
+
+        TEMP_INVEN = 14,
+        TimeLimit = TEMP_INVEN,
+
+        PlayerTeleportItems = 15,
+
+        Trading = 16,
+
+        CardCollection = 17,
+        Card = CardCollection,
+
+        SkillDecks = 18
+    }
+}

@@ -1,0 +1,7 @@
+namespace REDLib.GameObjects.Items
+{
+    public enum ItemDropErrorCode : ushort
+    {
+        Error = 0x0342
+    }
+}

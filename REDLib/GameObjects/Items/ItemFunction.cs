@@ -1,0 +1,7 @@
+namespace REDLib.GameObjects.Items
+{
+    /// <summary>ItemInfo.shn function column.</summary>
+    public enum ItemFunction : byte
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace REDLib.GameObjects.Items
+{
+    /// <summary>ItemInfo.shn Type column.</summary>
+    public enum ItemType : byte
+    {
+    }
+}

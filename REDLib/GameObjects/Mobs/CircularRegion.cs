@@ -1,0 +1,7 @@
+namespace REDLib.GameObjects.Mobs
+{
+    public class CircularRegion
+    {
+        public int Radius { get; set; }
+    }
+}

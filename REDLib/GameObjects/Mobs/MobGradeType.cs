@@ -1,0 +1,6 @@
+namespace REDLib.GameObjects.Mobs
+{
+    public enum MobGradeType : uint
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace REDLib.GameObjects
+{
+    public enum MoveState : byte
+    {
+        Walking = 0
+    }
+}

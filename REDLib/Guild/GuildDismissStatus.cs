@@ -1,0 +1,6 @@
+namespace REDLib.Guild
+{
+    public enum GuildDismissStatus
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace REDLib.Guild
+{
+    public enum GuildMemberGrade : byte
+    {
+        Master = 0
+    }
+}

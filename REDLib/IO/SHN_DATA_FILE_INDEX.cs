@@ -1,0 +1,6 @@
+namespace REDLib.IO
+{
+    public enum SHN_DATA_FILE_INDEX
+    {
+    }
+}

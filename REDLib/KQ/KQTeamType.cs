@@ -1,0 +1,6 @@
+namespace REDLib.KQ
+{
+    public enum KQTeamType
+    {
+    }
+}

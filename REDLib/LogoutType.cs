@@ -1,0 +1,6 @@
+namespace REDLib
+{
+    public enum LogoutType : byte
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace REDLib.Quests
+{
+    public enum QuestActionIfType : byte
+    {
+        IF_KILLED_NPCMOB = 0
+    }
+}

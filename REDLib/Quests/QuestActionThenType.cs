@@ -1,0 +1,7 @@
+namespace REDLib.Quests
+{
+    public enum QuestActionThenType : byte
+    {
+        DROP_ITEMTOPCINVEN = 0
+    }
+}

@@ -1,0 +1,9 @@
+namespace REDLib.Skills
+{
+    public enum HitType : byte
+    {
+        Physical = 0,
+        Magical = 1,
+        Magic = Magical
+    }
+}
