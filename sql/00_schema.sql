@@ -94,6 +94,28 @@ CREATE TABLE IF NOT EXISTS tItemEnchant (
     PRIMARY KEY (nEquipmentItemKey, nGemSocketIndex)
 );
 
+CREATE TABLE IF NOT EXISTS tItemLicense (
+    nItemKey BIGINT NOT NULL,
+    nSlot TINYINT UNSIGNED NOT NULL,
+    nMobID INT NOT NULL,
+    nKillCount BIGINT NOT NULL DEFAULT 0,
+    nLevel TINYINT UNSIGNED NOT NULL DEFAULT 0,
+    PRIMARY KEY (nItemKey, nSlot)
+);
+
+CREATE TABLE IF NOT EXISTS tItemTitle (
+    nItemKey BIGINT PRIMARY KEY,
+    sTitle VARCHAR(32) NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS tAbState (
+    nCharNo INT NOT NULL,
+    nAbStateID INT NOT NULL,
+    nStrength INT NOT NULL,
+    nKeepTime BIGINT NOT NULL,
+    PRIMARY KEY (nCharNo, nAbStateID)
+);
+
 CREATE TABLE IF NOT EXISTS tSkill (
     nCharNo INT NOT NULL,
     nSkillNo INT NOT NULL,

@@ -44,6 +44,90 @@ BEGIN
     SELECT o.nOptionType, o.nOptionData FROM tItemOptions o WHERE o.nItemKey = nItemKey;
 END //
 
+-- an item's owner is the account's user number in account storage (6), the guild's number in guild storage (10),
+-- and otherwise the character's number (the item keeps the character's account too)
+CREATE OR REPLACE PROCEDURE p_Item_Create(IN nOwner INT, IN nStorageType TINYINT UNSIGNED, IN nStorage TINYINT UNSIGNED,
+    IN nItemID INT, INOUT nItemKey BIGINT)
+BEGIN
+    INSERT INTO tItem (nCharNo, nUserNo, nGuildNo, nStorageType, nStorage, nItemID)
+    SELECT IF(nStorageType IN (6, 10), NULL, nOwner),
+           CASE nStorageType WHEN 6 THEN nOwner WHEN 10 THEN NULL ELSE (SELECT c.nUserNo FROM tCharacter c WHERE c.nCharNo = nOwner) END,
+           IF(nStorageType = 10, nOwner, NULL), nStorageType, nStorage, nItemID;
+    SET nItemKey = LAST_INSERT_ID();
+END //
+
+CREATE OR REPLACE PROCEDURE p_Item_Save(IN nItemKey BIGINT, IN nOwner INT, IN nStorageType TINYINT UNSIGNED,
+    IN nStorage TINYINT UNSIGNED, IN nItemID INT)
+BEGIN
+    UPDATE tItem i SET
+        i.nCharNo = IF(nStorageType IN (6, 10), NULL, nOwner),
+        i.nUserNo = CASE nStorageType WHEN 6 THEN nOwner WHEN 10 THEN NULL ELSE (SELECT c.nUserNo FROM tCharacter c WHERE c.nCharNo = nOwner) END,
+        i.nGuildNo = IF(nStorageType = 10, nOwner, NULL),
+        i.nStorageType = nStorageType, i.nStorage = nStorage, i.nItemID = nItemID
+    WHERE i.nItemKey = nItemKey;
+END //
+
+CREATE OR REPLACE PROCEDURE p_Item_SetOption(IN nItemKey BIGINT, IN nOptionType SMALLINT, IN nOptionData BIGINT)
+BEGIN
+    REPLACE INTO tItemOptions VALUES (nItemKey, nOptionType, nOptionData);
+END //
+
+CREATE OR REPLACE PROCEDURE p_Item_Delete(IN nItemKey BIGINT)
+BEGIN
+    DELETE i FROM tItem i WHERE i.nItemKey = nItemKey;
+    DELETE o FROM tItemOptions o WHERE o.nItemKey = nItemKey;
+    DELETE l FROM tItemLicense l WHERE l.nItemKey = nItemKey;
+END //
+
+CREATE OR REPLACE PROCEDURE p_Item_GetLicenseList(IN nItemKey BIGINT)
+BEGIN
+    SELECT l.nSlot, l.nMobID, l.nKillCount, l.nLevel FROM tItemLicense l WHERE l.nItemKey = nItemKey ORDER BY l.nSlot;
+END //
+
+CREATE OR REPLACE PROCEDURE p_Item_SetLicense(IN nItemKey BIGINT, IN nSlot TINYINT UNSIGNED, IN nMobID INT,
+    IN nKillCount BIGINT, IN nLevel TINYINT UNSIGNED)
+BEGIN
+    REPLACE INTO tItemLicense VALUES (nItemKey, nSlot, nMobID, nKillCount, nLevel);
+END //
+
+CREATE OR REPLACE PROCEDURE p_Item_GetWeaponTitle(IN nItemKey BIGINT)
+BEGIN
+    SELECT t.sTitle FROM tItemTitle t WHERE t.nItemKey = nItemKey;
+END //
+
+CREATE OR REPLACE PROCEDURE p_Char_GetAbStateAll(IN nCharNo INT)
+BEGIN
+    SELECT a.nAbStateID, a.nStrength, a.nKeepTime FROM tAbState a WHERE a.nCharNo = nCharNo;
+END //
+
+CREATE OR REPLACE PROCEDURE p_Char_SetAbState(IN nCharNo INT, IN nAbStateID INT, IN nStrength INT, IN nKeepTime BIGINT)
+BEGIN
+    REPLACE INTO tAbState VALUES (nCharNo, nAbStateID, nStrength, nKeepTime);
+END //
+
+CREATE OR REPLACE PROCEDURE p_Char_DeleteAbState(IN nCharNo INT, IN nAbStateID INT)
+BEGIN
+    DELETE a FROM tAbState a WHERE a.nCharNo = nCharNo AND a.nAbStateID = nAbStateID;
+END //
+
+-- a new buff (key 0) gets a key; a known one gets its dates
+CREATE OR REPLACE PROCEDURE p_Char_SetChargedBuff(IN nCharNo INT, IN nChargedBuffKey INT, IN nChargedBuffID INT,
+    IN dUseTime DATETIME, IN dEndTime DATETIME, INOUT nKey INT)
+BEGIN
+    IF nChargedBuffKey = 0 THEN
+        INSERT INTO tChargedBuff (nCharNo, nChargedID, dUseDate, dEndDate) VALUES (nCharNo, nChargedBuffID, dUseTime, dEndTime);
+        SET nKey = LAST_INSERT_ID();
+    ELSE
+        UPDATE tChargedBuff b SET b.dUseDate = dUseTime, b.dEndDate = dEndTime WHERE b.nKey = nChargedBuffKey AND b.nCharNo = nCharNo;
+        SET nKey = nChargedBuffKey;
+    END IF;
+END //
+
+CREATE OR REPLACE PROCEDURE p_Char_DeleteChargedBuff(IN nCharNo INT, IN nChargedBuffKey INT)
+BEGIN
+    DELETE b FROM tChargedBuff b WHERE b.nCharNo = nCharNo AND b.nKey = nChargedBuffKey;
+END //
+
 CREATE OR REPLACE PROCEDURE usp_Item_Add_EnchantGem(IN nCharNo INT, IN nEquipmentItemKey BIGINT, IN nGemItemKey BIGINT,
     IN nGemSocketIndex TINYINT UNSIGNED, IN nGemID INT, IN nRestGemCount TINYINT UNSIGNED)
 BEGIN
