@@ -1,16 +1,19 @@
 using System;
+using System.Collections.Concurrent;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using REDLib.Collections;
 using REDLib.Debugging;
+using REDLib.Networking.Messages;
 using REDLib.Platform;
 
 namespace REDLib
 {
     /// <summary>The base of a server program: its config (NAME.ini beside the program), the database connection,
-    /// the start actions, and the loop that ticks every IEngine of the program's assembly until Stop.</summary>
+    /// the start actions, and the loop that handles the received messages and ticks every IEngine of the program's
+    /// assembly until Stop.</summary>
     public abstract class Server
     {
         private volatile bool Running;
@@ -32,6 +35,9 @@ namespace REDLib
             ODBCConnection = new OdbcConnection(Config.GetString("ODBC", "ConnectionString"));
             ODBCConnection.Open();
 
+            var received = new ConcurrentQueue<NetworkMessage>();
+            MessageHandlers.Queue = received;
+
             PerformStartActions();
 
             foreach (var type in GetType().Assembly.GetTypes().Where(t => typeof(IEngine).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface))
@@ -41,6 +47,9 @@ namespace REDLib
 
             while (Running)
             {
+                while (received.TryDequeue(out var message))
+                    MessageHandlers.Dispatch(message);
+
                 long now = Time.Milliseconds();
                 for (int i = 0; i < Engines.Count; i++)
                 {
@@ -56,6 +65,7 @@ namespace REDLib
                 Thread.Sleep(1);
             }
 
+            MessageHandlers.Queue = null;
             ODBCConnection.Close();
             Log.Info($"{name} stopped");
         }

@@ -129,15 +129,17 @@ BEGIN
 END //
 
 CREATE OR REPLACE PROCEDURE usp_Item_Add_EnchantGem(IN nCharNo INT, IN nEquipmentItemKey BIGINT, IN nGemItemKey BIGINT,
-    IN nGemSocketIndex TINYINT UNSIGNED, IN nGemID INT, IN nRestGemCount TINYINT UNSIGNED)
+    IN nGemSocketIndex TINYINT UNSIGNED, IN nGemID INT, IN nRestGemCount TINYINT UNSIGNED, INOUT nRet INT)
 BEGIN
     REPLACE INTO tItemEnchant VALUES (nEquipmentItemKey, nGemSocketIndex, nGemItemKey, nGemID, nRestGemCount);
+    SET nRet = 0;
 END //
 
-CREATE OR REPLACE PROCEDURE usp_Item_Get_EnchantAll(IN nEquipmentItemKey BIGINT)
+CREATE OR REPLACE PROCEDURE usp_Item_Get_EnchantAll(IN nEquipmentItemKey BIGINT, INOUT nRet INT)
 BEGIN
     SELECT e.nGemSocketIndex, e.nGemID, e.nRestGemCount FROM tItemEnchant e
     WHERE e.nEquipmentItemKey = nEquipmentItemKey ORDER BY e.nGemSocketIndex;
+    SET nRet = 0;
 END //
 
 -- results keep their columns' types through ODBC only from typed columns or variables, so sums go through a BIGINT
@@ -166,10 +168,11 @@ END //
 
 CREATE OR REPLACE PROCEDURE p_Skill_Set(IN nCharNo INT, IN nSkillNo INT, IN nSkillLevel INT, IN nSkillEXP INT,
     IN nSkillWriteTime INT, IN nSkillCoolTime INT, IN nSkillPowerDemage INT, IN nSkillPowerSP INT,
-    IN nSkillPowerKeepTime INT, IN nSkillPowerCoolTime INT)
+    IN nSkillPowerKeepTime INT, IN nSkillPowerCoolTime INT, INOUT nRet INT)
 BEGIN
     REPLACE INTO tSkill VALUES (nCharNo, nSkillNo, nSkillLevel, nSkillEXP, nSkillWriteTime, nSkillCoolTime,
         nSkillPowerDemage, nSkillPowerSP, nSkillPowerKeepTime, nSkillPowerCoolTime);
+    SET nRet = 0;
 END //
 
 CREATE OR REPLACE PROCEDURE p_Quest_GetAll(IN nCharNo INT)
@@ -177,14 +180,16 @@ BEGIN
     SELECT q.nQuestNo, q.nStatus, q.sData FROM tQuest q WHERE q.nCharNo = nCharNo;
 END //
 
-CREATE OR REPLACE PROCEDURE p_Quest_Set(IN nCharNo INT, IN nQuestNo INT, IN nStatus TINYINT UNSIGNED, IN sData VARBINARY(100))
+CREATE OR REPLACE PROCEDURE p_Quest_Set(IN nCharNo INT, IN nQuestNo INT, IN nStatus TINYINT UNSIGNED, IN sData VARBINARY(100), INOUT nRet INT)
 BEGIN
     REPLACE INTO tQuest VALUES (nCharNo, nQuestNo, nStatus, sData);
+    SET nRet = 0;
 END //
 
-CREATE OR REPLACE PROCEDURE p_Quest_Del(IN nCharNo INT, IN nQuestNo INT)
+CREATE OR REPLACE PROCEDURE p_Quest_Del(IN nCharNo INT, IN nQuestNo INT, INOUT nRet INT)
 BEGIN
     DELETE q FROM tQuest q WHERE q.nCharNo = nCharNo AND q.nQuestNo = nQuestNo;
+    SET nRet = 0;
 END //
 
 CREATE OR REPLACE PROCEDURE p_Char_GetChargedBufferAll(IN nCharNo INT)
@@ -241,23 +246,26 @@ BEGIN
 END //
 
 CREATE OR REPLACE PROCEDURE usp_Collection_setCard(IN nCharNo INT, IN nCardID INT, IN nSerialNo BIGINT,
-    IN nStarNumber TINYINT UNSIGNED, IN nItemKey BIGINT)
+    IN nStarNumber TINYINT UNSIGNED, IN nItemKey BIGINT, INOUT nRet INT)
 BEGIN
     REPLACE INTO tCollectCard (nCharNo, nCardID, nSerialNo, nStarNumber, nItemKey) VALUES (nCharNo, nCardID, nSerialNo, nStarNumber, nItemKey);
+    SET nRet = 0;
 END //
 
-CREATE OR REPLACE PROCEDURE usp_Collection_setFavorites(IN nCharNo INT, IN nSlotNo TINYINT UNSIGNED, IN nCardID INT, IN bRegist TINYINT)
+CREATE OR REPLACE PROCEDURE usp_Collection_setFavorites(IN nCharNo INT, IN nSlotNo TINYINT UNSIGNED, IN nCardID INT, IN bRegist TINYINT, INOUT nRet INT)
 BEGIN
     IF bRegist THEN
         REPLACE INTO tCollectFavorite VALUES (nCharNo, nSlotNo, nCardID);
     ELSE
         DELETE f FROM tCollectFavorite f WHERE f.nCharNo = nCharNo AND f.nSlotNo = nSlotNo;
     END IF;
+    SET nRet = 0;
 END //
 
-CREATE OR REPLACE PROCEDURE usp_Collection_setReward(IN nCharNo INT, IN nReward INT)
+CREATE OR REPLACE PROCEDURE usp_Collection_setReward(IN nCharNo INT, IN nReward INT, INOUT nRet INT)
 BEGIN
     INSERT IGNORE INTO tCollectReward VALUES (nCharNo, nReward);
+    SET nRet = 0;
 END //
 
 CREATE OR REPLACE PROCEDURE p_Char_GetTitleAll(IN nCharNo INT)
@@ -267,9 +275,10 @@ BEGIN
 END //
 
 CREATE OR REPLACE PROCEDURE p_Char_SetTitle(IN nCharNo INT, IN nType TINYINT UNSIGNED, IN nElementNo TINYINT UNSIGNED,
-    IN nElementValue BIGINT, IN nValue0 BIGINT, IN nValue1 BIGINT, IN nValue2 BIGINT, IN nValue3 BIGINT)
+    IN nElementValue BIGINT, IN nValue0 BIGINT, IN nValue1 BIGINT, IN nValue2 BIGINT, IN nValue3 BIGINT, INOUT nRet INT)
 BEGIN
     REPLACE INTO tCharTitle VALUES (nCharNo, nType, nElementNo, nElementValue, nValue0, nValue1, nValue2, nValue3);
+    SET nRet = 1; -- the title service reads 1 as saved
 END //
 
 CREATE OR REPLACE PROCEDURE p_Char_SaveLevelExpFrame(IN nCharNo INT, IN nLevel INT, IN nExp BIGINT, IN nFame INT)

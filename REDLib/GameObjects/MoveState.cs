@@ -2,6 +2,7 @@ namespace REDLib.GameObjects
 {
     public enum MoveState : byte
     {
-        Walking = 0
+        Walking = 0,
+        Running = 1
     }
 }

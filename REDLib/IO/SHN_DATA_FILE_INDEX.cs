@@ -1,6 +1,48 @@
 namespace REDLib.IO
 {
+    /// <summary>The client's data files, in the order of the checksums it sends at map login; a name less "SHN_" is the file's.</summary>
     public enum SHN_DATA_FILE_INDEX
     {
+        SHN_AbState = 0,
+        SHN_ActiveSkill = 1,
+        SHN_CharacterTitleData = 2,
+        SHN_ChargedEffect = 3,
+        SHN_ClassName = 4,
+        SHN_Gather = 5,
+        SHN_GradeItemOption = 6,
+        SHN_ItemDismantle = 7,
+        SHN_ItemInfo = 8,
+        SHN_MapInfo = 9,
+        SHN_MiniHouse = 10,
+        SHN_MiniHouseFurniture = 11,
+        SHN_MiniHouseObjAni = 12,
+        SHN_MobInfo = 13,
+        SHN_PassiveSkill = 14,
+        SHN_Riding = 15,
+        SHN_SubAbState = 16,
+        SHN_UpgradeInfo = 17,
+        SHN_WeaponAttrib = 18,
+        SHN_WeaponTitleData = 19,
+        SHN_MiniHouseFurnitureObjEffect = 20,
+        SHN_MiniHouseEndure = 21,
+        SHN_DiceTaiSai = 22,
+        SHN_ActionViewInfo = 23,
+        SHN_MapLinkPoint = 24,
+        SHN_MapWayPoint = 25,
+        SHN_AbStateView = 26,
+        SHN_ActiveSkillView = 27,
+        SHN_CharacterTitleStateView = 28,
+        SHN_EffectViewInfo = 29,
+        SHN_ItemShopView = 30,
+        SHN_ItemViewInfo = 31,
+        SHN_MapViewInfo = 32,
+        SHN_MobViewInfo = 33,
+        SHN_NPCViewInfo = 34,
+        SHN_PassiveSkillView = 35,
+        SHN_ProduceView = 36,
+        SHN_CollectCardView = 37,
+        SHN_GTIView = 38,
+        SHN_ItemViewEquipTypeInfo = 39,
+        SHN_MaxCnt = 40
     }
 }

@@ -211,7 +211,7 @@ namespace REDLib.GameObjects.Items
             NetworkMessage msg;
             if (InventoryNo == (byte)EquippedPosition.RHWeapon || InventoryNo == (byte)EquippedPosition.LHWeapon)
             {
-                msg = new NetworkMessage((NETCOMMAND)0x1C05); // NC_BRIEFINFO_CHANGEWEAPON_CMD
+                msg = new NetworkMessage(NETCOMMAND.NC_BRIEFINFO_CHANGEWEAPON_CMD);
                 WriteUpgradeInfo(msg, wearer);
                 var license = Licenses.Count > 0 ? Licenses[0] : null;
                 msg.Write(license?.MobID ?? ushort.MaxValue);
@@ -219,12 +219,12 @@ namespace REDLib.GameObjects.Items
             }
             else if (Item.UpLimit > 0)
             {
-                msg = new NetworkMessage((NETCOMMAND)0x1C03); // NC_BRIEFINFO_CHANGEUPGRADE_CMD
+                msg = new NetworkMessage(NETCOMMAND.NC_BRIEFINFO_CHANGEUPGRADE_CMD);
                 WriteUpgradeInfo(msg, wearer);
             }
             else
             {
-                msg = new NetworkMessage((NETCOMMAND)0x1C02); // NC_BRIEFINFO_CHANGEDECORATE_CMD
+                msg = new NetworkMessage(NETCOMMAND.NC_BRIEFINFO_CHANGEDECORATE_CMD);
                 msg.Write((ushort)wearer.Handle);
                 msg.Write(Item.ID);
                 msg.Write(InventoryNo);

@@ -9,6 +9,20 @@ namespace REDLib.Networking.Messages
     /// <summary>Finds every [MessageHandler] in the loaded assemblies and hands each received message to its handler.</summary>
     public static class MessageHandlers
     {
+        /// <summary>Where received messages wait for the server's loop, which handles them one at a time between its engines'
+        /// turns; without a loop (null) a message is handled on its connection's thread. A seed is always handled at once:
+        /// the start actions wait for it before the loop runs.</summary>
+        public static ConcurrentQueue<NetworkMessage> Queue { get; set; }
+
+        public static void Receive(NetworkMessage message)
+        {
+            var queue = Queue;
+            if (queue == null || message.Command == NETCOMMAND.NC_MISC_SEED_ACK)
+                Dispatch(message);
+            else
+                queue.Enqueue(message);
+        }
+
         private static readonly ConcurrentDictionary<NETCOMMAND, Action<NetworkMessage>> Handlers = new ConcurrentDictionary<NETCOMMAND, Action<NetworkMessage>>();
 
         static MessageHandlers()

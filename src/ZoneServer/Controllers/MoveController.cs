@@ -10,12 +10,6 @@ namespace ZoneServer.Controllers
     /// <summary>Moves a GameObject along a straight path at its walk or run speed, ticked by the MoveEngine, and stops it.</summary>
     public class MoveController
     {
-        private const NETCOMMAND NC_ACT_SOMEONESTOP_CMD = (NETCOMMAND)0x2013;
-        private const NETCOMMAND NC_ACT_SOMEONEMOVEWALK_CMD = (NETCOMMAND)0x2018;
-        private const NETCOMMAND NC_ACT_SOMEONEMOVERUN_CMD = (NETCOMMAND)0x201A;
-        private const NETCOMMAND NC_ACT_REINFORCE_RUN_CMD = (NETCOMMAND)0x2049;
-        private const NETCOMMAND NC_ACT_REINFORCE_STOP_CMD = (NETCOMMAND)0x204A;
-        private const NETCOMMAND NC_ACT_REINFORCE_WALK_CMD = (NETCOMMAND)0x204D;
 
         private readonly GameObject Object;
         private double X;
@@ -59,8 +53,8 @@ namespace ZoneServer.Controllers
             }
 
             NETCOMMAND command = isReinforce
-                ? (IsWalking ? NC_ACT_REINFORCE_WALK_CMD : NC_ACT_REINFORCE_RUN_CMD)
-                : (IsWalking ? NC_ACT_SOMEONEMOVEWALK_CMD : NC_ACT_SOMEONEMOVERUN_CMD);
+                ? (IsWalking ? NETCOMMAND.NC_ACT_REINFORCE_WALK_CMD : NETCOMMAND.NC_ACT_REINFORCE_RUN_CMD)
+                : (IsWalking ? NETCOMMAND.NC_ACT_SOMEONEMOVEWALK_CMD : NETCOMMAND.NC_ACT_SOMEONEMOVERUN_CMD);
 
             var message = new NetworkMessage(command);
             message.Write((ushort)Object.Handle);
@@ -125,7 +119,7 @@ namespace ZoneServer.Controllers
                 return;
             }
 
-            var message = new NetworkMessage(isReinforce ? NC_ACT_REINFORCE_STOP_CMD : NC_ACT_SOMEONESTOP_CMD);
+            var message = new NetworkMessage(isReinforce ? NETCOMMAND.NC_ACT_REINFORCE_STOP_CMD : NETCOMMAND.NC_ACT_SOMEONESTOP_CMD);
             message.Write((ushort)Object.Handle);
             message.Write((uint)Object.Position.X);
             message.Write((uint)Object.Position.Y);

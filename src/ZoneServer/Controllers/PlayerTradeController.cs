@@ -14,27 +14,6 @@ namespace ZoneServer.Controllers
     /// <summary>A trade between two players: proposal, the two boards of items and cen, lock, decision and the exchange.</summary>
     public class PlayerTradeController : DefaultController
     {
-        private const NETCOMMAND NC_TRADE_PROPOSE_ASK_REQ = (NETCOMMAND)0x4C02;
-        private const NETCOMMAND NC_TRADE_PROPOSE_CANCELED_CMD = (NETCOMMAND)0x4C08;
-        private const NETCOMMAND NC_TRADE_START_CMD = (NETCOMMAND)0x4C09;
-        private const NETCOMMAND NC_TRADE_CANCEL_ACK = (NETCOMMAND)0x4C0B;
-        private const NETCOMMAND NC_TRADE_CANCEL_CMD = (NETCOMMAND)0x4C0C;
-        private const NETCOMMAND NC_TRADE_UPBOARD_ACK = (NETCOMMAND)0x4C0F;
-        private const NETCOMMAND NC_TRADE_DOWNBOARD_ACK = (NETCOMMAND)0x4C13;
-        private const NETCOMMAND NC_TRADE_OPPOSITDOWNBOARD_CMD = (NETCOMMAND)0x4C14;
-        private const NETCOMMAND NC_TRADE_CENBOARDINGFAIL_ACK = (NETCOMMAND)0x4C16;
-        private const NETCOMMAND NC_TRADE_CENBOARDING_ACK = (NETCOMMAND)0x4C17;
-        private const NETCOMMAND NC_TRADE_OPPOSITCENBOARDING_CMD = (NETCOMMAND)0x4C18;
-        private const NETCOMMAND NC_TRADE_BOARDLOCKFAIL_ACK = (NETCOMMAND)0x4C1A;
-        private const NETCOMMAND NC_TRADE_BOARDLOCK_ACK = (NETCOMMAND)0x4C1B;
-        private const NETCOMMAND NC_TRADE_OPPOSITBOARDLOCK_CMD = (NETCOMMAND)0x4C1C;
-        private const NETCOMMAND NC_TRADE_BOARDUNLOCK_CMD = (NETCOMMAND)0x4C1D;
-        private const NETCOMMAND NC_TRADE_OPPOSITBOARDUNLOCK_CMD = (NETCOMMAND)0x4C1E;
-        private const NETCOMMAND NC_TRADE_DECIDEFAIL_ACK = (NETCOMMAND)0x4C20;
-        private const NETCOMMAND NC_TRADE_DECIDE_ACK = (NETCOMMAND)0x4C21;
-        private const NETCOMMAND NC_TRADE_OPPOSITDECIDE_CMD = (NETCOMMAND)0x4C22;
-        private const NETCOMMAND NC_TRADE_TRADEFAIL_CMD = (NETCOMMAND)0x4C23;
-        private const NETCOMMAND NC_TRADE_TRADECOMPLETE_CMD = (NETCOMMAND)0x4C24;
 
         private class Side
         {
@@ -63,7 +42,7 @@ namespace ZoneServer.Controllers
                 side.Character.Controller = this;
             }
 
-            Send(requested, NC_TRADE_PROPOSE_ASK_REQ, m => m.Write((ushort)requester.Handle));
+            Send(requested, NETCOMMAND.NC_TRADE_PROPOSE_ASK_REQ, m => m.Write((ushort)requester.Handle));
         }
 
         public override void Main(long now)
@@ -92,8 +71,8 @@ namespace ZoneServer.Controllers
                 }
 
                 IsStarted = true;
-                Send(Requester.Character, NC_TRADE_START_CMD, m => m.Write((ushort)Requested.Character.Handle));
-                Send(Requested.Character, NC_TRADE_START_CMD, m => m.Write((ushort)Requester.Character.Handle));
+                Send(Requester.Character, NETCOMMAND.NC_TRADE_START_CMD, m => m.Write((ushort)Requested.Character.Handle));
+                Send(Requested.Character, NETCOMMAND.NC_TRADE_START_CMD, m => m.Write((ushort)Requester.Character.Handle));
             }
         }
 
@@ -125,14 +104,14 @@ namespace ZoneServer.Controllers
 
                 if (!IsStarted)
                 {
-                    Send(other.Character, NC_TRADE_PROPOSE_CANCELED_CMD, m => m.Write((ushort)me.Character.Handle));
+                    Send(other.Character, NETCOMMAND.NC_TRADE_PROPOSE_CANCELED_CMD, m => m.Write((ushort)me.Character.Handle));
                 }
                 else
                 {
                     ReturnBoard(Requester);
                     ReturnBoard(Requested);
-                    Send(me.Character, NC_TRADE_CANCEL_ACK, m => m.Write((ushort)0));
-                    Send(other.Character, NC_TRADE_CANCEL_CMD, null);
+                    Send(me.Character, NETCOMMAND.NC_TRADE_CANCEL_ACK, m => m.Write((ushort)0));
+                    Send(other.Character, NETCOMMAND.NC_TRADE_CANCEL_CMD, null);
                 }
 
                 End();
@@ -163,7 +142,7 @@ namespace ZoneServer.Controllers
 
                 Unlock();
                 new PROTO_NC_ITEM_CELLCHANGE_CMD(fromSlot, fromState, fromSlot, fromState, null).Send(character);
-                Send(character, NC_TRADE_UPBOARD_ACK, m => { m.Write(boardSlot); m.Write(fromSlot); });
+                Send(character, NETCOMMAND.NC_TRADE_UPBOARD_ACK, m => { m.Write(boardSlot); m.Write(fromSlot); });
                 new PROTO_NC_TRADE_OPPOSITUPBOARD_CMD(boardSlot, item).Send(Other(me).Character);
             }
         }
@@ -182,8 +161,8 @@ namespace ZoneServer.Controllers
                 byte toSlot = ReturnItem(me, item);
 
                 Unlock();
-                Send(character, NC_TRADE_DOWNBOARD_ACK, m => { m.Write(boardSlot); m.Write(toSlot); });
-                Send(Other(me).Character, NC_TRADE_OPPOSITDOWNBOARD_CMD, m => m.Write(boardSlot));
+                Send(character, NETCOMMAND.NC_TRADE_DOWNBOARD_ACK, m => { m.Write(boardSlot); m.Write(toSlot); });
+                Send(Other(me).Character, NETCOMMAND.NC_TRADE_OPPOSITDOWNBOARD_CMD, m => m.Write(boardSlot));
             }
         }
 
@@ -194,15 +173,15 @@ namespace ZoneServer.Controllers
                 var me = SideOf(character);
                 if (!IsStarted || IsEnded || me == null || me.IsLocked || amount < 0 || amount > character.Cen)
                 {
-                    Send(character, NC_TRADE_CENBOARDINGFAIL_ACK, m => m.Write((ushort)0));
+                    Send(character, NETCOMMAND.NC_TRADE_CENBOARDINGFAIL_ACK, m => m.Write((ushort)0));
                     return;
                 }
 
                 me.Cen = amount;
 
                 Unlock();
-                Send(character, NC_TRADE_CENBOARDING_ACK, m => m.Write((ulong)amount));
-                Send(Other(me).Character, NC_TRADE_OPPOSITCENBOARDING_CMD, m => m.Write((ulong)amount));
+                Send(character, NETCOMMAND.NC_TRADE_CENBOARDING_ACK, m => m.Write((ulong)amount));
+                Send(Other(me).Character, NETCOMMAND.NC_TRADE_OPPOSITCENBOARDING_CMD, m => m.Write((ulong)amount));
             }
         }
 
@@ -213,13 +192,13 @@ namespace ZoneServer.Controllers
                 var me = SideOf(character);
                 if (!IsStarted || IsEnded || me == null || me.IsLocked)
                 {
-                    Send(character, NC_TRADE_BOARDLOCKFAIL_ACK, m => m.Write((ushort)0));
+                    Send(character, NETCOMMAND.NC_TRADE_BOARDLOCKFAIL_ACK, m => m.Write((ushort)0));
                     return;
                 }
 
                 me.IsLocked = true;
-                Send(character, NC_TRADE_BOARDLOCK_ACK, null);
-                Send(Other(me).Character, NC_TRADE_OPPOSITBOARDLOCK_CMD, null);
+                Send(character, NETCOMMAND.NC_TRADE_BOARDLOCK_ACK, null);
+                Send(Other(me).Character, NETCOMMAND.NC_TRADE_OPPOSITBOARDLOCK_CMD, null);
             }
         }
 
@@ -230,13 +209,13 @@ namespace ZoneServer.Controllers
                 var me = SideOf(character);
                 if (!IsStarted || IsEnded || me == null || me.IsDecided || !Requester.IsLocked || !Requested.IsLocked)
                 {
-                    Send(character, NC_TRADE_DECIDEFAIL_ACK, m => m.Write((ushort)0));
+                    Send(character, NETCOMMAND.NC_TRADE_DECIDEFAIL_ACK, m => m.Write((ushort)0));
                     return;
                 }
 
                 me.IsDecided = true;
-                Send(character, NC_TRADE_DECIDE_ACK, null);
-                Send(Other(me).Character, NC_TRADE_OPPOSITDECIDE_CMD, null);
+                Send(character, NETCOMMAND.NC_TRADE_DECIDE_ACK, null);
+                Send(Other(me).Character, NETCOMMAND.NC_TRADE_OPPOSITDECIDE_CMD, null);
 
                 if (Requester.IsDecided && Requested.IsDecided)
                 {
@@ -252,8 +231,8 @@ namespace ZoneServer.Controllers
             {
                 ReturnBoard(Requester);
                 ReturnBoard(Requested);
-                Send(Requester.Character, NC_TRADE_TRADEFAIL_CMD, m => m.Write((ushort)0));
-                Send(Requested.Character, NC_TRADE_TRADEFAIL_CMD, m => m.Write((ushort)0));
+                Send(Requester.Character, NETCOMMAND.NC_TRADE_TRADEFAIL_CMD, m => m.Write((ushort)0));
+                Send(Requested.Character, NETCOMMAND.NC_TRADE_TRADEFAIL_CMD, m => m.Write((ushort)0));
                 End();
                 return;
             }
@@ -272,8 +251,8 @@ namespace ZoneServer.Controllers
                 CharacterService.ChangeCen(Requested.Character, Requested.Character.Cen - Requested.Cen + Requester.Cen);
             }
 
-            Send(Requester.Character, NC_TRADE_TRADECOMPLETE_CMD, null);
-            Send(Requested.Character, NC_TRADE_TRADECOMPLETE_CMD, null);
+            Send(Requester.Character, NETCOMMAND.NC_TRADE_TRADECOMPLETE_CMD, null);
+            Send(Requested.Character, NETCOMMAND.NC_TRADE_TRADECOMPLETE_CMD, null);
             Log.Info($"Trade completed between '{Requester.Character.Name}' and '{Requested.Character.Name}'");
             End();
         }
@@ -340,8 +319,8 @@ namespace ZoneServer.Controllers
                 if (side.IsLocked)
                 {
                     side.IsLocked = false;
-                    Send(side.Character, NC_TRADE_BOARDUNLOCK_CMD, null);
-                    Send(Other(side).Character, NC_TRADE_OPPOSITBOARDUNLOCK_CMD, null);
+                    Send(side.Character, NETCOMMAND.NC_TRADE_BOARDUNLOCK_CMD, null);
+                    Send(Other(side).Character, NETCOMMAND.NC_TRADE_OPPOSITBOARDUNLOCK_CMD, null);
                 }
             }
         }

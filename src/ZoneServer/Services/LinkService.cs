@@ -12,9 +12,6 @@ namespace ZoneServer.Services
     /// <summary>Moves characters to another map: at once when this zone holds the map, else through the world manager to the zone that does.</summary>
     internal static class LinkService
     {
-        private const NETCOMMAND NC_MAP_LINKSAME_CMD = (NETCOMMAND)0x1809;
-        private const NETCOMMAND NC_MAP_LINKOTHER_CMD = (NETCOMMAND)0x180A;
-        private const NETCOMMAND NC_MAP_LINK_FAIL_CMD = (NETCOMMAND)0x181D;
 
         private const int MapNameLength = 12;
         private const int IPLength = 16;
@@ -116,7 +113,7 @@ namespace ZoneServer.Services
             character.Position.Y = y;
             character.Position.D = d;
 
-            var message = new NetworkMessage(NC_MAP_LINKSAME_CMD);
+            var message = new NetworkMessage(NETCOMMAND.NC_MAP_LINKSAME_CMD);
             message.Write(mapID);
             message.Write((uint)x);
             message.Write((uint)y);
@@ -152,7 +149,7 @@ namespace ZoneServer.Services
             character.Position.Y = y;
             TransferService.AddTransfer(character.Name);
 
-            var message = new NetworkMessage(NC_MAP_LINKOTHER_CMD);
+            var message = new NetworkMessage(NETCOMMAND.NC_MAP_LINKOTHER_CMD);
             message.Write(character.Client.Handle);
             message.Write(mapIndx, MapNameLength);
             message.Write((uint)x);
@@ -169,7 +166,7 @@ namespace ZoneServer.Services
         private static void Fail(Character character, ushort error)
         {
             character.IsLinking = false;
-            var message = new NetworkMessage(NC_MAP_LINK_FAIL_CMD);
+            var message = new NetworkMessage(NETCOMMAND.NC_MAP_LINK_FAIL_CMD);
             message.Write(error);
             message.Send(character.Client);
         }

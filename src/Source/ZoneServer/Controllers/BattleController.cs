@@ -934,6 +934,7 @@ namespace ZoneServer.Controllers
         public void Dispose()
         {
             Object = null;
+            BattleEngine.BattleControllers.RemoveSafe(this);
         }
     }
 }

@@ -42,9 +42,8 @@ namespace REDLib.Networking.Messages.Structures.Trade
     public class PROTO_NC_TRADE_OPPOSITUPBOARD_CMD : NetworkMessage
     {
         /// <summary>NC_TRADE_OPPOSITUPBOARD_CMD (19 &lt;&lt; 10 | 16), which the NETCOMMAND enum does not hold.</summary>
-        public const NETCOMMAND Command_NC_TRADE_OPPOSITUPBOARD_CMD = (NETCOMMAND)0x4C10;
 
-        public PROTO_NC_TRADE_OPPOSITUPBOARD_CMD() : base(Command_NC_TRADE_OPPOSITUPBOARD_CMD) { }
+        public PROTO_NC_TRADE_OPPOSITUPBOARD_CMD() : base(NETCOMMAND.NC_TRADE_OPPOSITUPBOARD_CMD) { }
 
         public PROTO_NC_TRADE_OPPOSITUPBOARD_CMD(byte boardSlot, ItemInstance item) : this()
         {

@@ -1,0 +1,66 @@
+using REDLib.GameObjects;
+using REDLib.Mathematics;
+using REDLib.Networking.Messages;
+using ZoneServer.Logic;
+
+namespace ZoneServer.Handlers
+{
+    public static class ActHandlers
+    {
+        [MessageHandler(NETCOMMAND.NC_ACT_CHAT_REQ)]
+        public static void NC_ACT_CHAT_REQ(NetworkMessage Msg)
+        {
+            byte itemLinkDataCount = Msg.ReadByte();
+            byte length = Msg.ReadByte();
+            string content = Msg.ReadString(length);
+            CharacterLogic.Chat(Msg.Client.Character, itemLinkDataCount, length, content, Msg.ReadBytes(Msg.RemainingBytes));
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_SHOUT_CMD)]
+        public static void NC_ACT_SHOUT_CMD(NetworkMessage Msg)
+        {
+            byte itemLinkDataCount = Msg.ReadByte();
+            byte length = Msg.ReadByte();
+            string content = Msg.ReadString(length);
+            CharacterLogic.Shout(Msg.Client.Character, itemLinkDataCount, length, content, Msg.ReadBytes(Msg.RemainingBytes));
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_EMOTICON_CMD)]
+        public static void NC_ACT_EMOTICON_CMD(NetworkMessage Msg)
+        {
+            CharacterLogic.StartEmoticon(Msg.Client.Character, Msg.ReadByte());
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_EMOTICONSTOP_CMD)]
+        public static void NC_ACT_EMOTICONSTOP_CMD(NetworkMessage Msg)
+        {
+            byte emoticonID = Msg.ReadByte();
+            CharacterLogic.StopEmoticon(Msg.Client.Character, emoticonID, Msg.ReadUInt16());
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_MOVEWALK_CMD)]
+        public static void NC_ACT_MOVEWALK_CMD(NetworkMessage Msg)
+        {
+            Move(Msg, MoveState.Walking);
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_MOVERUN_CMD)]
+        public static void NC_ACT_MOVERUN_CMD(NetworkMessage Msg)
+        {
+            Move(Msg, MoveState.Running);
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_STOP_REQ)]
+        public static void NC_ACT_STOP_REQ(NetworkMessage Msg)
+        {
+            MoveLogic.Stop(Msg.Client.Character, new Vector2(Msg.ReadUInt32(), Msg.ReadUInt32()));
+        }
+
+        private static void Move(NetworkMessage Msg, MoveState State)
+        {
+            var from = new Vector2(Msg.ReadUInt32(), Msg.ReadUInt32());
+            var to = new Vector2(Msg.ReadUInt32(), Msg.ReadUInt32());
+            MoveLogic.Move(Msg.Client.Character, from, to, State);
+        }
+    }
+}
