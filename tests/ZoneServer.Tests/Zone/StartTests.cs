@@ -6,7 +6,7 @@ using ZoneServer.Tests.REDLib;
 
 namespace ZoneServer.Tests.Zone
 {
-    [Collection("zone process")]
+    [Collection("zone start")]
     public class StartTests
     {
         [Fact]
