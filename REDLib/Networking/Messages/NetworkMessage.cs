@@ -91,6 +91,15 @@ namespace REDLib.Networking.Messages
             Writer.Write(bytes);
         }
 
+        /// <summary>Changes one byte already written into the payload (a field set after construction).</summary>
+        protected void Overwrite(int offset, byte value)
+        {
+            Writer.Flush();
+            if (offset < 0 || offset >= Stream.Length)
+                throw new ArgumentOutOfRangeException(nameof(offset));
+            Stream.GetBuffer()[offset] = value;
+        }
+
         #endregion
 
         /// <summary>The command followed by the payload.</summary>
