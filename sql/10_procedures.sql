@@ -423,7 +423,8 @@ DELIMITER //
 
 CREATE OR REPLACE PROCEDURE usp_Charge_ItemSelectList(IN userNo INT)
 BEGIN
-    SELECT c.nKey, c.nItemID, c.nCount, c.nState, c.dDate FROM tChargeItem c WHERE c.nUserNo = userNo AND c.nState = 0;
+    -- the row, the order number, the goods (an item ID), the amount and the date of each item not yet taken
+    SELECT c.nKey, c.nKey, c.nItemID, c.nCount, c.dDate FROM tChargeItem c WHERE c.nUserNo = userNo AND c.nState = 0;
 END //
 
 DELIMITER ;

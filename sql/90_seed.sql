@@ -28,3 +28,15 @@ REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES
 
 REPLACE INTO tGuild (nNo, sName, sIntro) VALUES (1, 'Founders', 'The first guild');
 REPLACE INTO tGuildMember (nNo, nCharNo, nGrade) VALUES (1, 1, 0), (1, 2, 1);
+
+-- Admin's reward box (13) holds SP potions and Admin has a storage card's charged buff (the account storage opens
+-- anywhere); Archer's HP potions in bag cell 5 vanish a minute and a half after the seed is loaded (option 23, a unix
+-- time); the account has a storage card among its charged items. What was put into the account's storage goes.
+DELETE o FROM tItemOptions o JOIN tItem i ON i.nItemKey = o.nItemKey WHERE i.nCharNo IS NULL AND i.nUserNo = 1;
+DELETE FROM tItem WHERE nCharNo IS NULL AND nUserNo = 1;
+REPLACE INTO tItem (nItemKey, nCharNo, nUserNo, nGuildNo, nStorageType, nStorage, nItemID) VALUES
+    (100, 1, 1, NULL, 13, 0, 4), (101, 3, 1, NULL, 9, 5, 3);
+REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (100, 20, 5), (101, 20, 2), (101, 23, UNIX_TIMESTAMP() + 90);
+REPLACE INTO tChargedBuff (nKey, nCharNo, nChargedID, dUseDate, dEndDate) VALUES (100, 1, 20, NOW(), NOW() + INTERVAL 30 DAY);
+USE Account;
+REPLACE INTO tChargeItem (nKey, nUserNo, nItemID, nCount) VALUES (100, 1, 20, 1);

@@ -170,7 +170,7 @@ namespace REDLib.GameObjects.Characters
 
         public ItemInstance PendingReroll { get; set; }
         public bool IsStorageOpen { get; set; }
-        public bool CanStorageAnywhere { get; set; }
+        public bool CanStorageAnywhere => ChargedBuffs.Exists(b => b.Effect?.EffectType == ChargedEffectType.StorageAnywhere);
         public bool IsTrading { get; set; }
 
         #endregion

@@ -2,6 +2,7 @@ namespace REDLib.GameObjects.Effects
 {
     public enum ChargedEffectType : uint
     {
-        ChatColorDice = 1
+        ChatColorDice = 1,
+        StorageAnywhere = 2
     }
 }
