@@ -150,11 +150,18 @@ namespace ZoneServer.Tests.Zone
         [Fact]
         public void TheAccountStorageTakesItemsAndMoneyAndRefusesToGiveMoreThanItHolds()
         {
+            using (var fighter = new TestClient())
             using (var admin = new TestClient())
             {
+                // nothing goes into a closed storage; it opens anywhere only with a storage card's buff (Admin's, not Fighter's)
+                fighter.Login("Fighter", 2);
                 admin.Login("Admin", 1);
+                Reloc(admin, 0, Bag, 4, Storage);
+                Assert.NotEqual(0x0341, admin.Expect(NETCOMMAND.NC_ITEM_RELOC_ACK).ReadUInt16());
+                fighter.Send(NETCOMMAND.NC_ITEM_ACCOUNT_STORAGE_OPEN_CMD);
                 admin.Send(NETCOMMAND.NC_ITEM_ACCOUNT_STORAGE_OPEN_CMD);
                 admin.Expect(NETCOMMAND.NC_MENU_OPENSTORAGE_CMD);
+                Assert.Null(fighter.Next(NETCOMMAND.NC_MENU_OPENSTORAGE_CMD, 1000));
 
                 Reloc(admin, 0, Bag, 4, Storage);
                 Assert.Equal((4, 3, 10), CellChange(admin));
