@@ -40,3 +40,4 @@ REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (100, 20, 
 REPLACE INTO tChargedBuff (nKey, nCharNo, nChargedID, dUseDate, dEndDate) VALUES (100, 1, 20, NOW(), NOW() + INTERVAL 30 DAY);
 USE Account;
 REPLACE INTO tChargeItem (nKey, nUserNo, nItemID, nCount) VALUES (100, 1, 20, 1);
+USE World;
