@@ -56,6 +56,18 @@ namespace ZoneServer.Handlers
             MoveLogic.Stop(Msg.Client.Character, new Vector2(Msg.ReadUInt32(), Msg.ReadUInt32()));
         }
 
+        [MessageHandler(NETCOMMAND.NC_ACT_PITCHTENT_REQ)]
+        public static void NC_ACT_PITCHTENT_REQ(NetworkMessage Msg)
+        {
+            MiniHouseLogic.PitchTent(Msg.Client.Character);
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_FOLDTENT_REQ)]
+        public static void NC_ACT_FOLDTENT_REQ(NetworkMessage Msg)
+        {
+            MiniHouseLogic.FoldTent(Msg.Client.Character);
+        }
+
         private static void Move(NetworkMessage Msg, MoveState State)
         {
             var from = new Vector2(Msg.ReadUInt32(), Msg.ReadUInt32());
