@@ -52,6 +52,8 @@ namespace ZoneServer.Tests.Zone
                 foreach (var side in new[] { fighter, admin })
                     side.Send(NETCOMMAND.NC_TRADE_BOARDLOCK_REQ);
                 foreach (var side in new[] { fighter, admin })
+                    side.Expect(NETCOMMAND.NC_TRADE_OPPOSITBOARDLOCK_CMD);
+                foreach (var side in new[] { fighter, admin })
                     side.Send(NETCOMMAND.NC_TRADE_DECIDE_REQ);
                 fighter.Expect(NETCOMMAND.NC_TRADE_TRADECOMPLETE_CMD);
                 admin.Expect(NETCOMMAND.NC_TRADE_TRADECOMPLETE_CMD);
