@@ -26,5 +26,16 @@ REPLACE INTO tItem (nItemKey, nCharNo, nUserNo, nGuildNo, nStorageType, nStorage
 REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES
     (3, 20, 10), (4, 20, 5), (5, 20, 3), (9, 20, 10), (10, 20, 5), (11, 20, 3), (15, 20, 10), (16, 20, 5), (17, 20, 3);
 
+-- Camper (character 30): its premium mini house (item 80, cell 0 of box 12) ran out long ago (option 23, the delete time);
+-- the mini house book (item 31000) is beside it.
+REPLACE INTO tCharacter (nCharNo, nUserNo, sID, nSlot, nLevel, nHP, nSP, nHPStone, nSPStone, nMoney, nAdminLevel,
+    sLoginZone, nLoginZoneX, nLoginZoneY, nFreeStat, nClass, nGender)
+VALUES (30, 1, 'Camper', 3, 5, 200, 100, 3, 3, 1000, 0, 'Rou', 500, 505, 5, 1, 1);
+DELETE o FROM tItemOptions o JOIN tItem i ON i.nItemKey = o.nItemKey WHERE i.nCharNo = 30;
+DELETE FROM tItem WHERE nCharNo = 30;
+REPLACE INTO tItem (nItemKey, nCharNo, nUserNo, nGuildNo, nStorageType, nStorage, nItemID) VALUES
+    (300, 30, 1, NULL, 12, 0, 80), (301, 30, 1, NULL, 12, 1, 31000);
+REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (300, 23, 1);
+
 REPLACE INTO tGuild (nNo, sName, sIntro) VALUES (1, 'Founders', 'The first guild');
 REPLACE INTO tGuildMember (nNo, nCharNo, nGrade) VALUES (1, 1, 0), (1, 2, 1);

@@ -24,9 +24,9 @@ namespace REDLib.GameObjects.Items
 
         MiniHouse = 12,
         PlayerHousingItems = MiniHouse,
+        Premium = MiniHouse,
 
         RewardBag = 13,
-        Premium = RewardBag,
         Cash = RewardBag,
 
         TEMP_INVEN = 14,

@@ -125,7 +125,9 @@ namespace ZoneServer.Tests.Zone
         {
             if (!Closed)
                 Send(NETCOMMAND.NC_USER_NORMALLOGOUT_CMD, m => m.Write((byte)0));
-            Thread.Sleep(200);
+            // the zone saves the character before it cuts the client: the next test's seed comes after that
+            for (int i = 0; i < 100 && !Closed; i++)
+                Thread.Sleep(50);
             Tcp.Close();
         }
     }
