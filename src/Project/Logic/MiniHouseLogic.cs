@@ -215,7 +215,12 @@ namespace ZoneServer.Logic
                     new PROTO_NC_ITEM_CELLCHANGE_CMD(item.Item.InventoryNo, item.Item.GetState(), item.Item.InventoryNo, item.Item.GetState(), null).Send(tgt);
                 }
                 else new PROTO_NC_ITEM_CELLCHANGE_CMD(item.Item.InventoryNo, item.Item.GetState(), item.Item.InventoryNo, item.Item.GetState(), item.Item).Send(tgt);
-                if (give != item.Item) { give.Key = 0; if (item.Item.Lot > 0) ItemService.Save(item.Item); else ItemService.Delete(item.Item); }
+                if (give != item.Item)
+                {
+                    give.Key = 0;
+                    if (item.Item.Lot > 0) ItemService.Save(item.Item);
+                    else ItemService.Delete(item.Item);
+                }
 
                 CharacterService.ChangeCen(tgt, tgt.Cen + cost);
                 CharacterService.ChangeCen(character, character.Cen - cost);
