@@ -28,3 +28,7 @@ REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES
 
 REPLACE INTO tGuild (nNo, sName, sIntro) VALUES (1, 'Founders', 'The first guild');
 REPLACE INTO tGuildMember (nNo, nCharNo, nGrade) VALUES (1, 1, 0), (1, 2, 1);
+-- the guild's academy, with Admin in it; Admin's holy promise money
+REPLACE INTO tGuildAcademy (nNo, nLeaderUid) VALUES (1, 1);
+REPLACE INTO tGuildAcademyMember (nNo, nCharNo) VALUES (1, 1);
+UPDATE tCharacter SET nHolyPromiseMoney = 300 WHERE nCharNo = 1;

@@ -356,6 +356,7 @@ namespace ZoneServer.Services
 
         internal static void Login(Character character)
         {
+            SetGuild(character);
         }
     }
 }

@@ -106,6 +106,7 @@ namespace ZoneServer.Services
             character.IsLinking = true;
             character.LinkingMount = character.Mount;
             MapService.Leave(character);
+            CharacterService.CharactersOnline.Remove(character);
 
             character.MapIndx = mapIndx;
             character.Position.Map = map;

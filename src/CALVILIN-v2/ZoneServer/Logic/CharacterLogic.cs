@@ -498,6 +498,11 @@ namespace ZoneServer.Logic
 
         internal static void BlockInfoError(string characterName)
         {
+            if (!CharacterService.TryGetCharacter(characterName, out var character) || !Program.MapRegens.TryGetValue(character.MapIndx, out var regen))
+                return;
+
+            Log.Warn($"{character.Name}'s block data was wrong");
+            LinkService.LinkTo(character, character.MapIndx, regen.X, regen.Y);
         }
 
         internal static void GetHolyPromiseReward(Character character)
