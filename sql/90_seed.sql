@@ -52,3 +52,7 @@ REPLACE INTO tChargedBuff (nKey, nCharNo, nChargedID, dUseDate, dEndDate) VALUES
 USE Account;
 REPLACE INTO tChargeItem (nKey, nUserNo, nItemID, nCount) VALUES (100, 1, 20, 1);
 USE World;
+-- the guild's academy, with Admin in it; Admin's holy promise money
+REPLACE INTO tGuildAcademy (nNo, nLeaderUid) VALUES (1, 1);
+REPLACE INTO tGuildAcademyMember (nNo, nCharNo) VALUES (1, 1);
+UPDATE tCharacter SET nHolyPromiseMoney = 300 WHERE nCharNo = 1;
