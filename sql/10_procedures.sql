@@ -132,6 +132,7 @@ CREATE OR REPLACE PROCEDURE usp_Item_Add_EnchantGem(IN nCharNo INT, IN nEquipmen
     IN nGemSocketIndex TINYINT UNSIGNED, IN nGemID INT, IN nRestGemCount TINYINT UNSIGNED, INOUT nRet INT)
 BEGIN
     REPLACE INTO tItemEnchant VALUES (nEquipmentItemKey, nGemSocketIndex, nGemItemKey, nGemID, nRestGemCount);
+    CALL p_Item_Delete(nGemItemKey);
     SET nRet = 0;
 END //
 

@@ -28,3 +28,24 @@ REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES
 
 REPLACE INTO tGuild (nNo, sName, sIntro) VALUES (1, 'Founders', 'The first guild');
 REPLACE INTO tGuildMember (nNo, nCharNo, nGrade) VALUES (1, 1, 0), (1, 2, 1);
+
+-- Smith (character 60) for upgrades, gems, random options, mounts, chat colour and weapon licences: in the bag (box 9)
+-- a Claymore (cell 0), 10 sure upgrade stones (Elrue), 40 plain ones (Lix), a stone of another grade (High Elrue), two red gems
+-- and a blue one, 3 option scrolls, two horses, 2 chat colour dice, two Slime licences, leather armour, a Claymore with gems in
+-- sockets 0 and 2 (cell 14) and two more Claymores; and a mini house.
+REPLACE INTO tCharacter (nCharNo, nUserNo, sID, nSlot, nLevel, nHP, nSP, nMoney, sLoginZone, nLoginZoneX, nLoginZoneY, nClass)
+VALUES (60, 1, 'Smith', 3, 10, 300, 150, 1000, 'Rou', 500, 510, 1);
+DELETE o FROM tItemOptions o JOIN tItem i ON i.nItemKey = o.nItemKey WHERE i.nCharNo = 60;
+DELETE FROM tItem WHERE nCharNo = 60;
+DELETE FROM tItemEnchant WHERE nEquipmentItemKey BETWEEN 500 AND 599;
+DELETE FROM tItemLicense WHERE nItemKey BETWEEN 500 AND 599;
+DELETE FROM tCharTitle WHERE nCharNo = 60;
+DELETE FROM tChargedBuff WHERE nCharNo = 60;
+REPLACE INTO tItem (nItemKey, nCharNo, nUserNo, nGuildNo, nStorageType, nStorage, nItemID) VALUES
+    (500, 60, 1, NULL, 9, 0, 120), (501, 60, 1, NULL, 9, 1, 121), (502, 60, 1, NULL, 9, 2, 122), (503, 60, 1, NULL, 9, 3, 123),
+    (504, 60, 1, NULL, 9, 4, 7), (505, 60, 1, NULL, 9, 5, 7), (506, 60, 1, NULL, 9, 6, 124), (507, 60, 1, NULL, 9, 7, 125),
+    (508, 60, 1, NULL, 9, 8, 8), (509, 60, 1, NULL, 9, 9, 8), (510, 60, 1, NULL, 9, 10, 126), (511, 60, 1, NULL, 9, 11, 127),
+    (512, 60, 1, NULL, 9, 12, 127), (513, 60, 1, NULL, 9, 13, 2), (514, 60, 1, NULL, 9, 14, 120), (515, 60, 1, NULL, 9, 15, 120),
+    (516, 60, 1, NULL, 9, 16, 120), (517, 60, 1, NULL, 12, 0, 10);
+REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (501, 20, 10), (502, 20, 40), (507, 20, 3), (510, 20, 2);
+REPLACE INTO tItemEnchant VALUES (514, 0, 0, 7, 255), (514, 2, 0, 7, 255);

@@ -344,5 +344,6 @@ namespace REDLib.Networking.Messages
         NC_USER_NORMALLOGOUT_CMD = 0x0C18,
         NC_USER_USE_BEAUTY_SHOP_CMD = 0x0C32,
         NC_WT_LICENSE_ACK = 0x5C02,
+        NC_WT_LICENSE_REQ = 0x5C01,
     }
 }

@@ -181,7 +181,7 @@ namespace ZoneServer.Services
                 foreach (var itemInstance in inventory.Items)
                 {
                     // Load Mob list for Licences
-                    if (itemInstance.Item.Class == ItemClass.Licence)
+                    if (itemInstance.Item.Class == ItemClass.Weapon)
                     {
                         LicenseService.GetMobList(itemInstance);
                         LicenseService.GetTitle(itemInstance);
