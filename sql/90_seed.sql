@@ -26,5 +26,8 @@ REPLACE INTO tItem (nItemKey, nCharNo, nUserNo, nGuildNo, nStorageType, nStorage
 REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES
     (3, 20, 10), (4, 20, 5), (5, 20, 3), (9, 20, 10), (10, 20, 5), (11, 20, 3), (15, 20, 10), (16, 20, 5), (17, 20, 3);
 
+-- Admin and Fighter know the attack skill Power Strike (1001) and the field skill Ground Slam (1002).
+REPLACE INTO tSkill (nCharNo, nSkillNo, nSkillLevel) VALUES (1, 1001, 1), (1, 1002, 1), (2, 1001, 1), (2, 1002, 1);
+
 REPLACE INTO tGuild (nNo, sName, sIntro) VALUES (1, 'Founders', 'The first guild');
 REPLACE INTO tGuildMember (nNo, nCharNo, nGrade) VALUES (1, 1, 0), (1, 2, 1);

@@ -56,6 +56,24 @@ namespace ZoneServer.Handlers
             MoveLogic.Stop(Msg.Client.Character, new Vector2(Msg.ReadUInt32(), Msg.ReadUInt32()));
         }
 
+        [MessageHandler(NETCOMMAND.NC_ACT_GATHERSTART_REQ)]
+        public static void NC_ACT_GATHERSTART_REQ(NetworkMessage Msg)
+        {
+            BattleLogic.Gather(Msg.Client.Character, Msg.ReadUInt16());
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_GATHERCOMPLETE_REQ)]
+        public static void NC_ACT_GATHERCOMPLETE_REQ(NetworkMessage Msg)
+        {
+            BattleLogic.CompleteGather(Msg.Client.Character);
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_GATHERCANCEL_CMD)]
+        public static void NC_ACT_GATHERCANCEL_CMD(NetworkMessage Msg)
+        {
+            BattleLogic.CancelGather(Msg.Client.Character);
+        }
+
         private static void Move(NetworkMessage Msg, MoveState State)
         {
             var from = new Vector2(Msg.ReadUInt32(), Msg.ReadUInt32());
