@@ -28,3 +28,13 @@ REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES
 
 REPLACE INTO tGuild (nNo, sName, sIntro) VALUES (1, 'Founders', 'The first guild');
 REPLACE INTO tGuildMember (nNo, nCharNo, nGrade) VALUES (1, 1, 0), (1, 2, 1);
+
+-- Shopper (account 1) shops and uses the NPCs of Rou: 100 cen, an empty bag, its mini house, and the merchant's quest done.
+USE World;
+REPLACE INTO tCharacter (nCharNo, nUserNo, sID, nSlot, nLevel, nHP, nSP, nHPStone, nSPStone, nMoney, nAdminLevel,
+    sLoginZone, nLoginZoneX, nLoginZoneY, nFreeStat, nClass, nGender)
+VALUES (50, 1, 'Shopper', 3, 5, 200, 100, 3, 3, 100, 0, 'Rou', 500, 500, 0, 1, 0);
+DELETE o FROM tItemOptions o JOIN tItem i ON i.nItemKey = o.nItemKey WHERE i.nCharNo = 50;
+DELETE FROM tItem WHERE nCharNo = 50;
+REPLACE INTO tItem (nItemKey, nCharNo, nUserNo, nGuildNo, nStorageType, nStorage, nItemID) VALUES (600, 50, 1, NULL, 12, 0, 10);
+REPLACE INTO tQuest (nCharNo, nQuestNo, nStatus, sData) VALUES (50, 1, 5, UNHEX(REPEAT('00', 100)));

@@ -283,6 +283,12 @@ namespace ZoneServer.Controllers
                 ThreadPool.Instance.QueueWorkItem(() => ItemService.Save(TItem));
             }
 
+            // bought back onto the stacks of the inventory: its own record goes
+            if (!Items.Contains(Item))
+            {
+                ThreadPool.Instance.QueueWorkItem(() => ItemService.Delete(Item));
+            }
+
             new PROTO_NC_ITEM_SELL_ITEM_DELETE_CMD(Handle).Send(Character);
             new PROTO_NC_ITEM_REPURCHASE_ACK(ItemRepurchaseErrorCode.NC_ITEM_REPURCHASE_ERR_NONE).Send(Character);
         }

@@ -9,7 +9,6 @@ namespace REDLib.GameObjects.NPC
         Shop = ITEM,
         BANK = 2,
         Storage = BANK,
-        GATE = 3,
         Seal = 4,
         WTExchanger = 5,
         Nativity = 6,
@@ -18,6 +17,8 @@ namespace REDLib.GameObjects.NPC
         PartyFieldGate = 9,
         SoloFieldGate = 10,
         GreenWhaleBuilding = 11,
-        FieldGateWithQuest = 12
+        FieldGateWithQuest = 12,
+        /// <summary>A gate to its LinkTable map: asks, as a field gate does, whether to go there.</summary>
+        GATE = SoloFieldGate
     }
 }

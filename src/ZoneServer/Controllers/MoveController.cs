@@ -3,6 +3,7 @@ using REDLib.GameObjects;
 using REDLib.GameObjects.Characters;
 using REDLib.Mathematics;
 using REDLib.Networking.Messages;
+using REDLib.Platform;
 using ZoneServer.Engines;
 
 namespace ZoneServer.Controllers
@@ -46,6 +47,8 @@ namespace ZoneServer.Controllers
             Destination = new Vector2(to.X, to.Y);
             Object.Position.D = Vector2.Angle(Object.Position, Destination, true);
             Object.IsMoving = true;
+            // where it is heading, for those who come to see it on the way (ObjectService.Spawn)
+            Object.Properties["MoveTarget"] = new Movement { Destination = Destination, BaseTime = Time.Milliseconds() };
 
             if (!MoveEngine.MoveControllers.Contains(this))
             {
@@ -100,6 +103,7 @@ namespace ZoneServer.Controllers
         {
             MoveEngine.MoveControllers.RemoveSafe(this);
             Destination = null;
+            Object?.Properties.Remove("MoveTarget");
 
             if (Object?.Position == null)
             {

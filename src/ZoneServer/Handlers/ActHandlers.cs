@@ -1,7 +1,9 @@
 using REDLib.GameObjects;
+using REDLib.GameObjects.NPC;
 using REDLib.Mathematics;
 using REDLib.Networking.Messages;
 using ZoneServer.Logic;
+using ZoneServer.Services;
 
 namespace ZoneServer.Handlers
 {
@@ -36,6 +38,29 @@ namespace ZoneServer.Handlers
         {
             byte emoticonID = Msg.ReadByte();
             CharacterLogic.StopEmoticon(Msg.Client.Character, emoticonID, Msg.ReadUInt16());
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_NPCCLICK_CMD)]
+        public static void NC_ACT_NPCCLICK_CMD(NetworkMessage Msg)
+        {
+            ushort handle = Msg.ReadUInt16();
+            // the clicked NPC is the one whose menu the answer (NC_ACT_NPCMENUOPEN_ACK) opens
+            if (MapService.FindObject(Msg.Client.Character.Position.Map, handle) is NPCInstance npc)
+                Msg.Client.Character.Target = npc;
+            NPCLogic.Interact(Msg.Client.Character, handle);
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_NPCMENUOPEN_ACK)]
+        public static void NC_ACT_NPCMENUOPEN_ACK(NetworkMessage Msg)
+        {
+            if (Msg.ReadBoolean())
+                NPCLogic.BeginTrade(Msg.Client.Character, Msg.Client.Character.Target as NPCInstance);
+        }
+
+        [MessageHandler(NETCOMMAND.NC_ACT_ENDOFTRADE_CMD)]
+        public static void NC_ACT_ENDOFTRADE_CMD(NetworkMessage Msg)
+        {
+            NPCLogic.EndTrade(Msg.Client.Character);
         }
 
         [MessageHandler(NETCOMMAND.NC_ACT_MOVEWALK_CMD)]

@@ -82,7 +82,9 @@ namespace ZoneServer.Services
                     case GameObjectType.Mob:
                     case GameObjectType.NPC:
                         new PROTO_NC_BRIEFINFO_REGENMOB_CMD(FoundObj as MobInstance).Send(obj as Character);
-                        break;
+                        // the mob's level, the NPC's event, the abstates and where it is heading
+                        ObjectService.Spawn((obj as Character).Client, FoundObj);
+                        continue;
                     case GameObjectType.Item:
                         var state = DropState.Dropped;
                         var item = FoundObj as DropItem;
