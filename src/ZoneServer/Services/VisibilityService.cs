@@ -30,11 +30,16 @@ namespace ZoneServer.Services
             if (activeMobs.Count <= 0)
                 return;
 
+            var shown = new FastList<GameObject>(activeMobs);
             do
             {
                 new PROTO_NC_BRIEFINFO_MOB_CMD(activeMobs.Take(255).Cast<MobInstance>().ToList()).Send(Character);
                 activeMobs = new FastList<GameObject>(activeMobs.Skip(255));
             } while (activeMobs.Any());
+
+            // the mobs' levels, the NPCs' events, the abstates and where each is heading
+            foreach (var mob in shown)
+                ObjectService.Spawn(Character.Client, mob);
         }
 
         internal static void Update(GameObject obj)
