@@ -1,4 +1,5 @@
 using REDLib.GameObjects.Items;
+using REDLib.GameObjects.NPC;
 using REDLib.Networking.Messages.Structures.Item;
 using REDLib.Networking.Messages.Structures.Menu;
 using REDLib.World;
@@ -10,6 +11,13 @@ namespace ZoneServer.Callbacks
     /// The arguments of an item's drop (ItemLogic.Drop) are the item, the map and the place.</summary>
     public static class RequestCallbacks
     {
+        /// <summary>A gate's question: the yes takes its owner to the gate's map (the request's argument), at the gate's place there.</summary>
+        public static void Link(Request request, string reply)
+        {
+            if (reply == Program.Script["Yes"] && request.Target is NPCInstance npc && npc.Gate != null)
+                LinkService.LinkTo(request.Owner, (string)request.Argument, npc.Gate.Position.X, npc.Gate.Position.Y, npc.Gate.Position.D);
+        }
+
         /// <summary>OK drops the item: it leaves the inventory and lies on the map, where others see it.</summary>
         public static void DropItem(Request request, string reply)
         {

@@ -30,11 +30,16 @@ namespace ZoneServer.Services
             if (activeMobs.Count <= 0)
                 return;
 
+            var shown = new FastList<GameObject>(activeMobs);
             do
             {
                 new PROTO_NC_BRIEFINFO_MOB_CMD(activeMobs.Take(255).Cast<MobInstance>().ToList()).Send(Character);
                 activeMobs = new FastList<GameObject>(activeMobs.Skip(255));
             } while (activeMobs.Any());
+
+            // the mobs' levels, the NPCs' events, the abstates and where each is heading
+            foreach (var mob in shown)
+                ObjectService.Spawn(Character.Client, mob);
         }
 
         internal static void Update(GameObject obj)
@@ -82,7 +87,9 @@ namespace ZoneServer.Services
                     case GameObjectType.Mob:
                     case GameObjectType.NPC:
                         new PROTO_NC_BRIEFINFO_REGENMOB_CMD(FoundObj as MobInstance).Send(obj as Character);
-                        break;
+                        // the mob's level, the NPC's event, the abstates and where it is heading
+                        ObjectService.Spawn((obj as Character).Client, FoundObj);
+                        continue;
                     case GameObjectType.Item:
                         var state = DropState.Dropped;
                         var item = FoundObj as DropItem;
