@@ -1,0 +1,260 @@
+using System;
+using REDLib.Networking.Messages;
+using Xunit;
+using ZoneServer.Tests.REDLib;
+
+namespace ZoneServer.Tests.Zone
+{
+    /// <summary>The battle jobs through the running program, in the field map RouVal01: each test breeds the mobs it needs
+    /// where Admin stands and kills every mob around when it ends.</summary>
+    [Collection("zone clients")]
+    public class BattleTests
+    {
+        private const ushort Kebing = 10, Herb = 11;
+
+        public BattleTests() => ZoneFixture.Reseed();
+
+        /// <summary>Admin (handle 1 at the world manager) in the valley; another client, if given, summoned beside Admin.</summary>
+        private static void ToValley(TestClient admin, TestClient other = null)
+        {
+            other?.Login("Fighter", 2);
+            admin.Login("Admin", 1);
+            admin.Chat("&linkto RouVal01");
+            admin.Expect(NETCOMMAND.NC_MAP_LINKSAME_CMD);
+            admin.Send(NETCOMMAND.NC_MAP_LOGINCOMPLETE_CMD);
+            if (other == null)
+                return;
+            admin.Chat("&psummon Fighter");
+            other.Expect(NETCOMMAND.NC_MAP_LINKSAME_CMD);
+            other.Send(NETCOMMAND.NC_MAP_LOGINCOMPLETE_CMD);
+            admin.Expect(NETCOMMAND.NC_BRIEFINFO_LOGINCHARACTER_CMD);
+        }
+
+        /// <summary>The next message of the command that passes the test (which reads it), within the time.</summary>
+        private static NetworkMessage Until(TestClient client, NETCOMMAND command, Func<NetworkMessage, bool> test, int milliseconds = 15000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+            for (NetworkMessage m; (m = client.Next(command, Math.Max(1, (int)(end - DateTime.UtcNow).TotalMilliseconds))) != null;)
+                if (test(m))
+                    return m;
+            throw new TimeoutException("no such " + command);
+        }
+
+        /// <summary>The handle of the next mob of that ID that appears.</summary>
+        private static ushort Appears(TestClient client, ushort id, int milliseconds = 15000)
+        {
+            ushort handle = 0;
+            Until(client, NETCOMMAND.NC_BRIEFINFO_REGENMOB_CMD, m => { handle = m.ReadUInt16(); m.ReadByte(); return m.ReadUInt16() == id; }, milliseconds);
+            return handle;
+        }
+
+        /// <summary>Breeds a mob of that ID at Admin's place; its handle.</summary>
+        private static ushort Breed(TestClient admin, string name, ushort id)
+        {
+            admin.Chat("&mobbreed " + name + " 1 1");
+            return Appears(admin, id);
+        }
+
+        private static void Cast(TestClient client, ushort skill, ushort target) =>
+            client.Send(NETCOMMAND.NC_BAT_SKILLBASH_OBJ_CAST_REQ, m => { m.Write(skill); m.Write(target); });
+
+        /// <summary>The next message of the command whose first field is that handle.</summary>
+        private static NetworkMessage NextOf(TestClient client, NETCOMMAND command, ushort handle) =>
+            Until(client, command, m => m.ReadUInt16() == handle);
+
+        /// <summary>The next target info of that order and handle, read up to the target's HP.</summary>
+        private static NetworkMessage TargetInfo(TestClient client, byte order, ushort handle) =>
+            Until(client, NETCOMMAND.NC_BAT_TARGETINFO_CMD, m => m.ReadByte() == order && m.ReadUInt16() == handle);
+
+        /// <summary>Kills every mob around; the command works off the server's loop, so the admin stays until it is done.</summary>
+        private static void End(TestClient admin)
+        {
+            admin.Chat("&killallmob");
+            System.Threading.Thread.Sleep(1000);
+        }
+
+        [Fact]
+        public void TargetingAMobBringsItsHPOthersSeeItAndUntargetingEndsIt()
+        {
+            using (var fighter = new TestClient())
+            using (var admin = new TestClient())
+            {
+                ToValley(admin, fighter);
+                ushort kebing = Breed(admin, "Kebing", Kebing);
+                var adminSeen = fighter.Expect(NETCOMMAND.NC_BRIEFINFO_CHARACTER_CMD);
+                adminSeen.ReadByte();
+                fighter.Send(NETCOMMAND.NC_BAT_TARGETTING_REQ, m => m.Write(adminSeen.ReadUInt16()));
+                fighter.Expect(NETCOMMAND.NC_BAT_TARGETINFO_CMD);
+
+                admin.Send(NETCOMMAND.NC_BAT_TARGETTING_REQ, m => m.Write(kebing));
+                Assert.Equal(1000u, TargetInfo(admin, 0, kebing).ReadUInt32());
+                TargetInfo(fighter, 1, kebing);
+
+                admin.Send(NETCOMMAND.NC_BAT_UNTARGET_REQ);
+                TargetInfo(fighter, 1, ushort.MaxValue);
+                End(admin);
+            }
+        }
+
+        [Fact]
+        public void AutoAttackHurtsTheMobAndTheMobHitsBack()
+        {
+            using (var admin = new TestClient())
+            {
+                ToValley(admin);
+                ushort kebing = Breed(admin, "Kebing", Kebing);
+                admin.Send(NETCOMMAND.NC_BAT_TARGETTING_REQ, m => m.Write(kebing));
+                admin.Send(NETCOMMAND.NC_BAT_HIT_REQ);
+
+                Until(admin, NETCOMMAND.NC_BAT_TARGETINFO_CMD, m => m.ReadByte() == 0 && m.ReadUInt16() == kebing && m.ReadUInt32() < 1000);
+
+                // the mob's own swings take the admin's HP
+                var hit = Until(admin, NETCOMMAND.NC_BAT_SWING_DAMAGE_CMD, m => m.ReadUInt16() == kebing && m.ReadUInt32() >= 0 && m.ReadUInt16() > 0);
+                Assert.True(hit.ReadUInt32() < 300);
+                End(admin);
+            }
+        }
+
+        [Fact]
+        public void SkillsCostSPHitTheirTargetOrPlacePoisonForTheirTimeAndAreRefusedToTheStunned()
+        {
+            using (var fighter = new TestClient())
+            using (var admin = new TestClient())
+            {
+                ToValley(admin, fighter);
+                ushort kebing = Breed(admin, "Kebing", Kebing);
+                admin.Send(NETCOMMAND.NC_BAT_TARGETTING_REQ, m => m.Write(kebing));
+                Cast(admin, 1001, kebing);
+                admin.Expect(NETCOMMAND.NC_BAT_SKILLBASH_CAST_SUC_ACK);
+                Assert.Equal(140u, admin.Expect(NETCOMMAND.NC_BAT_SPCHANGE_CMD).ReadUInt32());
+                var damage = admin.Expect(NETCOMMAND.NC_BAT_SKILLBASH_HIT_DAMAGE_CMD);
+                damage.ReadUInt32();
+                Assert.Equal(1, damage.ReadByte());
+                damage.ReadByte();
+                Assert.Equal(kebing, damage.ReadUInt16());
+
+                // the poison (index 5) is set on the mob where others see it, takes its HP each second and ends after 5 seconds
+                var poisoned = NextOf(fighter, NETCOMMAND.NC_BAT_ABSTATESET_CMD, kebing);
+                Assert.Equal(5u, poisoned.ReadUInt32());
+                var started = DateTime.UtcNow;
+                NextOf(fighter, NETCOMMAND.NC_BAT_ABSTATERESET_CMD, kebing);
+                Assert.InRange((DateTime.UtcNow - started).TotalSeconds, 3, 7);
+
+                admin.Send(NETCOMMAND.NC_BAT_SKILLBASH_FLD_CAST_REQ, m => { m.Write((ushort)1002); m.Write(200u); m.Write(200u); });
+                Assert.Equal(125u, admin.Expect(NETCOMMAND.NC_BAT_SPCHANGE_CMD).ReadUInt32());
+                damage = admin.Expect(NETCOMMAND.NC_BAT_SKILLBASH_HIT_DAMAGE_CMD);
+                damage.ReadUInt32();
+                Assert.True(damage.ReadByte() >= 1);
+
+                admin.Chat("&setabstate StaStun 1");
+                Cast(admin, 1001, kebing);
+                Assert.Equal(4033, admin.Expect(NETCOMMAND.NC_BAT_SKILLBASH_CAST_FAIL_ACK).ReadUInt16());
+                End(admin);
+            }
+        }
+
+        [Fact]
+        public void AMobKilledGivesExperienceLevelsUpDropsAndComesBackAndAMobKillsACharacterThatComesBack()
+        {
+            using (var admin = new TestClient())
+            {
+                ToValley(admin);
+                ushort kebing = Breed(admin, "Kebing", Kebing);
+                admin.Chat("&staticdamage 2000");
+                admin.Send(NETCOMMAND.NC_BAT_TARGETTING_REQ, m => m.Write(kebing));
+                admin.Send(NETCOMMAND.NC_BAT_HIT_REQ);
+
+                // Kebing (level 5, 12000 EXP) gives level 10 half of it: level 11, saved
+                Assert.Equal(6000u, admin.Expect(NETCOMMAND.NC_BAT_EXPGAIN_CMD).ReadUInt32());
+                Assert.Equal(11, admin.Expect(NETCOMMAND.NC_BAT_LEVELUP_CMD).ReadByte());
+                var drop = admin.Expect(NETCOMMAND.NC_BRIEFINFO_DROPEDITEM_CMD);
+                drop.ReadUInt16();
+                Assert.InRange(drop.ReadUInt16(), 3, 4); // a potion of its drop group
+                NetworkingTests.WaitFor(() => Convert.ToInt32(ZoneFixture.Query("SELECT nLevel FROM tCharacter WHERE sID = 'Admin'")) == 11);
+
+                // a character killed by a mob loses a tenth of its EXP above its level's, and comes back on its next login
+                admin.Chat("&staticdamage 0");
+                admin.Chat("&sethp 1");
+                kebing = Breed(admin, "Kebing", Kebing);
+                admin.Send(NETCOMMAND.NC_BAT_TARGETTING_REQ, m => m.Write(kebing));
+                admin.Send(NETCOMMAND.NC_BAT_HIT_REQ);
+                admin.Expect(NETCOMMAND.NC_CHAR_DEADMENU_CMD);
+                Assert.Equal(100u, admin.Expect(NETCOMMAND.NC_BAT_EXPLOST_CMD).ReadUInt32());
+                NetworkingTests.WaitFor(() => Convert.ToInt32(ZoneFixture.Query("SELECT nExp FROM tCharacter WHERE sID = 'Admin'")) == 5900);
+
+                // the valley's own Kebing comes back from its regen after it is killed (by the dead admin's command)
+                admin.Chat("&killallmob");
+                Appears(admin, Kebing, 30000);
+            }
+            using (var admin = new TestClient())
+            {
+                admin.Login("Admin", 1);
+                Assert.True(admin.Expect(NETCOMMAND.NC_BAT_HPCHANGE_CMD).ReadUInt32() > 0);
+            }
+        }
+
+        [Fact]
+        public void AdminCommandsKillAndBreedMobsAroundTheAdmin()
+        {
+            using (var admin = new TestClient())
+            {
+                ToValley(admin);
+                ushort kebing = Breed(admin, "Kebing", Kebing);
+                admin.Chat("&killallmob");
+                NextOf(admin, NETCOMMAND.NC_BAT_REALLYKILL_CMD, kebing);
+            }
+        }
+
+        [Fact]
+        public void GatheringGivesTheObjectsItemUnlessCancelledOrOutOfReach()
+        {
+            using (var fighter = new TestClient())
+            using (var admin = new TestClient())
+            {
+                ToValley(admin, fighter);
+                ushort herb = Breed(admin, "Herb", Herb);
+
+                admin.Send(NETCOMMAND.NC_ACT_GATHERSTART_REQ, m => m.Write((ushort)60000));
+                var refused = admin.Expect(NETCOMMAND.NC_ACT_GATHERSTART_ACK);
+                refused.ReadUInt32();
+                Assert.Equal(2818, refused.ReadUInt16());
+
+                admin.Send(NETCOMMAND.NC_ACT_GATHERSTART_REQ, m => m.Write(herb));
+                var start = admin.Expect(NETCOMMAND.NC_ACT_GATHERSTART_ACK);
+                start.ReadUInt32();
+                Assert.Equal(2817, start.ReadUInt16());
+                admin.Send(NETCOMMAND.NC_ACT_GATHERCANCEL_CMD);
+                fighter.Expect(NETCOMMAND.NC_ACT_SOMEONEGATHERCANCEL_CMD);
+                Assert.Null(admin.Next(NETCOMMAND.NC_ACT_GATHERCOMPLETE_ACK, 8000));
+
+                admin.Send(NETCOMMAND.NC_ACT_GATHERSTART_REQ, m => m.Write(herb));
+                admin.Expect(NETCOMMAND.NC_ACT_GATHERSTART_ACK);
+                admin.Send(NETCOMMAND.NC_ACT_GATHERCOMPLETE_REQ);
+                var done = admin.Expect(NETCOMMAND.NC_ACT_GATHERCOMPLETE_ACK);
+                Assert.Equal(2817, done.ReadUInt16());
+                Assert.Equal(herb, done.ReadUInt16());
+                var drop = fighter.Expect(NETCOMMAND.NC_BRIEFINFO_DROPEDITEM_CMD);
+                drop.ReadUInt16();
+                Assert.Equal(50, drop.ReadUInt16());
+                End(admin);
+            }
+        }
+
+        [Fact]
+        public void ChoosingAProductionSkillIsAnsweredAndAnotherSkillIsRefused()
+        {
+            using (var admin = new TestClient())
+            {
+                admin.Login("Admin", 1);
+                admin.Send(NETCOMMAND.NC_SKILL_PRODUCTFIELD_REQ, m => m.Write((ushort)1003));
+                var chosen = admin.Expect(NETCOMMAND.NC_SKILL_PRODUCTFIELD_ACK);
+                Assert.Equal(1003, chosen.ReadUInt16());
+                Assert.Equal(2817, chosen.ReadUInt16());
+                admin.Send(NETCOMMAND.NC_SKILL_PRODUCTFIELD_REQ, m => m.Write((ushort)1001));
+                var refused = admin.Expect(NETCOMMAND.NC_SKILL_PRODUCTFIELD_ACK);
+                refused.ReadUInt16();
+                Assert.Equal(2834, refused.ReadUInt16());
+            }
+        }
+    }
+}
