@@ -1,6 +1,16 @@
 using System;
+using REDLib.Collections;
+using REDLib.GameObjects;
+using REDLib.GameObjects.Effects;
+using REDLib.GameObjects.Items;
+using REDLib.GameObjects.Mobs;
 using REDLib.Networking.Messages;
+using REDLib.Platform;
+using REDLib.Skills;
+using REDLib.World;
 using Xunit;
+using ZoneServer.Engines;
+using ZoneServer.Services;
 using ZoneServer.Tests.REDLib;
 
 namespace ZoneServer.Tests.Zone
@@ -109,7 +119,12 @@ namespace ZoneServer.Tests.Zone
                 Until(admin, NETCOMMAND.NC_BAT_TARGETINFO_CMD, m => m.ReadByte() == 0 && m.ReadUInt16() == kebing && m.ReadUInt32() < 1000);
 
                 // the mob's own swings take the admin's HP
-                var hit = Until(admin, NETCOMMAND.NC_BAT_SWING_DAMAGE_CMD, m => m.ReadUInt16() == kebing && m.ReadUInt32() >= 0 && m.ReadUInt16() > 0);
+                var hit = Until(admin, NETCOMMAND.NC_BAT_SWING_DAMAGE_CMD, m =>
+                {
+                    ushort attacker = m.ReadUInt16();
+                    m.ReadUInt32(); // the admin and the flags
+                    return attacker == kebing && m.ReadUInt16() > 0;
+                });
                 Assert.True(hit.ReadUInt32() < 300);
                 End(admin);
             }
@@ -255,6 +270,91 @@ namespace ZoneServer.Tests.Zone
                 refused.ReadUInt16();
                 Assert.Equal(2834, refused.ReadUInt16());
             }
+        }
+    }
+
+    /// <summary>The rules the battle jobs rest on.</summary>
+    public class BattleRulesTests
+    {
+        private static MobInstance Mob(byte level = 1) =>
+            new MobInstance(new Mob()) { Level = level, Position = new Position(new MapInstance(new Map { IndxName = "RouVal01", Sight = 500 }), 0, 0, 0) };
+
+        [Fact]
+        public void DamageGrowsWithLevelAndFallsWithDefenceAndHitsFollowAimAndEvasion()
+        {
+            var attacker = Mob(9);
+            var target = Mob(9);
+            attacker.Stats.CurrentMinDmg = attacker.Stats.CurrentMaxDmg = 100;
+            target.Stats.CurrentDef = 15;
+            target.Stats.CurrentEND = 5;
+            Assert.Equal(50, BattleService.CalculateBashDamage(attacker, target));
+            attacker.Stats.CriticalMinDmg = attacker.Stats.CriticalMaxDmg = 100;
+            Assert.Equal(100, BattleService.CalculateBashDamage(attacker, target, true));
+            target.Stats.CurrentShield = 20;
+            Assert.Equal(25, BattleService.CalculateBashDamage(attacker, target));
+
+            // a skill adds its own damage; magic meets magic defence and spirit; no defence counts as 1
+            var skill = new ActiveSkillInstance(new ActiveSkill());
+            skill.Stats.CurrentMinDmg = skill.Stats.CurrentMaxDmg = 60;
+            skill.Stats.CurrentMinMDmg = skill.Stats.CurrentMaxMDmg = 30;
+            Assert.Equal(80, BattleService.CalculateSkillDamage(attacker, target, skill, HitType.Physical));
+            Assert.Equal(300, BattleService.CalculateSkillDamage(attacker, target, skill, HitType.Magical));
+
+            target.Stats.CurrentEvasion = 10;
+            attacker.Stats.CurrentAim = 0;
+            Assert.False(BattleService.HitRate(attacker, target, HitType.Physical));
+            attacker.Stats.CurrentAim = 20;
+            Assert.True(BattleService.HitRate(attacker, target, HitType.Physical));
+            Assert.True(BattleService.HitRate(attacker, target, HitType.Physical, new ActiveSkill { PyHitRate = 1000 }));
+            Assert.False(BattleService.HitRate(attacker, target, HitType.Magical, new ActiveSkill { PyHitRate = 1000 }));
+        }
+
+        [Fact]
+        public void AnAbStateKeepsItsTimeTicksAndEndsAndOnlyAStrongerOneReplacesIt()
+        {
+            var poison = new AbState { ID = 3, IndxName = "StaPoison", Index = (ABSTATEINDEX)5 };
+            for (int strength = 1; strength <= 2; strength++)
+            {
+                var sub = new SubAbState { Strength = strength, KeepTime = 3000 * (uint)strength };
+                sub.TickHP.Exists = true;
+                sub.TickHP.Value = -10 * strength;
+                poison.SubAbStates.Add(strength, sub);
+            }
+            Program.AbState = new FastConcurrentDictionary<string, AbState> { ["StaPoison"] = poison };
+            var mob = Mob();
+            mob.Mob.Stats.BaseMaxHP = mob.Stats.CurrentHP = 1000;
+
+            var state = AbStateService.Set(mob, mob, "StaPoison", 2);
+            Assert.Equal(6000, state.KeepTime);
+            Assert.Same(state, AbStateService.Set(mob, mob, "StaPoison", 1));
+            Assert.Equal(2, state.Strength);
+
+            long now = Time.Milliseconds();
+            var engine = new AbStateEngine();
+            for (int second = 1; second <= 6; second++)
+                engine.Main(now + 1000 * second);
+            Assert.Equal(1000 - 5 * 20, mob.Stats.CurrentHP);
+            Assert.Empty(mob.AbStates);
+        }
+
+        [Fact]
+        public void AMobDropsWhatItsTableRollsTimesTheKillersDropRate()
+        {
+            var potions = new ItemDropGroup { IndxName = "PotionGroup", MinQtty = 2, MaxQtty = 5 };
+            potions.Items.Add(new Item { ID = 3, IndxName = "HPPotion", MaxLot = 99 });
+            var never = new ItemDropGroup { IndxName = "Never", MinQtty = 1, MaxQtty = 1 };
+            never.Items.Add(new Item { ID = 4, IndxName = "SPPotion", MaxLot = 99 });
+            var mob = Mob();
+            mob.Mob.ItemDropTable.DropItems.Add(new TableDropItem { DropGroup = potions, DropRate = 100 });
+            mob.Mob.ItemDropTable.DropItems.Add(new TableDropItem { DropGroup = never, DropRate = 0 });
+
+            DropService.Refresh(mob);
+            var drop = Assert.Single(mob.ItemsToDrop);
+            Assert.Equal(3, drop.Item.ID);
+            Assert.InRange(drop.Lot, 2, 4);
+
+            DropService.Refresh(mob, 0);
+            Assert.Empty(mob.ItemsToDrop);
         }
     }
 }
