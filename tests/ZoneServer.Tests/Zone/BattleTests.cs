@@ -215,7 +215,7 @@ namespace ZoneServer.Tests.Zone
             {
                 ToValley(admin);
                 ushort kebing = Breed(admin, "Kebing", Kebing);
-                admin.Chat("&killallmob");
+                End(admin);
                 NextOf(admin, NETCOMMAND.NC_BAT_REALLYKILL_CMD, kebing);
             }
         }
