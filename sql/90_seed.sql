@@ -28,3 +28,10 @@ REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES
 
 REPLACE INTO tGuild (nNo, sName, sIntro) VALUES (1, 'Founders', 'The first guild');
 REPLACE INTO tGuildMember (nNo, nCharNo, nGrade) VALUES (1, 1, 0), (1, 2, 1);
+
+-- Rider (in Rou) holds a two-seat mount, the Wagon, in its bag
+REPLACE INTO tCharacter (nCharNo, nUserNo, sID, nSlot, nLevel, nHP, nSP, nHPStone, nSPStone, nMoney, nAdminLevel,
+    sLoginZone, nLoginZoneX, nLoginZoneY, nFreeStat, nClass, nGender)
+VALUES (70, 1, 'Rider', 3, 5, 200, 100, 3, 3, 1000, 0, 'Rou', 500, 510, 0, 1, 1);
+DELETE FROM tItem WHERE nCharNo = 70;
+REPLACE INTO tItem (nItemKey, nCharNo, nUserNo, nGuildNo, nStorageType, nStorage, nItemID) VALUES (700, 70, 1, NULL, 9, 0, 170), (701, 70, 1, NULL, 12, 0, 10);

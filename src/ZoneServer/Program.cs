@@ -246,6 +246,7 @@ namespace ZoneServer
                                 var f = new Field
                                 {
                                     MapIDClient = reader.GetString(0),
+                                    SubFrom = reader.GetString(1),
 
                                     SubHandles = new ConcurrentQueue<int>(),
 

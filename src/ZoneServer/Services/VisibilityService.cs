@@ -94,7 +94,7 @@ namespace ZoneServer.Services
                         new PROTO_NC_BRIEFINFO_REGENMOVER_CMD(FoundObj as MoverInstance).Send(obj as Character);
                         break;
                     case GameObjectType.Door:
-                        new PROTO_NC_BRIEFINFO_BUILDDOOR_CMD(FoundObj as Door).Send(obj as Character);
+                        DoorService.AppearDoor((obj as Character).Client, FoundObj as Door);
                         break;
                 }
                 if (FoundObj.AbStates.Count > 0)

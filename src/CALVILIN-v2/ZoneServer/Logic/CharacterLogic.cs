@@ -239,7 +239,9 @@ namespace ZoneServer.Logic
             }
 
             AIService.InitAI(Character);
-            CharacterService.CharactersOnline.Add(Character);
+            // after a link within the zone the character is online already
+            if (!CharacterService.CharactersOnline.Contains(Character))
+                CharacterService.CharactersOnline.Add(Character);
 
             GuildService.Login(Character);
             PartyService.Login(Character);

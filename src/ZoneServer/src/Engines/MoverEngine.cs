@@ -4,6 +4,7 @@ using REDLib.GameObjects;
 using REDLib.GameObjects.Characters;
 using REDLib.GameObjects.Movers;
 using REDLib.Networking.Messages;
+using REDLib.Networking.Messages.Structures.Action;
 using REDLib.Networking.Messages.Structures.Mover;
 using REDLib.Platform;
 using System;
@@ -28,6 +29,13 @@ namespace ZoneServer.Engines
                 {
                     Remove(CharacterOnMover);
                     continue;
+                }
+
+                // a rider's client learns the mount's speed once after it mounts
+                if (!CharacterOnMover.HasUpdatedMountSpeed)
+                {
+                    CharacterOnMover.HasUpdatedMountSpeed = true;
+                    new PROTO_NC_ACT_MOVESPEED_CMD((ushort)Mover.Stats.CurrentWalkSpeed, (ushort)Mover.Stats.CurrentRunSpeed).Send(CharacterOnMover);
                 }
 
                 MoverUpgradeEffect Effect = Program.MoverUpgradeEffect[Mover.Grade];
