@@ -12,7 +12,11 @@ namespace ZoneServer.Tests.Zone
     {
         private const byte Bag = 9 << 2, Storage = 6 << 2;
 
-        public ItemTests() => ZoneFixture.Reseed();
+        public ItemTests()
+        {
+            ZoneFixture.Reseed();
+            while (ZoneProcess.GameLogs.TryTake(out _)) { } // what other tests' characters did
+        }
 
         private static void Reloc(TestClient client, byte fromCell, byte fromState, byte toCell, byte toState) =>
             client.Send(NETCOMMAND.NC_ITEM_RELOC_REQ, m => { m.Write(fromCell); m.Write(fromState); m.Write(toCell); m.Write(toState); });

@@ -16,13 +16,9 @@ namespace ZoneServer.Tests.Zone
         private const ushort HPPotion = 3, RedGem = 7;
 
         private static readonly BlockingCollection<NetworkMessage> GameLog = new BlockingCollection<NetworkMessage>();
-        private static readonly BlockingCollection<NetworkMessage> LinkRequests = new BlockingCollection<NetworkMessage>();
 
         [MessageHandler(NETCOMMAND.NC_LOG_GAME_DATA_TYPE_0)]
         internal static void NC_LOG_GAME_DATA_TYPE_0(NetworkMessage message) => GameLog.Add(message);
-
-        [MessageHandler(NETCOMMAND.NC_LOCAL_MAP_LINK_REQ)]
-        internal static void NC_LOCAL_MAP_LINK_REQ(NetworkMessage message) => LinkRequests.Add(message);
 
         public NPCTests() => ZoneFixture.Reseed();
 
@@ -159,7 +155,7 @@ namespace ZoneServer.Tests.Zone
 
                 fighter.Send(NETCOMMAND.NC_MAP_TOWNPORTAL_REQ, m => m.Write((byte)1));
                 fighter.Expect(NETCOMMAND.NC_MAP_TOWNPORTAL_ACK);
-                Assert.True(LinkRequests.TryTake(out var request, 10000));
+                Assert.True(WorldManagerLinks.Requests.TryTake(out var request, 10000));
                 string name = request.ReadString(20), map = request.ReadString(12);
                 Assert.Equal(new object[] { "Fighter", "Rou", 520, 520 }, new object[] { name, map, request.ReadInt32(), request.ReadInt32() });
 

@@ -57,12 +57,6 @@ namespace ZoneServer.Tests.Zone
     [Collection("zone clients")]
     public class WorldManagerTests : IClassFixture<OtherZone>
     {
-        private static Client WorldManager;
-
-        // the zone tells the world manager each time a character has entered a map: its connection is the world manager's
-        [MessageHandler(NETCOMMAND.NC_LOCAL_ENDLINK_REQ)]
-        internal static void NC_LOCAL_ENDLINK_REQ(NetworkMessage message) => WorldManager = message.Client;
-
         private readonly OtherZone Zone2;
 
         public WorldManagerTests(OtherZone zone2)
@@ -71,13 +65,8 @@ namespace ZoneServer.Tests.Zone
             ZoneFixture.Reseed();
         }
 
-        private static void FromWorldManager(NETCOMMAND command, Action<NetworkMessage> write)
-        {
-            NetworkingTests.WaitFor(() => WorldManager != null, 10000);
-            var message = new NetworkMessage(command);
-            write(message);
-            message.Send(WorldManager);
-        }
+        // the world manager's connection is the one WorldManagerLinks takes from the zone's NC_LOCAL_ENDLINK_REQ
+        private static void FromWorldManager(NETCOMMAND command, Action<NetworkMessage> write) => WorldManagerLinks.Send(command, write);
 
         private static string Notice(NetworkMessage notice) => notice.ReadString(notice.ReadByte());
 
