@@ -52,3 +52,18 @@ REPLACE INTO tChargedBuff (nKey, nCharNo, nChargedID, dUseDate, dEndDate) VALUES
 USE Account;
 REPLACE INTO tChargeItem (nKey, nUserNo, nItemID, nCount) VALUES (100, 1, 20, 1);
 USE World;
+
+-- The map scripts' characters (account 90), each with a mini house: Ranger at the valley's shrine (RouVal01, 800 800),
+-- where the valley's Lua script begins its trial, and Pilgrim in Rou's old square (200 300), where the town's C# script
+-- begins its event.
+USE Account;
+REPLACE INTO tUser (nUserNo, sUserID, nMoney) VALUES (90, 'scripts', 0);
+USE World;
+DELETE FROM tAbState WHERE nCharNo IN (90, 91);
+DELETE FROM tItem WHERE nCharNo IN (90, 91);
+REPLACE INTO tItem (nItemKey, nCharNo, nUserNo, nGuildNo, nStorageType, nStorage, nItemID) VALUES
+    (900, 90, 90, NULL, 12, 0, 10), (901, 91, 90, NULL, 12, 0, 10);
+REPLACE INTO tCharacter (nCharNo, nUserNo, sID, nSlot, nLevel, nHP, nSP, nHPStone, nSPStone, nMoney, nAdminLevel,
+    sLoginZone, nLoginZoneX, nLoginZoneY, nFreeStat, nClass, nGender)
+VALUES (90, 90, 'Ranger', 0, 5, 100, 100, 3, 3, 1000, 0, 'RouVal01', 800, 800, 5, 11, 0),
+       (91, 90, 'Pilgrim', 1, 5, 200, 100, 3, 3, 1000, 0, 'Rou', 200, 300, 5, 1, 1);

@@ -15,6 +15,7 @@ using REDLib.GameObjects.NPC;
 using REDLib.Mathematics;
 using REDLib.Networking.Messages;
 using REDLib.Networking.Messages.Structures.Action;
+using REDLib.Networking.Messages.Structures.Battle;
 using REDLib.Networking.Messages.Structures.BriefInfo;
 using REDLib.Networking.Messages.Structures.Guild;
 using REDLib.Networking.Messages.Structures.KQ;
@@ -170,6 +171,7 @@ namespace ZoneServer.Scripting
             RegisterFunction("cQuestMobKill_AllInMap");
             RegisterFunction("cDoorBuild");
             RegisterFunction("cDoorAction");
+            RegisterFunction("cCastTeleport");
         }
 
         private void RegisterFunction(string func)
@@ -448,12 +450,12 @@ namespace ZoneServer.Scripting
             var icons = new FastList<MMIconInfo>();
             for (var i = 0; i < args.ToArray().Length; i++)
             {
-                var data = (object[]) args.ToArray()[i];
+                var data = ((LuaTable) args.ToArray()[i]).ToArray();
                 icons.Add(new MMIconInfo
                 {
-                    Group = (ushort) data[0],
-                    Location = new Vector2((int) data[1], (int) data[2]),
-                    KeepTime = (int) data[3],
+                    Group = Convert.ToUInt16(data[0]),
+                    Location = new Vector2(Convert.ToInt32(data[1]), Convert.ToInt32(data[2])),
+                    KeepTime = Convert.ToInt32(data[3]),
                     MapIcon = (byte) Enum.Parse(typeof(MiniMapIconType), (string) data[4])
                 });
             }
@@ -470,12 +472,12 @@ namespace ZoneServer.Scripting
             var icons = new FastList<MMIconInfo>();
             for (var i = 0; i < args.ToArray().Length; i++)
             {
-                var data = (object[]) args.ToArray()[i];
+                var data = ((LuaTable) args.ToArray()[i]).ToArray();
                 icons.Add(new MMIconInfo
                 {
-                    Group = (ushort) data[0],
-                    Location = new Vector2((int) data[1], (int) data[2]),
-                    KeepTime = (int) data[3],
+                    Group = Convert.ToUInt16(data[0]),
+                    Location = new Vector2(Convert.ToInt32(data[1]), Convert.ToInt32(data[2])),
+                    KeepTime = Convert.ToInt32(data[3]),
                     MapIcon = (byte) Enum.Parse(typeof(MiniMapIconType), (string) data[4])
                 });
             }
@@ -490,7 +492,7 @@ namespace ZoneServer.Scripting
         {
             var handles = MapService.FindObject(Map, (ushort) handle)?.Position.GetSurroundingObjects(distance)
                 .Filter(o => (int) o.Type == type).Select(o => (int) o.Handle);
-            var list = new FastList<int>(handles);
+            var list = new FastList<int>(handles ?? Enumerable.Empty<int>());
 
             obj0 = list[0];
             obj1 = list[1];
@@ -669,7 +671,12 @@ namespace ZoneServer.Scripting
 
         public void cHeal(int handle, int amount)
         {
+            var target = MapService.FindObject(Map, (ushort) handle);
+            if (target == null || target.IsDead)
+                return;
 
+            target.Stats.CurrentHP = Math.Min(target.Stats.CurrentMaxHP, target.Stats.CurrentHP + amount);
+            new PROTO_NC_BAT_HPCHANGE_CMD(target).Broadcast(target);
         }
 
         public void cVanishTimer(object map)

@@ -13,7 +13,7 @@ namespace ZoneServer.Tests.REDLib
         internal static readonly BlockingCollection<NetworkMessage> Received = new BlockingCollection<NetworkMessage>();
 
         // A command the zone server does not handle itself, for the test to receive
-        [MessageHandler(NETCOMMAND.NC_LOCAL_UES_FRIEND_POINT_ACK)]
+        [MessageHandler(NETCOMMAND.NC_LOCAL_MAP_LINK_REQ)]
         internal static void Receive(NetworkMessage message) => Received.Add(message);
 
         internal static void WaitFor(Func<bool> condition, int milliseconds = 5000)
@@ -40,7 +40,7 @@ namespace ZoneServer.Tests.REDLib
             byte[] big = Enumerable.Range(0, 400).Select(i => (byte)i).ToArray();
             for (int n = 0; n < 3; n++)
             {
-                var message = new NetworkMessage(NETCOMMAND.NC_LOCAL_UES_FRIEND_POINT_ACK);
+                var message = new NetworkMessage(NETCOMMAND.NC_LOCAL_MAP_LINK_REQ);
                 message.Write("Name" + n, 20);
                 message.Write(n == 1 ? big : new byte[] { 9 });
                 message.SendLocal(client);
