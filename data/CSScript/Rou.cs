@@ -1,8 +1,8 @@
 // Roumen's map script: compiled when the map is loaded; its main runs on each turn of the server's loop.
 // A player who comes to the old square (200, 300) starts its event: notices, a timer, the merchant's call, fireworks,
 // the square's gate, a blessing and a slime that runs off; a second later the gate opens and the pilgrim is linked
-// through it (320, 300); a second after that the gate closes, the blessing ends and the slime vanishes (the loop waits
-// for its death); then the square closes and everyone in town goes to the plaza (500, 510).
+// through it (320, 300), and told so when it enters; a second after that the gate closes, the blessing ends and the
+// slime vanishes (the loop waits for its death); then the square closes and everyone in town goes to the plaza (500, 510).
 using REDLib.Debugging;
 using REDLib.GameObjects;
 using REDLib.GameObjects.Characters;
@@ -94,6 +94,13 @@ namespace Rou
             InterruptSet(InterruptType.HPLow, true, "OnSlimeHurt", Slime, 0.5);
             InterruptSet(InterruptType.DeadIndex, true, "OnSlimeDead", "Slime");
             InterruptSet(InterruptType.PlayerEliminate, true, "OnPilgrimDown", Pilgrim);
+        }
+
+        // each time a character enters Rou
+        public void MapLogin(Character character)
+        {
+            if (character == Pilgrim)
+                Broadcast(character, "Through");
         }
 
         public void OnSlimeDead()

@@ -84,14 +84,14 @@ function TrialOpen(Player)
     cHeal(Player, 50)
     cDelDirectionalArrow(Player)
     local Near = 0
-    for _, Handle in ipairs({ cNearObjectList(Player, 200, 2) }) do
+    for _, Handle in ipairs({ cNearObjectList(Player, 200, 1) }) do
         if Handle ~= 0 then Near = Near + 1 end
     end
     cAnimate(Trial.Slime, "stop")
     cKillObject(Trial.Slime)
     cCastTeleport(Trial.Honeying, 760, 820)
     cNPCVanish(Trial.Honeying)
-    cAssertLog("RouVal01: " .. Near .. " near, the slime dead: " .. tostring(cIsObjectDead(Trial.Slime)) .. ", mobs " .. cObjectCount(Field, 2))
+    cAssertLog("RouVal01: " .. Near .. " near, the slime dead: " .. tostring(cIsObjectDead(Trial.Slime)) .. ", mobs " .. cObjectCount(Field, 1))
     cMobSuicide(Field)
     cGroupRegenInstance(Field, "HoneyField")
     Trial.Step, Trial.Next = TrialInside, cCurSec() + 1

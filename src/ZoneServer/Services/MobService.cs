@@ -113,12 +113,12 @@ internal static class MobService
         mob.Stats.CurrentHP = mob.Stats.CurrentMaxHP;
         mob.Stats.CurrentSP = mob.Stats.CurrentMaxSP;
 
+        if (newHandle)
+            mob.Handle = (int)GameObjectAllocator.Allocate(GameObjectType.Mob);
+
         AbStateService.Set(mob, mob, "StaImmortal", 1, mob.Position.Map.Map.Field.ImmortalSeconds);
         mob.SpawnPoint = new(mob.Position);
         mob.Regen = regen;
-
-        if (newHandle)
-            mob.Handle = (int)GameObjectAllocator.Allocate(GameObjectType.Mob);
 
         AIService.InitAI(mob);
         regen?.Mobs.Add(mob);

@@ -71,6 +71,7 @@ namespace ZoneServer.Tests.Zone
                 var through = pilgrim.Expect(NETCOMMAND.NC_MAP_LINKSAME_CMD);
                 Assert.Equal(new[] { 1, 320, 300 }, new[] { through.ReadUInt16(), through.ReadInt32(), through.ReadInt32() });
                 pilgrim.Send(NETCOMMAND.NC_MAP_LOGINCOMPLETE_CMD);
+                Assert.Equal("You pass through the square's gate.", Notice(pilgrim.Expect(NETCOMMAND.NC_ACT_NOTICE_CMD)));
 
                 // the blessing ends and the slime vanishes; its death resumes the paused loop, which ends the event
                 pilgrim.Expect(NETCOMMAND.NC_BAT_ABSTATERESET_CMD);

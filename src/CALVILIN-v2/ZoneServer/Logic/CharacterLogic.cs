@@ -245,6 +245,7 @@ namespace ZoneServer.Logic
             PartyService.Login(Character);
 
             ScriptService.CallLuaFunction(Character, "MapLogin");
+            ScriptService.CallCSFunction(Character, "MapLogin");
 
             new PROTO_NC_LOG_GAME_DATA_TYPE_1(GameLogType.CREATE_CHAR, Character.CharNo, Character.Position.Map.Map.IndxName, Character.Position.X, Character.Position.Y, Character.Position.D.ToDirectionByte()).SendLocal(Program.ServerInstance.GameLogServer);
         }
