@@ -149,10 +149,9 @@ namespace ZoneServer.Tests.Zone
                 Assert.Equal(kebing, damage.ReadUInt16());
 
                 // the poison (index 5) is set on the mob where others see it, takes its HP each second and ends after 5 seconds
-                var poisoned = NextOf(fighter, NETCOMMAND.NC_BAT_ABSTATESET_CMD, kebing);
-                Assert.Equal(5u, poisoned.ReadUInt32());
+                Until(fighter, NETCOMMAND.NC_BAT_ABSTATESET_CMD, m => m.ReadUInt16() == kebing && m.ReadUInt32() == 5);
                 var started = DateTime.UtcNow;
-                NextOf(fighter, NETCOMMAND.NC_BAT_ABSTATERESET_CMD, kebing);
+                Until(fighter, NETCOMMAND.NC_BAT_ABSTATERESET_CMD, m => m.ReadUInt16() == kebing && m.ReadUInt32() == 5);
                 Assert.InRange((DateTime.UtcNow - started).TotalSeconds, 3, 7);
 
                 admin.Send(NETCOMMAND.NC_BAT_SKILLBASH_FLD_CAST_REQ, m => { m.Write((ushort)1002); m.Write(200u); m.Write(200u); });
