@@ -31,7 +31,6 @@ namespace REDLib.GameObjects.Items
                 case InventoryType.Storage: return 36;
                 case InventoryType.GuildStorage: return 36;
                 case InventoryType.RewardBag: return 96;
-                case InventoryType.CardCollection: return 240;
                 case InventoryType.Trading: return 12;
                 default: return 24;
             }

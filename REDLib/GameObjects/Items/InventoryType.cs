@@ -18,6 +18,9 @@ namespace REDLib.GameObjects.Items
         Normal = ItemBag,
         Sell = ItemBag,
         Quest = ItemBag,
+        // collection cards are registered from the bag, and a collection's reward goes there
+        CardCollection = ItemBag,
+        Card = ItemBag,
 
         GuildStorage = 10,
         Guild = GuildStorage,
@@ -35,9 +38,6 @@ namespace REDLib.GameObjects.Items
         PlayerTeleportItems = 15,
 
         Trading = 16,
-
-        CardCollection = 17,
-        Card = CardCollection,
 
         SkillDecks = 18
     }

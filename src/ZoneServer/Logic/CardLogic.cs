@@ -22,7 +22,7 @@ namespace ZoneServer.Logic
             CardService.Register(character, card);
 
             // Delete card from inventory.
-            card.Inventory.RemoveItem(card);
+            ItemService.Delete(card);
             new PROTO_NC_ITEM_CELLCHANGE_CMD(slot, ItemState.DeleteCopied, slot, ItemState.DeleteCopied).Send(character, true);
 
             new PROTO_NC_COLLECT_CARDREGIST_ACK(card).Send(character, true);

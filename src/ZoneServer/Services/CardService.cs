@@ -105,6 +105,7 @@ namespace ZoneServer.Services {
             if (!Program.ItemInfo.TryGetValue(itemID, out Item item)
                 || !Program.CollectCardReward.TryGetValue(rewardID, out CardReward reward)) return;
 
+            character.Rewards.Add(reward);
             ItemService.Give(ItemService.Instantiate(item), reward.RewardLot, character, InventoryType.Card);
         }
     }
