@@ -43,8 +43,8 @@ REPLACE INTO tChargeItem (nKey, nUserNo, nItemID, nCount) VALUES (100, 1, 20, 1)
 USE World;
 
 -- Quests, titles and cards: Quester (admin level 1, for &killallmob, &levelup and &chartitle) stands by the slimes of
--- RouVal01 with a Slime card (card 1, serial 12345, two stars) in bag cell 0 and a mini house, and no quests, titles or
--- collection yet.
+-- RouVal01 with a Slime card (card 1, serial 12345, two stars) in bag cell 0, 5 HP potions in cell 1 and a mini house, and
+-- no quests, titles or collection yet.
 REPLACE INTO tCharacter (nCharNo, nUserNo, sID, nSlot, nLevel, nHP, nSP, nMoney, nAdminLevel, sLoginZone, nLoginZoneX,
     nLoginZoneY, nClass, nGender)
 VALUES (80, 1, 'Quester', 3, 5, 200, 100, 1000, 1, 'RouVal01', 300, 320, 1, 0);
@@ -55,5 +55,6 @@ DELETE FROM tCharTitle WHERE nCharNo = 80;
 DELETE FROM tCollectCard WHERE nCharNo = 80;
 DELETE FROM tCollectFavorite WHERE nCharNo = 80;
 DELETE FROM tCollectReward WHERE nCharNo = 80;
-REPLACE INTO tItem (nItemKey, nCharNo, nUserNo, nGuildNo, nStorageType, nStorage, nItemID) VALUES (800, 80, 1, NULL, 9, 0, 11), (801, 80, 1, NULL, 12, 0, 10);
-REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (800, 20, 1), (800, 26, 1), (800, 27, 12345), (800, 28, 2);
+REPLACE INTO tItem (nItemKey, nCharNo, nUserNo, nGuildNo, nStorageType, nStorage, nItemID) VALUES (800, 80, 1, NULL, 9, 0, 11), (801, 80, 1, NULL, 12, 0, 10),
+    (802, 80, 1, NULL, 9, 1, 3);
+REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (800, 20, 1), (800, 26, 1), (800, 27, 12345), (800, 28, 2), (802, 20, 5);
