@@ -12,7 +12,7 @@ namespace ZoneServer.Tests.Zone
     [Collection("zone clients")]
     public class NPCTests
     {
-        private const ushort Merchant = 1, StorageKeeper = 2, Gate = 3, ValleyGate = 4;
+        private const ushort Merchant = 1, StorageKeeper = 2, Gate = 3, ValleyGate = 6;
         private const ushort HPPotion = 3, RedGem = 7;
 
         private static readonly BlockingCollection<NetworkMessage> GameLog = new BlockingCollection<NetworkMessage>();
