@@ -139,6 +139,7 @@ namespace ZoneServer.Tests.Zone
                 admin.Login("Admin", 1);
 
                 Assert.Equal(51, LinkSame(fighter, "Fighter", "RouDn01", 5, 300, 300).ReadUInt16());
+                fighter.Expect(NETCOMMAND.NC_MAP_FIELD_ATTRIBUTE_CMD); // in the instance before Archer comes
                 LinkSame(archer, "Archer", "RouDn01", 5, 310, 300);
                 var seen = fighter.Expect(NETCOMMAND.NC_BRIEFINFO_LOGINCHARACTER_CMD);
                 seen.ReadUInt16();
