@@ -76,6 +76,33 @@ namespace ZoneServer.Tests.Zone
         }
 
         [Fact]
+        public void ADroppedItemIsSeenAndLoggedAndPickedUpAgainButAnItemThatIsNotThereIsNot()
+        {
+            using (var other = new TestClient())
+            using (var admin = new TestClient())
+            {
+                other.Login("Fighter", 2);
+                admin.Login("Admin", 1);
+                admin.Send(NETCOMMAND.NC_ITEM_DROP_REQ, m => { m.Write((byte)2); m.Write(Bag); m.Write(3); m.Write(500); m.Write(500); });
+                admin.Expect(NETCOMMAND.NC_MENU_SERVERMENU_REQ);
+                admin.Send(NETCOMMAND.NC_MENU_SERVERMENU_ACK, m => m.Write((byte)0));
+                Assert.Equal((2, ushort.MaxValue, 0), CellChange(admin));
+                ushort handle = other.Expect(NETCOMMAND.NC_BRIEFINFO_DROPEDITEM_CMD).ReadUInt16();
+                var log = GameLog(5);
+                Assert.Equal((1, 5), (log.ReadInt32(), log.ReadInt32()));
+                NetworkingTests.WaitFor(() => Bagged(1) == "0:3x10,1:4x5");
+
+                admin.Send(NETCOMMAND.NC_ITEM_PICK_REQ, m => m.Write((ushort)(handle + 100)));
+                Assert.Null(admin.Next(NETCOMMAND.NC_ITEM_PICK_ACK, 1000));
+                admin.Send(NETCOMMAND.NC_ITEM_PICK_REQ, m => m.Write(handle));
+                admin.Expect(NETCOMMAND.NC_ITEM_PICK_ACK);
+                Assert.Equal((2, 5, 3), CellChange(admin));
+                other.Expect(NETCOMMAND.NC_BRIEFINFO_BRIEFINFODELETE_CMD);
+                NetworkingTests.WaitFor(() => Bagged(1) == "0:3x10,1:4x5,2:5x3");
+            }
+        }
+
+        [Fact]
         public void OthersSeeTheWeaponAndTheArmourTakenOffAndPutOn()
         {
             using (var other = new TestClient())

@@ -16,8 +16,11 @@ namespace ZoneServer.Tests.Zone
         [MessageHandler(NETCOMMAND.NC_LOCAL_REGISTERZONE_REQ)]
         internal static void NC_LOCAL_REGISTERZONE_REQ(NetworkMessage message) => FromZone.Add(message);
 
-        /// <summary>What the zone sends the game log server: item uses (type 9).</summary>
+        /// <summary>What the zone sends the game log server: item drops (type 5) and uses (type 9).</summary>
         internal static readonly BlockingCollection<NetworkMessage> GameLogs = new BlockingCollection<NetworkMessage>();
+
+        [MessageHandler(NETCOMMAND.NC_LOG_GAME_DATA_TYPE_5)]
+        internal static void NC_LOG_GAME_DATA_TYPE_5(NetworkMessage message) => GameLogs.Add(message);
 
         [MessageHandler(NETCOMMAND.NC_LOG_GAME_DATA_TYPE_9)]
         internal static void NC_LOG_GAME_DATA_TYPE_9(NetworkMessage message) => GameLogs.Add(message);
