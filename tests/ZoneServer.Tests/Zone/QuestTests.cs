@@ -93,6 +93,20 @@ namespace ZoneServer.Tests.Zone
         }
 
         [Fact]
+        public void ClickingTheElderOffersItsQuestAndTheYesStartsIt()
+        {
+            using (var fighter = new TestClient())
+            {
+                fighter.Login("Fighter", 2);
+                fighter.Send(NETCOMMAND.NC_ACT_NPCCLICK_CMD, m => m.Write((ushort)4)); // the elder, the town's fourth NPC
+                Assert.Equal((Caption, 1), Step(fighter));
+                Answer(fighter, 1, 1, 60);
+                Assert.Equal((Start, 1), Step(fighter));
+                NetworkingTests.WaitFor(() => Query("SELECT COALESCE(MAX(nStatus), -1) FROM tQuest WHERE nCharNo = 2 AND nQuestNo = 1") == (int)QuestStatus.DOING);
+            }
+        }
+
+        [Fact]
         public void ReadingAndGivingUpAQuestDoWhatTheySayAndGivingUpAQuestNotHeldChangesNothing()
         {
             using (var quester = new TestClient())
