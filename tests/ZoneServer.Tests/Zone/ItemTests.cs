@@ -92,7 +92,7 @@ namespace ZoneServer.Tests.Zone
                 Assert.Equal((1, 5), (log.ReadInt32(), log.ReadInt32()));
                 NetworkingTests.WaitFor(() => Bagged(1) == "0:3x10,1:4x5");
 
-                admin.Send(NETCOMMAND.NC_ITEM_PICK_REQ, m => m.Write((ushort)(handle + 100)));
+                admin.Send(NETCOMMAND.NC_ITEM_PICK_REQ, m => m.Write((ushort)(ushort.MaxValue - 1)));
                 Assert.Null(admin.Next(NETCOMMAND.NC_ITEM_PICK_ACK, 1000));
                 admin.Send(NETCOMMAND.NC_ITEM_PICK_REQ, m => m.Write(handle));
                 admin.Expect(NETCOMMAND.NC_ITEM_PICK_ACK);
