@@ -23,6 +23,7 @@ using REDLib.Networking.Messages.Structures.Misc;
 using REDLib.Networking.Messages.Structures.Scenario;
 using REDLib.Networking.Messages.Structures.Skill;
 using REDLib.Platform;
+using REDLib.Quests;
 using REDLib.Scenario;
 using REDLib.Skills;
 using REDLib.World;
@@ -420,6 +421,7 @@ namespace ZoneServer.Scripting
 
         public object cEndOfKingdomQuest(object map)
         {
+            KQService.End(Map);
             return null;
         }
 
@@ -681,7 +683,7 @@ namespace ZoneServer.Scripting
 
         public void cVanishTimer(object map)
         {
-
+            new PROTO_NC_MISC_RESTMINUTE_CMD(0, 0).Broadcast(Map);
         }
 
         public void cQuestResult(object map, string result)
@@ -699,7 +701,16 @@ namespace ZoneServer.Scripting
 
         public void cQuestMobKill_AllInMap(object map, int questID, string mobIndx, int maxKillCount)
         {
+            if (!Program.MobInfo.TryGetValue(mobIndx, out var mob))
+                return;
 
+            foreach (var player in Map.ActiveObjects.Filter(obj => obj.Type == GameObjectType.Character))
+            {
+                var quest = ((Character)player).QuestsDoing.Filter(q => q.Quest.ID == questID)[0];
+                var index = quest == null ? -1 : Array.FindIndex(quest.Quest.EndCondition.NPCMobs, m => m.ID == mob.ID);
+                if (index >= 0 && quest.NPCMobCount[index] < maxKillCount)
+                    QuestService.PerformAction(quest, new MobInstance(mob), QuestNPCMobAction.MustKill);
+            }
         }
 
         public object cDoorBuild(object map, string index, int x, int y, int dir, int scale)

@@ -1,6 +1,9 @@
 using REDLib.Collections;
 using REDLib.GameObjects.Characters;
+using REDLib.GameObjects;
 using REDLib.KQ;
+using REDLib.Networking.Messages.Structures.KQ;
+using REDLib.World;
 
 namespace ZoneServer.Services
 {
@@ -17,6 +20,19 @@ namespace ZoneServer.Services
             }
 
             character.KQPlayer = character.Position?.Map?.KQ != null && KQPlayers.TryGetValue(character.Name, out var player) ? player : null;
+        }
+
+        /// <summary>Ends the kingdom quest of the map: its players leave their teams.</summary>
+        internal static void End(MapInstance map)
+        {
+            map.KQ = null;
+            foreach (var obj in map.ActiveObjects.Filter(o => o.Type == GameObjectType.Character))
+            {
+                var character = (Character)obj;
+                KQPlayers.Remove(character.Name);
+                GetKQ(character);
+                new PROTO_NC_KQ_TEAM_TYPE_CMD(character).Send(character.Client);
+            }
         }
     }
 }

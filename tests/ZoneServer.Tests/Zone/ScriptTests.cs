@@ -83,6 +83,36 @@ namespace ZoneServer.Tests.Zone
                 Assert.Equal(new[] { 1, 500, 510 }, new[] { plaza.ReadUInt16(), plaza.ReadInt32(), plaza.ReadInt32() });
             }
         }
+
+        [Fact]
+        public void TheKingdomArenasLuaScriptTimesStrikesAndEndsItsQuest()
+        {
+            using (var fighter = new TestClient())
+            {
+                WorldManagerLinks.Send(NETCOMMAND.NC_KQ_W2Z_MAKE_REQ, m => { m.Write("KQRou", 12); m.Write(8); m.Write((ushort)1); m.Write("Fighter", 20); m.Write((byte)1); });
+                fighter.Login("Fighter", 2);
+                fighter.Expect(NETCOMMAND.NC_BAT_LPCHANGE_CMD);
+                WorldManagerLinks.Send(NETCOMMAND.NC_LOCAL_MAP_LINK_ACK, m => { m.Write((ushort)0); m.Write("Fighter", 20); m.Write("KQRou", 12); m.Write(8); m.Write(300); m.Write(300); m.Write(0); m.Write((byte)1); });
+                Assert.Equal(30, fighter.Expect(NETCOMMAND.NC_MAP_LINKSAME_CMD).ReadUInt16());
+                fighter.Send(NETCOMMAND.NC_MAP_LOGINCOMPLETE_CMD);
+                Assert.Equal(1, fighter.Expect(NETCOMMAND.NC_KQ_TEAM_TYPE_CMD).ReadByte());
+
+                // the quest's 30 minutes, and the arena's slime strikes the fighter
+                var timer = fighter.Expect(NETCOMMAND.NC_MISC_RESTMINUTE_CMD);
+                Assert.Equal(new[] { 1, 1800 }, new[] { (int)timer.ReadByte(), timer.ReadUInt16() });
+                ushort slime = fighter.Expect(NETCOMMAND.NC_BRIEFINFO_REGENMOB_CMD).ReadUInt16();
+                var damage = fighter.Expect(NETCOMMAND.NC_BAT_SKILLBASH_HIT_DAMAGE_CMD);
+                damage.ReadUInt16();
+                Assert.Equal(slime, damage.ReadUInt16());
+
+                // three seconds later the timer goes and the quest ends: the fighter is in no team
+                timer = fighter.Expect(NETCOMMAND.NC_MISC_RESTMINUTE_CMD);
+                Assert.Equal(new[] { 0, 0 }, new[] { (int)timer.ReadByte(), timer.ReadUInt16() });
+                Assert.Equal(2, fighter.Expect(NETCOMMAND.NC_KQ_TEAM_TYPE_CMD).ReadByte());
+                fighter.Send(NETCOMMAND.NC_USER_NORMALLOGOUT_CMD, m => m.Write((byte)0));
+                REDLib.NetworkingTests.WaitFor(() => fighter.Closed);
+            }
+        }
     }
 
     public class ScriptRuleTests
