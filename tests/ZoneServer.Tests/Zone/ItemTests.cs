@@ -83,6 +83,7 @@ namespace ZoneServer.Tests.Zone
             {
                 other.Login("Fighter", 2);
                 admin.Login("Admin", 1);
+                admin.Send(NETCOMMAND.NC_ACT_STOP_REQ, m => { m.Write(500u); m.Write(500u); }); // within reach of the drop
                 admin.Send(NETCOMMAND.NC_ITEM_DROP_REQ, m => { m.Write((byte)2); m.Write(Bag); m.Write(3); m.Write(500); m.Write(500); });
                 admin.Expect(NETCOMMAND.NC_MENU_SERVERMENU_REQ);
                 admin.Send(NETCOMMAND.NC_MENU_SERVERMENU_ACK, m => m.Write((byte)0));
