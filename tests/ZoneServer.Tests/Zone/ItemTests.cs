@@ -83,12 +83,18 @@ namespace ZoneServer.Tests.Zone
             {
                 other.Login("Fighter", 2);
                 admin.Login("Admin", 1);
-                admin.Send(NETCOMMAND.NC_ACT_STOP_REQ, m => { m.Write(500u); m.Write(500u); }); // within reach of the drop
                 admin.Send(NETCOMMAND.NC_ITEM_DROP_REQ, m => { m.Write((byte)2); m.Write(Bag); m.Write(3); m.Write(500); m.Write(500); });
                 admin.Expect(NETCOMMAND.NC_MENU_SERVERMENU_REQ);
                 admin.Send(NETCOMMAND.NC_MENU_SERVERMENU_ACK, m => m.Write((byte)0));
                 Assert.Equal((2, ushort.MaxValue, 0), CellChange(admin));
-                ushort handle = other.Expect(NETCOMMAND.NC_BRIEFINFO_DROPEDITEM_CMD).ReadUInt16();
+                ushort handle;
+                NetworkMessage dropped;
+                do // items other tests left on the ground are listed too: the HP stones (item 5) are Admin's
+                {
+                    dropped = other.Expect(NETCOMMAND.NC_BRIEFINFO_DROPEDITEM_CMD);
+                    handle = dropped.ReadUInt16();
+                }
+                while (dropped.ReadUInt16() != 5);
                 var log = GameLog(5);
                 Assert.Equal((1, 5), (log.ReadInt32(), log.ReadInt32()));
                 NetworkingTests.WaitFor(() => Bagged(1) == "0:3x10,1:4x5");
