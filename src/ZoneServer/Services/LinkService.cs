@@ -93,7 +93,7 @@ namespace ZoneServer.Services
             }
         }
 
-        // the map is on this zone: the character leaves its map (and the characters online) here, and enters the new one when its client sends NC_MAP_LOGINCOMPLETE_CMD
+        // the map is on this zone: the character leaves its map here, and enters the new one when its client sends NC_MAP_LOGINCOMPLETE_CMD
         private static void LinkSame(Character character, string mapIndx, int x, int y, double d, int handle, byte mode)
         {
             var map = MapService.Find(mapIndx, handle, mode);
@@ -106,7 +106,6 @@ namespace ZoneServer.Services
             character.IsLinking = true;
             character.LinkingMount = character.Mount;
             MapService.Leave(character);
-            CharacterService.CharactersOnline.Remove(character);
 
             character.MapIndx = mapIndx;
             character.Position.Map = map;
