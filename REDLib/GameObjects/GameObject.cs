@@ -4,7 +4,6 @@ using REDLib.Collections;
 using REDLib.GameObjects.Characters;
 using REDLib.GameObjects.Effects;
 using REDLib.GameObjects.Movers;
-using REDLib.Platform;
 
 namespace REDLib.GameObjects
 {
@@ -152,14 +151,6 @@ namespace REDLib.GameObjects
                 bits[index / 8] |= (byte)(1 << (int)(index % 8));
             }
             StateBits = bits;
-        }
-
-        public void Attach(IGameComponent component)
-        {
-            component.Object = this;
-            component.AddTime = Time.Milliseconds();
-            Components.AddSafe(component);
-            ActiveComponents.AddSafe(component);
         }
 
         public void Detach(IGameComponent component)

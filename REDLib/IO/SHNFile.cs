@@ -10,11 +10,8 @@ namespace REDLib.IO
     {
         private const int CryptHeaderLength = 32;
 
-        public string FilePath { get; }
-
         public SHNFile(string path)
         {
-            FilePath = path;
             TableName = Path.GetFileNameWithoutExtension(path);
             Load(File.ReadAllBytes(path));
         }

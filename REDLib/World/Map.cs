@@ -8,9 +8,6 @@ namespace REDLib.World
     {
         public ushort ID { get; set; }
         public string IndxName { get; set; }
-
-        /// <summary>The map's index name, under the name some callers use.</summary>
-        public string Index => IndxName;
         public string Name { get; set; }
         public bool IsInside { get; set; }
         public int Sight { get; set; }

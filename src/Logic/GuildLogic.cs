@@ -93,6 +93,8 @@ namespace ZoneServer.Logic
             if (character.Guild == null)
                 return;
 
+            amount = Math.Min(character.Guild.Money, amount);
+
             if (amount > character.Guild.Money || amount <= 0)
                 return;
 

@@ -1185,6 +1185,7 @@ namespace ZoneServer.Logic
             {
                 return;
             }
+            amount = Math.Min(character.UserCen, amount);
             if (amount > character.UserCen)
             {
                 new PROTO_NC_ITEM_WITHDRAW_ACK((ushort)3971, character.UserCen).Send(character);

@@ -11,14 +11,8 @@ namespace REDLib.GameObjects.Doors
         }
 
         public Mob Mob { get; set; }
-        public ushort Index { get; set; }
-        public string Name { get; set; }
-        public string UseSkillIndx { get; set; }
         public string Block { get; set; } = "";
         public ushort Scale { get; set; }
-        public ushort MaxScale { get; set; }
-        public ushort HasMaxScale { get; set; }
-        public int Owner { get; set; }
         public bool IsOpen { get; private set; }
 
         public void Open() => SetOpen(true);

@@ -38,15 +38,12 @@ namespace REDLib.Networking.Messages
         #region Read
 
         public byte ReadByte() => Reader.ReadByte();
-        public sbyte ReadSByte() => Reader.ReadSByte();
         public bool ReadBoolean() => Reader.ReadByte() != 0;
-        public short ReadInt16() => Reader.ReadInt16();
         public ushort ReadUInt16() => Reader.ReadUInt16();
         public int ReadInt32() => Reader.ReadInt32();
         public uint ReadUInt32() => Reader.ReadUInt32();
         public long ReadInt64() => Reader.ReadInt64();
         public ulong ReadUInt64() => Reader.ReadUInt64();
-        public float ReadSingle() => Reader.ReadSingle();
 
         public byte[] ReadBytes(int count)
         {

@@ -59,11 +59,6 @@ namespace ZoneServer.AI
 
         public void OnAttacked(GameObject gameObject, int aggro, int dmg, bool fromFamily = false)
         {
-            // a player chooses its own targets: being hit only breaks off a trade with another player
-            if (Character?.Controller is PlayerTradeController)
-            {
-                TradeLogic.CancelTrade(Character);
-            }
         }
 
         public void OnDead(GameObject killer)

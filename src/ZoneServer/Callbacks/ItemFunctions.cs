@@ -15,8 +15,6 @@ namespace ZoneServer.Callbacks
 
         public static void SPPotion(Character me, ItemInstance item) => Potion(me, item);
 
-        public static void HPSPPotion(Character me, ItemInstance item) => Potion(me, item);
-
         /// <summary>An HP stone item: one more HP soul stone, up to the most the character can carry.</summary>
         public static void HPStone(Character me, ItemInstance item)
         {
@@ -43,18 +41,6 @@ namespace ZoneServer.Callbacks
             new PROTO_NC_SOULSTONE_SP_BUY_ACK(me.Stats.CurrentSPStones).Send(me);
             ThreadPool.Instance.QueueWorkItem(() => CharacterService.SaveStats(me));
             ItemService.DecreaseLot(me, item);
-        }
-
-        /// <summary>A scroll or food: sets the item's abstate (ItemUseEffect.shn) on the user.</summary>
-        public static void AbStateItem(Character me, ItemInstance item)
-        {
-            if (item.Item.AbState == null)
-            {
-                return;
-            }
-
-            AbStateService.Set(me, me, item.Item.AbState.IndxName, 1);
-            Potion(me, item);
         }
 
         /// <summary>A mount's item: rides the mount, or gets off it when already on it.</summary>

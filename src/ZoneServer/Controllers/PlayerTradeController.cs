@@ -47,15 +47,14 @@ namespace ZoneServer.Controllers
 
         public override void Main(long now)
         {
-            // a proposal left unanswered, or a partner gone from the map, ends the trade
+            // a partner gone from the map ends the trade
             if (IsEnded)
             {
                 return;
             }
 
             if (Requester.Character.IsLoggedOut || Requested.Character.IsLoggedOut ||
-                Requester.Character.Position.Map != Requested.Character.Position.Map ||
-                (!IsStarted && now - AddTime > 30000))
+                Requester.Character.Position.Map != Requested.Character.Position.Map)
             {
                 Cancel(Requester.Character.IsLoggedOut ? Requester.Character : Requested.Character);
             }

@@ -356,7 +356,6 @@ namespace ZoneServer.Services
 
         internal static void Login(Character character)
         {
-            SetGuild(character);
         }
     }
 }

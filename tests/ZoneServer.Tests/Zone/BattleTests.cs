@@ -76,11 +76,11 @@ namespace ZoneServer.Tests.Zone
         private static NetworkMessage TargetInfo(TestClient client, byte order, ushort handle) =>
             Until(client, NETCOMMAND.NC_BAT_TARGETINFO_CMD, m => m.ReadByte() == order && m.ReadUInt16() == handle);
 
-        /// <summary>Kills every mob around; the command works off the server's loop, so the admin stays until it is done.</summary>
-        private static void End(TestClient admin)
+        /// <summary>Kills every mob around; the command works off the server's loop, so the admin stays until the bred mob is dead.</summary>
+        private static void End(TestClient admin, ushort bred)
         {
             admin.Chat("&killallmob");
-            System.Threading.Thread.Sleep(1000);
+            NextOf(admin, NETCOMMAND.NC_BAT_REALLYKILL_CMD, bred);
         }
 
         [Fact]
@@ -102,7 +102,7 @@ namespace ZoneServer.Tests.Zone
 
                 admin.Send(NETCOMMAND.NC_BAT_UNTARGET_REQ);
                 TargetInfo(fighter, 1, ushort.MaxValue);
-                End(admin);
+                End(admin, kebing);
             }
         }
 
@@ -126,7 +126,7 @@ namespace ZoneServer.Tests.Zone
                     return attacker == kebing && m.ReadUInt16() > 0;
                 });
                 Assert.True(hit.ReadUInt32() < 300);
-                End(admin);
+                End(admin, kebing);
             }
         }
 
@@ -163,7 +163,7 @@ namespace ZoneServer.Tests.Zone
                 admin.Chat("&setabstate StaStun 1");
                 Cast(admin, 1001, kebing);
                 Assert.Equal(4033, admin.Expect(NETCOMMAND.NC_BAT_SKILLBASH_CAST_FAIL_ACK).ReadUInt16());
-                End(admin);
+                End(admin, kebing);
             }
         }
 
@@ -208,18 +208,6 @@ namespace ZoneServer.Tests.Zone
         }
 
         [Fact]
-        public void AdminCommandsKillAndBreedMobsAroundTheAdmin()
-        {
-            using (var admin = new TestClient())
-            {
-                ToValley(admin);
-                ushort kebing = Breed(admin, "Kebing", Kebing);
-                End(admin);
-                NextOf(admin, NETCOMMAND.NC_BAT_REALLYKILL_CMD, kebing);
-            }
-        }
-
-        [Fact]
         public void GatheringGivesTheObjectsItemUnlessCancelledOrOutOfReach()
         {
             using (var fighter = new TestClient())
@@ -250,7 +238,6 @@ namespace ZoneServer.Tests.Zone
                 var drop = fighter.Expect(NETCOMMAND.NC_BRIEFINFO_DROPEDITEM_CMD);
                 drop.ReadUInt16();
                 Assert.Equal(50, drop.ReadUInt16());
-                End(admin);
             }
         }
 

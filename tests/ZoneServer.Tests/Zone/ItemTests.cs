@@ -213,10 +213,11 @@ namespace ZoneServer.Tests.Zone
                 Assert.Equal((0x0F80, 600L), (deposit.ReadUInt16(), deposit.ReadInt64()));
                 admin.Send(NETCOMMAND.NC_ITEM_WITHDRAW_REQ, m => m.Write(50L));
                 Assert.Equal(0x0F80, admin.Expect(NETCOMMAND.NC_ITEM_WITHDRAW_ACK).ReadUInt16());
+                // more than is stored gives what is stored
                 admin.Send(NETCOMMAND.NC_ITEM_WITHDRAW_REQ, m => m.Write(10000L));
-                var refused = admin.Expect(NETCOMMAND.NC_ITEM_WITHDRAW_ACK);
-                Assert.Equal((0x0F83, 550L), (refused.ReadUInt16(), refused.ReadInt64()));
-                NetworkingTests.WaitFor(() => Convert.ToString(ZoneFixture.Query("SELECT CONCAT(u.nMoney, ':', c.nMoney) FROM Account.tUser u, tCharacter c WHERE u.nUserNo = 1 AND c.nCharNo = 1")) == "550:950");
+                var all = admin.Expect(NETCOMMAND.NC_ITEM_WITHDRAW_ACK);
+                Assert.Equal((0x0F80, 0L), (all.ReadUInt16(), all.ReadInt64()));
+                NetworkingTests.WaitFor(() => Convert.ToString(ZoneFixture.Query("SELECT CONCAT(u.nMoney, ':', c.nMoney) FROM Account.tUser u, tCharacter c WHERE u.nUserNo = 1 AND c.nCharNo = 1")) == "0:1500");
                 NetworkingTests.WaitFor(() => Bagged(1).EndsWith("7:3x10"));
             }
         }

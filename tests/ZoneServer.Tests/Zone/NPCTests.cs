@@ -61,16 +61,23 @@ namespace ZoneServer.Tests.Zone
         {
             using (var shopper = OpenShop())
             {
-                Buy(shopper, HPPotion, 2);
+                Buy(shopper, HPPotion, 0);
+                Buy(shopper, 999, 1); // no such item
+                Assert.Null(shopper.Next(NETCOMMAND.NC_ITEM_BUY_ACK, 2000));
+
+                Buy(shopper, HPPotion, 2); // 10 cen each
                 Assert.Equal(80, Cen(shopper));
                 shopper.Expect(NETCOMMAND.NC_ITEM_BUY_ACK);
                 Assert.True(Logged(3)); // BUY_ITEM_FROM_NPC
 
-                Sell(shopper, 0, 1);
+                Sell(shopper, 0, 3); // more than there are
+                Assert.Null(shopper.Next(NETCOMMAND.NC_ITEM_SELL_ACK, 2000));
+                Sell(shopper, 0, 1); // 2 cen each; one stays
+                Assert.Equal(1, shopper.Expect(NETCOMMAND.NC_ITEM_CELLCHANGE_CMD).ReadBytes(7)[6]);
                 Assert.Equal(0, shopper.Expect(NETCOMMAND.NC_ITEM_SELL_ITEM_INSERT_CMD).ReadUInt16());
                 Assert.Equal(82, Cen(shopper));
                 shopper.Send(NETCOMMAND.NC_ITEM_REPURCHASE_REQ, m => m.Write((ushort)0));
-                Assert.Equal(80, Cen(shopper));
+                Assert.Equal(80, Cen(shopper)); // bought back at the price it was sold for
                 shopper.Expect(NETCOMMAND.NC_ITEM_REPURCHASE_ACK);
 
                 Buy(shopper, RedGem, 1); // 200 cen
@@ -196,29 +203,6 @@ namespace ZoneServer.Tests.Zone
                     seen.Add(into.ReadByte());
                 }
                 Assert.Contains((int)GameObjectType.NPC, seen);
-            }
-        }
-
-        [Fact]
-        public void ShopChargesEachLotAtItsPriceAndRefusesLotsItCannotTake()
-        {
-            using (var shopper = OpenShop())
-            {
-                Buy(shopper, HPPotion, 0);
-                Buy(shopper, 999, 1); // no such item
-                Assert.Null(shopper.Next(NETCOMMAND.NC_ITEM_BUY_ACK, 2000));
-
-                Buy(shopper, HPPotion, 3); // 10 cen each
-                Assert.Equal(70, Cen(shopper));
-                Sell(shopper, 0, 4); // more than there are
-                Assert.Null(shopper.Next(NETCOMMAND.NC_ITEM_SELL_ACK, 2000));
-
-                Sell(shopper, 0, 2); // 2 cen each; one stays
-                var left = shopper.Expect(NETCOMMAND.NC_ITEM_CELLCHANGE_CMD).ReadBytes(7);
-                Assert.Equal(1, left[6]);
-                Assert.Equal(74, Cen(shopper));
-                shopper.Send(NETCOMMAND.NC_ITEM_REPURCHASE_REQ, m => m.Write((ushort)0));
-                Assert.Equal(70, Cen(shopper)); // bought back at the price it was sold for
             }
         }
 

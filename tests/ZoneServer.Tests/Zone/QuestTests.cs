@@ -66,16 +66,40 @@ namespace ZoneServer.Tests.Zone
         }
 
         [Fact]
-        public void AQuestStartsOnAYesCountsTheSlimesKilledAndTheGuardGivesTheChosenReward()
+        public void AQuestStartsOnAYesCountsTheSlimesUpToItsGoalIsReadBackAtTheNextLoginAndTheGuardGivesTheChosenReward()
         {
             using (var quester = new TestClient())
             {
                 quester.Login("Quester", 1);
+                // a no leaves the quest unstarted
+                Send(quester, NETCOMMAND.NC_QUEST_START_REQ, 1);
+                Assert.Equal((Caption, 1), Step(quester));
+                Answer(quester, 1, 0, 60);
+                Assert.Null(quester.Next(NETCOMMAND.NC_QUEST_SCRIPT_CMD_REQ, 500));
+                Assert.Equal(-1, Status(1));
                 Accept(quester, 1, 1);
                 NetworkingTests.WaitFor(() => Status(1) == (int)QuestStatus.DOING);
 
                 KillUntil(quester, () => Status(1) == (int)QuestStatus.SUCCESSED);
                 Assert.Equal(4, quester.Expect(NETCOMMAND.NC_QUEST_NOTIFY_MOB_KILL_CMD).ReadUInt16());
+                // the slimes count up to the goal of 3, whatever else dies
+                int kills = Kills();
+                KillUntil(quester, () => Kills() >= kills + 3);
+            }
+            using (var quester = new TestClient())
+            {
+                quester.SendLogin("Quester", 1);
+                var doing = quester.Expect(NETCOMMAND.NC_CHAR_CLIENT_QUEST_DOING_CMD);
+                Assert.Equal(80, doing.ReadInt32());
+                doing.ReadByte();
+                Assert.Equal(1, doing.ReadByte());
+                Assert.Equal(1, doing.ReadUInt16());
+                Assert.Equal((byte)QuestStatus.SUCCESSED, doing.ReadByte());
+                Assert.True(doing.ReadInt64() > 0);
+                doing.ReadBytes(8 + 4 + 1);
+                Assert.Equal(new byte[] { 3, 0, 0, 0, 0 }, doing.ReadBytes(5));
+                quester.Expect(NETCOMMAND.NC_MAP_LOGIN_ACK);
+                quester.Send(NETCOMMAND.NC_MAP_LOGINCOMPLETE_CMD);
 
                 // the SP potions (reward 3), asked for again at the guard
                 quester.Send(NETCOMMAND.NC_QUEST_REWARD_SELECT_ITEM_INDEX_CMD, m => { m.Write((ushort)1); m.Write((byte)3); });
@@ -189,38 +213,6 @@ namespace ZoneServer.Tests.Zone
                     Query("SELECT COUNT(*) FROM tCollectReward WHERE nCharNo = 80 AND nReward = 1") == 1 &&
                     Query("SELECT COUNT(*) FROM tItem WHERE nItemKey = 800") == 0 &&
                     Query("SELECT nOptionData FROM tItemOptions WHERE nItemKey = 802 AND nOptionType = 20") == 10);
-            }
-        }
-
-        [Fact]
-        public void KillsCountForAStartedQuestUpToItsGoalAndTheSavedRecordReadsBackAtTheNextLogin()
-        {
-            using (var quester = new TestClient())
-            {
-                quester.Login("Quester", 1);
-                // a no leaves the quest unstarted; started, the slimes count up to the goal of 3, whatever else dies
-                Send(quester, NETCOMMAND.NC_QUEST_START_REQ, 1);
-                Assert.Equal((Caption, 1), Step(quester));
-                Answer(quester, 1, 0, 60);
-                Assert.Null(quester.Next(NETCOMMAND.NC_QUEST_SCRIPT_CMD_REQ, 500));
-                Assert.Equal(-1, Status(1));
-                Accept(quester, 1, 1);
-                KillUntil(quester, () => Status(1) == (int)QuestStatus.SUCCESSED);
-                int kills = Kills();
-                KillUntil(quester, () => Kills() >= kills + 3);
-            }
-            using (var quester = new TestClient())
-            {
-                quester.SendLogin("Quester", 1);
-                var doing = quester.Expect(NETCOMMAND.NC_CHAR_CLIENT_QUEST_DOING_CMD);
-                Assert.Equal(80, doing.ReadInt32());
-                doing.ReadByte();
-                Assert.Equal(1, doing.ReadByte());
-                Assert.Equal(1, doing.ReadUInt16());
-                Assert.Equal((byte)QuestStatus.SUCCESSED, doing.ReadByte());
-                Assert.True(doing.ReadInt64() > 0);
-                doing.ReadBytes(8 + 4 + 1);
-                Assert.Equal(new byte[] { 3, 0, 0, 0, 0 }, doing.ReadBytes(5));
             }
         }
 

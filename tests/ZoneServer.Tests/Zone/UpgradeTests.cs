@@ -62,17 +62,6 @@ namespace ZoneServer.Tests.Zone
         }
 
         [Fact]
-        public void AGemGoesIntoTheWeaponsFirstFreeSocket()
-        {
-            using (var smith = Smith())
-            {
-                Assert.Equal(8320, AddGem(smith, 0, Bag, 4));
-                Assert.Equal(7, Convert.ToInt32(ZoneFixture.Query("SELECT nGemID FROM tItemEnchant WHERE nEquipmentItemKey = 500 AND nGemSocketIndex = 0")));
-                Assert.Equal(0, Convert.ToInt32(ZoneFixture.Query("SELECT COUNT(*) FROM tItem WHERE nItemKey = 504")));
-            }
-        }
-
-        [Fact]
         public void ChangedRandomOptionsAreRolledAndKeptOnlyWhenAccepted()
         {
             using (var smith = Smith())
@@ -171,8 +160,11 @@ namespace ZoneServer.Tests.Zone
                 Assert.Equal(8320, AddGem(smith, 14, Bag, 6));
                 Assert.Equal(124, Convert.ToInt32(ZoneFixture.Query("SELECT nGemID FROM tItemEnchant WHERE nEquipmentItemKey = 514 AND nGemSocketIndex = 1")));
                 Assert.Equal(8325, AddGem(smith, 14, Bag, 5));
-                // the same gem twice in one weapon, and a gem in armour, are refused
+                // a gem goes into the weapon's first free socket and is used up; the same gem twice in one weapon, and a gem in
+                // armour, are refused
                 Assert.Equal(8320, AddGem(smith, 0, Bag, 4));
+                Assert.Equal(7, Convert.ToInt32(ZoneFixture.Query("SELECT nGemID FROM tItemEnchant WHERE nEquipmentItemKey = 500 AND nGemSocketIndex = 0")));
+                Assert.Equal(0, Convert.ToInt32(ZoneFixture.Query("SELECT COUNT(*) FROM tItem WHERE nItemKey = 504")));
                 Assert.Equal(8328, AddGem(smith, 0, Bag, 5));
                 Assert.Equal(8323, AddGem(smith, 13, Bag, 5));
             }

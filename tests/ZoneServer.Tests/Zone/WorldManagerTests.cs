@@ -145,13 +145,14 @@ namespace ZoneServer.Tests.Zone
                 Zone2.Expect("<- NC_LOCAL_GUILD_STORAGE_NOTIFY_DEPOSIT");
                 NetworkingTests.WaitFor(() => Query("SELECT nMoney FROM tGuild WHERE nNo = 1") == 400 && Query("SELECT nMoney FROM tCharacter WHERE nCharNo = 1") == 600);
 
-                fighter.Send(NETCOMMAND.NC_ITEM_GUILD_ACADEMY_REWARD_STORAGE_WITHDRAW_REQ, m => m.Write(401L));
-                Assert.Null(fighter.Next(NETCOMMAND.NC_ITEM_GUILD_ACADEMY_REWARD_STORAGE_WITHDRAW_ACK, 2000));
                 fighter.Send(NETCOMMAND.NC_ITEM_GUILD_ACADEMY_REWARD_STORAGE_WITHDRAW_REQ, m => m.Write(100L));
                 Assert.Equal(100UL, fighter.Expect(NETCOMMAND.NC_ITEM_GUILD_ACADEMY_REWARD_STORAGE_WITHDRAW_ACK).ReadUInt64());
                 admin.Expect(NETCOMMAND.NC_GUILD_ACADEMY_REWARD_STORAGE_WITHDRAW_CMD);
                 Zone2.Expect("<- NC_LOCAL_GUILD_STORAGE_NOTIFY_WITHDRAW");
-                NetworkingTests.WaitFor(() => Query("SELECT nMoney FROM tGuild WHERE nNo = 1") == 300 && Query("SELECT nMoney FROM tCharacter WHERE nCharNo = 2") == 1100);
+                // more than the guild holds gives what it holds
+                fighter.Send(NETCOMMAND.NC_ITEM_GUILD_ACADEMY_REWARD_STORAGE_WITHDRAW_REQ, m => m.Write(401L));
+                Assert.Equal(300UL, fighter.Expect(NETCOMMAND.NC_ITEM_GUILD_ACADEMY_REWARD_STORAGE_WITHDRAW_ACK).ReadUInt64());
+                NetworkingTests.WaitFor(() => Query("SELECT nMoney FROM tGuild WHERE nNo = 1") == 0 && Query("SELECT nMoney FROM tCharacter WHERE nCharNo = 2") == 1400);
 
                 // the world manager's notices of another zone's storage changes: the cell change only where the storage is open
                 FromWorldManager(NETCOMMAND.NC_LOCAL_GUILD_STORAGE_NOTIFY_DEPOSIT, m => { m.Write(1); m.Write((byte)2); m.Write("Archer", 20); m.Write(ushort.MaxValue); m.Write((byte)0); m.Write(5L); m.Write(305L); });
@@ -312,7 +313,6 @@ namespace ZoneServer.Tests.Zone
             Assert.Equal(100, character.Cen);
 
             character.Guild = new global::REDLib.Guild.Guild { Money = 200 };
-            GuildLogic.WithdrawMoney(character, 201);
             GuildLogic.WithdrawMoney(character, 0);
             GuildLogic.DepositMoney(character, -5);
             Assert.Equal(200, character.Guild.Money);

@@ -1,5 +1,4 @@
 using REDLib.GameObjects.Characters;
-using REDLib.GameObjects.Doors;
 
 namespace REDLib.Networking.Messages.Structures.KQ
 {
@@ -13,17 +12,6 @@ namespace REDLib.Networking.Messages.Structures.KQ
     public class PROTO_NC_KQ_FAIL_CMD : NetworkMessage
     {
         public PROTO_NC_KQ_FAIL_CMD() : base(NETCOMMAND.NC_KQ_FAIL_CMD) { }
-    }
-
-    public class PROTO_NC_KQ_DOOR_CHANGE_VALUE_CMD : NetworkMessage
-    {
-        public PROTO_NC_KQ_DOOR_CHANGE_VALUE_CMD() : base(NETCOMMAND.NC_KQ_DOOR_CHANGE_VALUE_CMD) { }
-
-        public PROTO_NC_KQ_DOOR_CHANGE_VALUE_CMD(Door door, byte value) : this()
-        {
-            Write((ushort)door.Handle);
-            Write(value);
-        }
     }
 
     public class PROTO_NC_KQ_MOBKILLNUMBER_CMD : NetworkMessage
