@@ -229,9 +229,13 @@ namespace ZoneServer.Callbacks
 
             ThreadPool.Instance.QueueWorkItem(() =>
             {
-                for (int i = Mobs.GetUpperBound(); i >= 0; i--)
+                // what the kills give the admin is saved before a logout saves the admin
+                lock (Character)
                 {
-                    BattleService.Die(Mobs[i], Character);
+                    for (int i = Mobs.GetUpperBound(); i >= 0; i--)
+                    {
+                        BattleService.Die(Mobs[i], Character);
+                    }
                 }
             });
         }

@@ -2,7 +2,6 @@ using System;
 using REDLib.GameObjects.Characters;
 using REDLib.GameObjects.Items;
 using REDLib.Networking.Messages.Structures.Soulstone;
-using REDLib.Threading;
 using ZoneServer.Services;
 
 namespace ZoneServer.Callbacks
@@ -25,7 +24,7 @@ namespace ZoneServer.Callbacks
 
             me.Stats.CurrentHPStones++;
             new PROTO_NC_SOULSTONE_HP_BUY_ACK(me.Stats.CurrentHPStones).Send(me);
-            ThreadPool.Instance.QueueWorkItem(() => CharacterService.SaveStats(me));
+            CharacterService.QueueSave(me, CharacterService.SaveStats);
             ItemService.DecreaseLot(me, item);
         }
 
@@ -39,7 +38,7 @@ namespace ZoneServer.Callbacks
 
             me.Stats.CurrentSPStones++;
             new PROTO_NC_SOULSTONE_SP_BUY_ACK(me.Stats.CurrentSPStones).Send(me);
-            ThreadPool.Instance.QueueWorkItem(() => CharacterService.SaveStats(me));
+            CharacterService.QueueSave(me, CharacterService.SaveStats);
             ItemService.DecreaseLot(me, item);
         }
 

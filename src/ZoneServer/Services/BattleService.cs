@@ -345,7 +345,7 @@ namespace ZoneServer.Services {
                 CharacterService.ChangeSP(Character, Character.Stats.CurrentMaxSP);
 
             // Defer this
-            ThreadPool.Instance.QueueWorkItem(() => CharacterService.SaveCharacter(Character));
+            CharacterService.QueueSave(Character, CharacterService.SaveCharacter);
         }
 
         internal static void ChangeHP(GameObject Object, int Value) {

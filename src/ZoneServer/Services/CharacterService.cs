@@ -447,6 +447,10 @@ namespace ZoneServer.Services
             return true;
         }
 
+        /// <summary>Runs a save off the server's loop, unless the character has logged out by then: the logout saved it.</summary>
+        internal static void QueueSave(Character character, Action<Character> save) =>
+            REDLib.Threading.ThreadPool.Instance.QueueWorkItem(() => { lock (character) if (!character.IsLoggedOut) save(character); });
+
         internal static void SaveCharacter(Character Character)
         {
             SaveLevelEXPFame(Character);

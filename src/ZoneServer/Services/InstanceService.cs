@@ -24,7 +24,7 @@ namespace ZoneServer.Services
                 character.Position.X = region.X;
                 character.Position.Y = region.Y;
                 character.Position.D = 180;
-                ThreadPool.Instance.QueueWorkItem(() =>CharacterService.SaveLocation(character));
+                CharacterService.QueueSave(character, CharacterService.SaveLocation);
             }
         }
     }

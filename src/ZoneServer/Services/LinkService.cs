@@ -4,7 +4,6 @@ using REDLib.GameObjects.Characters;
 using REDLib.Networking.Messages;
 using REDLib.Networking.Messages.Structures.Action;
 using REDLib.Networking.Messages.Structures.Local;
-using REDLib.Threading;
 using ZoneServer.Logic;
 
 namespace ZoneServer.Services
@@ -119,7 +118,7 @@ namespace ZoneServer.Services
             message.Write((uint)y);
             message.Send(character.Client);
 
-            ThreadPool.Instance.QueueWorkItem(() => CharacterService.SaveLocation(character));
+            CharacterService.QueueSave(character, CharacterService.SaveLocation);
         }
 
         // the map is on another zone: the client goes there, and this zone saves and lets the character go

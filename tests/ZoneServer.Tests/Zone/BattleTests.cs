@@ -58,11 +58,27 @@ namespace ZoneServer.Tests.Zone
             return handle;
         }
 
-        /// <summary>Breeds a mob of that ID at Admin's place; its handle.</summary>
+        /// <summary>Breeds a mob of that ID at Admin's place; its handle, not that of the valley's own Kebing coming back meanwhile
+        /// at its regen (300, 200).</summary>
         private static ushort Breed(TestClient admin, string name, ushort id)
         {
             admin.Chat("&mobbreed " + name + " 1 1");
-            return Appears(admin, id);
+            ushort handle = 0;
+            Until(admin, NETCOMMAND.NC_BRIEFINFO_REGENMOB_CMD, m =>
+            {
+                handle = m.ReadUInt16();
+                m.ReadByte();
+                return m.ReadUInt16() == id && (m.ReadUInt32(), m.ReadUInt32()) != (300u, 200u);
+            });
+            return handle;
+        }
+
+        /// <summary>The item of the next drop of the object of that handle, passing over older drops that become lootable.</summary>
+        private static ushort DropOf(TestClient client, ushort dropper)
+        {
+            ushort item = 0;
+            Until(client, NETCOMMAND.NC_BRIEFINFO_DROPEDITEM_CMD, m => { m.ReadUInt16(); item = m.ReadUInt16(); m.ReadBytes(8); return m.ReadUInt16() == dropper; });
+            return item;
         }
 
         private static void Cast(TestClient client, ushort skill, ushort target) =>
@@ -181,9 +197,7 @@ namespace ZoneServer.Tests.Zone
                 // Kebing (level 5, 12000 EXP) gives level 10 half of it: level 11, saved
                 Assert.Equal(6000u, admin.Expect(NETCOMMAND.NC_BAT_EXPGAIN_CMD).ReadUInt32());
                 Assert.Equal(11, admin.Expect(NETCOMMAND.NC_BAT_LEVELUP_CMD).ReadByte());
-                var drop = admin.Expect(NETCOMMAND.NC_BRIEFINFO_DROPEDITEM_CMD);
-                drop.ReadUInt16();
-                Assert.InRange(drop.ReadUInt16(), 3, 4); // a potion of its drop group
+                Assert.InRange(DropOf(admin, kebing), 3, 4); // a potion of its drop group
                 NetworkingTests.WaitFor(() => Convert.ToInt32(ZoneFixture.Query("SELECT nLevel FROM tCharacter WHERE sID = 'Admin'")) == 11);
 
                 // a character killed by a mob loses a tenth of its EXP above its level's, and comes back on its next login
@@ -235,9 +249,7 @@ namespace ZoneServer.Tests.Zone
                 var done = admin.Expect(NETCOMMAND.NC_ACT_GATHERCOMPLETE_ACK);
                 Assert.Equal(2817, done.ReadUInt16());
                 Assert.Equal(herb, done.ReadUInt16());
-                var drop = fighter.Expect(NETCOMMAND.NC_BRIEFINFO_DROPEDITEM_CMD);
-                drop.ReadUInt16();
-                Assert.Equal(50, drop.ReadUInt16());
+                Assert.Equal(50, DropOf(fighter, herb));
             }
         }
 

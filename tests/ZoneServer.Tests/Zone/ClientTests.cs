@@ -31,6 +31,7 @@ namespace ZoneServer.Tests.Zone
             mysql.StandardInput.Write(File.ReadAllText(Path.Combine(ZoneProcess.RepositoryRoot, "sql", "90_seed.sql")));
             mysql.StandardInput.Close();
             mysql.WaitForExit();
+            Assert.Equal(0, mysql.ExitCode);
         }
 
         internal static object Query(string sql)

@@ -19,6 +19,14 @@ namespace ZoneServer.Tests.Zone
         [MessageHandler(NETCOMMAND.NC_LOCAL_MAP_LINK_REQ)]
         internal static void NC_LOCAL_MAP_LINK_REQ(NetworkMessage message) => Requests.Add(message);
 
+        /// <summary>Waits until the zone has handled what was sent before on this connection (a client's message, on its own
+        /// connection, may be handled first): the online character of the client is told, in turn, that no money was taken.</summary>
+        internal static void Handled(TestClient online, string name)
+        {
+            Send(NETCOMMAND.NC_LOCAL_CHAR_SUB_MONEY_CMD, m => { m.Write(name, 20); m.Write(0L); });
+            online.Expect(NETCOMMAND.NC_CHAR_CENCHANGE_CMD);
+        }
+
         internal static NetworkMessage Request() =>
             Requests.TryTake(out var request, 10000) ? request : throw new TimeoutException("no NC_LOCAL_MAP_LINK_REQ");
 
@@ -91,6 +99,8 @@ namespace ZoneServer.Tests.Zone
         [Fact]
         public void ALinkToAMapOfAnotherZoneGoesThroughTheWorldManager()
         {
+            // zone 1, which holds Eld, goes when the test ends: the zone forgets it once the connection is cut
+            using (var zone1 = new OtherZone())
             using (var admin = new TestClient())
             {
                 admin.Login("Admin", 1);
@@ -99,7 +109,8 @@ namespace ZoneServer.Tests.Zone
                 Assert.Equal("Admin", request.ReadString(20));
                 Assert.Equal("Eld", request.ReadString(12));
 
-                WorldManagerLinks.Send(NETCOMMAND.NC_LOCAL_REGISTEROTHERZONE_CMD, m => { m.Write((byte)1); m.Write("127.0.0.1", 16); m.Write(9111); });
+                WorldManagerLinks.Send(NETCOMMAND.NC_LOCAL_REGISTEROTHERZONE_CMD, m => { m.Write((byte)1); m.Write("127.0.0.1", 16); m.Write(9113); });
+                zone1.Expect("accepted");
                 WorldManagerLinks.LinkAck(0, "Admin", "Eld");
                 var other = admin.Expect(NETCOMMAND.NC_MAP_LINKOTHER_CMD);
                 other.ReadUInt16();
@@ -164,6 +175,7 @@ namespace ZoneServer.Tests.Zone
                 LinkSame(fighter, "Fighter", "RouDn01", 7, 300, 300);
                 ZoneFixture.Query("UPDATE tCharacter SET sLoginZone = 'RouDn01' WHERE sID = 'Archer'");
                 WorldManagerLinks.Send(NETCOMMAND.NC_LOCAL_MAP_LINKINSTANCE_CMD, m => { m.Write("Archer", 20); m.Write(7); m.Write((byte)1); });
+                WorldManagerLinks.Handled(fighter, "Fighter");
 
                 archer.Login("Archer", 3);
                 var seen = archer.Expect(NETCOMMAND.NC_BRIEFINFO_CHARACTER_CMD);
@@ -235,6 +247,10 @@ namespace ZoneServer.Tests.Zone
                 rider.Send(NETCOMMAND.NC_ITEM_USE_REQ, m => { m.Write((byte)0); m.Write((byte)9); });
                 rider.Expect(NETCOMMAND.NC_MOVER_RIDE_OFF_CMD);
                 fighter.Expect(NETCOMMAND.NC_ACT_SOMEONERIDE_OFF_CMD);
+
+                // the party ends with Fighter's leave, before the next test's logins
+                WorldManagerLinks.Send(NETCOMMAND.NC_LOCAL_PARTY_MEMBER_LEAVE_CMD, m => m.Write("Fighter", 20));
+                WorldManagerLinks.Handled(fighter, "Fighter");
             }
         }
 
@@ -245,7 +261,9 @@ namespace ZoneServer.Tests.Zone
             using (var rider = new TestClient())
             {
                 fighter.Login("Fighter", 2);
+                fighter.Expect(NETCOMMAND.NC_BAT_LPCHANGE_CMD); // on its map: the world manager's messages reach it
                 WorldManagerLinks.Send(NETCOMMAND.NC_LOCAL_LINKING_MOUNT_CMD, m => { m.Write("Rider", 20); m.Write((byte)0); });
+                WorldManagerLinks.Handled(fighter, "Fighter");
                 rider.Login("Rider", 70);
                 rider.Expect(NETCOMMAND.NC_MOVER_RIDE_ON_CMD);
                 fighter.Expect(NETCOMMAND.NC_MOVER_SOMEONE_RIDE_ON_CMD);

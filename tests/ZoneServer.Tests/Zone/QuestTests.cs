@@ -185,10 +185,17 @@ namespace ZoneServer.Tests.Zone
             using (var quester = new TestClient())
             {
                 quester.Login("Quester", 1);
-                NetworkMessage drop = null;
-                KillUntil(quester, () => (drop = quester.Next(NETCOMMAND.NC_BRIEFINFO_DROPEDITEM_CMD, 0)) != null);
-                drop.ReadUInt16();
-                Assert.Equal(11, drop.ReadUInt16());
+                // among what lies about (drops of other kills too), the card (item 11)
+                KillUntil(quester, () =>
+                {
+                    for (NetworkMessage drop; (drop = quester.Next(NETCOMMAND.NC_BRIEFINFO_DROPEDITEM_CMD, 0)) != null;)
+                    {
+                        drop.ReadUInt16();
+                        if (drop.ReadUInt16() == 11)
+                            return true;
+                    }
+                    return false;
+                });
 
                 // cell 7 holds no card: refused; cell 0 holds the seeded Slime card
                 quester.Send(NETCOMMAND.NC_COLLECT_CARDREGIST_REQ, m => m.Write((byte)7));

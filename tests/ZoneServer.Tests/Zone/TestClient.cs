@@ -21,6 +21,10 @@ namespace ZoneServer.Tests.Zone
 
         internal volatile bool Closed;
 
+        /// <summary>Whether the zone logged a character in on this client (NC_MAP_LOGIN_ACK), and put it on its map (the
+        /// NC_BAT_LPCHANGE_CMD that ends a map login).</summary>
+        private volatile bool LoggedIn, OnMap;
+
         internal TestClient()
         {
             new Thread(Read) { IsBackground = true }.Start();
@@ -48,6 +52,8 @@ namespace ZoneServer.Tests.Zone
                     var command = (NETCOMMAND)(body[0] | (body[1] << 8));
                     if (command == NETCOMMAND.NC_MISC_HEARTBEAT_REQ && AnswersHeartbeats)
                         Send(NETCOMMAND.NC_MISC_HEARTBEAT_ACK);
+                    LoggedIn |= command == NETCOMMAND.NC_MAP_LOGIN_ACK;
+                    OnMap |= command == NETCOMMAND.NC_BAT_LPCHANGE_CMD;
                     Received.Add(new NetworkMessage(null, command, payload));
                 }
             }
@@ -102,12 +108,14 @@ namespace ZoneServer.Tests.Zone
             });
         }
 
-        /// <summary>Logs in and puts the character on its map.</summary>
+        /// <summary>Logs in and puts the character on its map, where the next login is seen arriving.</summary>
         internal void Login(string name, ushort handle)
         {
+            OnMap = false;
             SendLogin(name, handle);
             Expect(NETCOMMAND.NC_MAP_LOGIN_ACK);
             Send(NETCOMMAND.NC_MAP_LOGINCOMPLETE_CMD);
+            REDLib.NetworkingTests.WaitFor(() => OnMap, 10000);
         }
 
         internal static string CheckSum(int index)
@@ -126,9 +134,12 @@ namespace ZoneServer.Tests.Zone
             if (!Closed)
                 Send(NETCOMMAND.NC_USER_NORMALLOGOUT_CMD, m => m.Write((byte)0));
             // the zone saves the character before it cuts the client: the next test's seed comes after that
-            for (int i = 0; i < 100 && !Closed; i++)
+            for (int i = 0; i < 400 && !Closed && LoggedIn; i++)
                 Thread.Sleep(50);
+            bool loggedOut = Closed || !LoggedIn;
             Tcp.Close();
+            if (!loggedOut)
+                throw new TimeoutException("the zone did not log the character out");
         }
     }
 }

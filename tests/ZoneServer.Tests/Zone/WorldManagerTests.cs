@@ -106,6 +106,7 @@ namespace ZoneServer.Tests.Zone
                 fighter.Send(NETCOMMAND.NC_PARTY_MEMBERINFOREQ_CMD);
                 fighter.Expect(NETCOMMAND.NC_PARTY_MEMBERLOCATION_CMD);
                 FromWorldManager(NETCOMMAND.NC_LOCAL_PARTY_MEMBER_LEAVE_CMD, m => m.Write("Fighter", 20));
+                WorldManagerLinks.Handled(fighter, "Fighter");
                 fighter.Send(NETCOMMAND.NC_PARTY_MEMBERINFOREQ_CMD);
                 Assert.Null(fighter.Next(NETCOMMAND.NC_PARTY_MEMBERINFORM_CMD, 2000));
             }

@@ -330,9 +330,11 @@ namespace ZoneServer.Logic
 
             MapService.Leave(Character);
             CharacterService.CharactersOnline.Remove(Character);
-            CharacterService.SaveCharacter(Character);
-
-            Character.IsLoggedOut = true;
+            lock (Character)
+            {
+                CharacterService.SaveCharacter(Character);
+                Character.IsLoggedOut = true;
+            }
             Character.Client.Disconnect();
             Character.Dispose();
         }
