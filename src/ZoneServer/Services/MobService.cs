@@ -121,7 +121,9 @@ internal static class MobService
         mob.Regen = regen;
 
         AIService.InitAI(mob);
-        regen?.Mobs.Add(mob);
+        // a mob of the regen that comes back is in its list already: twice there, it would be removed again as it comes back
+        if (regen != null && !regen.Mobs.Contains(mob))
+            regen.Mobs.Add(mob);
         mob.Position.Map.ActiveObjects.Add(mob);
         ActiveMobs.Add(mob);
         _ = new PROTO_NC_BRIEFINFO_REGENMOB_CMD(mob).Broadcast(mob);

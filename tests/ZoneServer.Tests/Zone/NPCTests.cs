@@ -195,7 +195,7 @@ namespace ZoneServer.Tests.Zone
                 admin.Send(NETCOMMAND.NC_ACT_STOP_REQ, m => { m.Write(250u); m.Write(250u); });
                 var level = admin.Expect(NETCOMMAND.NC_BRIEFINFO_LEVELCHANGE_CMD);
                 level.ReadUInt16();
-                Assert.InRange(level.ReadByte(), 1, 2); // a slime or a honeying
+                Assert.Contains(level.ReadByte(), new byte[] { 1, 2, 5 }); // a slime, a honeying or the Kebing
                 var seen = new System.Collections.Generic.List<int>();
                 for (NetworkMessage into; (into = admin.Next(NETCOMMAND.NC_BRIEFINFO_IN_CMD, 2000)) != null;)
                 {

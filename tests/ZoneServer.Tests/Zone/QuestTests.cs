@@ -163,9 +163,12 @@ namespace ZoneServer.Tests.Zone
             {
                 quester.Login("Quester", 1);
                 KillUntil(quester, () => Query("SELECT COUNT(*) FROM tCharTitle WHERE nCharNo = 80 AND nType = 1 AND nElementNo = 0") == 1);
-                Assert.Equal(1, quester.Expect(NETCOMMAND.NC_CT_SET_CMD).ReadByte());
                 quester.Chat("&levelup 1");
-                Assert.Equal(11, quester.Expect(NETCOMMAND.NC_CT_SET_CMD).ReadByte());
+                // the kills' title and the level's, in either order: the valley's Kebing, when it is among the first killed,
+                // levels Quester up before the third kill
+                var titles = new System.Collections.Generic.List<byte> { 1, 11 };
+                while (titles.Count > 0)
+                    Assert.True(titles.Remove(quester.Expect(NETCOMMAND.NC_CT_SET_CMD).ReadByte()));
                 quester.Chat("&chartitle 1 1");
                 var given = quester.Expect(NETCOMMAND.NC_CT_SET_CMD);
                 Assert.Equal(new byte[] { 1, 1 }, given.ReadBytes(2));
