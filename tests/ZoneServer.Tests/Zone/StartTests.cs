@@ -33,13 +33,13 @@ namespace ZoneServer.Tests.Zone
                 }
 
                 // the maps' Lua and C# scripts run
-                NetworkingTests.WaitFor(() => zone.Output.ToString().Contains("Lua script runs") && zone.Output.ToString().Contains("C# script runs"), 30000);
+                NetworkingTests.WaitFor(() => zone.Printed.Contains("Lua script runs") && zone.Printed.Contains("C# script runs"), 30000);
 
                 // a refused registration stops the server
                 var refuse = new NetworkMessage(NETCOMMAND.NC_LOCAL_REGISTERZONE_ACK);
                 refuse.Write(false);
                 refuse.Send(request.Client);
-                Assert.True(zone.Process.WaitForExit(30000), zone.Output.ToString());
+                Assert.True(zone.Process.WaitForExit(30000), zone.Printed);
             }
         }
     }

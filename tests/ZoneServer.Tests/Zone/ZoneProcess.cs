@@ -41,6 +41,12 @@ namespace ZoneServer.Tests.Zone
         internal readonly Process Process;
         internal readonly StringWriter Output = new StringWriter();
 
+        /// <summary>What the zone has printed so far (its output is written on other threads).</summary>
+        internal string Printed
+        {
+            get { lock (Output) return Output.ToString(); }
+        }
+
         internal ZoneProcess()
         {
             string bin = Path.Combine(RepositoryRoot, "src", "bin", "Debug", "net48");
@@ -63,7 +69,7 @@ namespace ZoneServer.Tests.Zone
         internal NetworkMessage Expect(int milliseconds = 30000)
         {
             if (!FromZone.TryTake(out var message, milliseconds))
-                throw new TimeoutException("the zone sent nothing; its output:\n" + Output);
+                throw new TimeoutException("the zone sent nothing; its output:\n" + Printed);
             return message;
         }
 
