@@ -109,8 +109,6 @@ namespace ZoneServer.Tests.Zone
                 timer = fighter.Expect(NETCOMMAND.NC_MISC_RESTMINUTE_CMD);
                 Assert.Equal(new[] { 0, 0 }, new[] { (int)timer.ReadByte(), timer.ReadUInt16() });
                 Assert.Equal(2, fighter.Expect(NETCOMMAND.NC_KQ_TEAM_TYPE_CMD).ReadByte());
-                fighter.Send(NETCOMMAND.NC_USER_NORMALLOGOUT_CMD, m => m.Write((byte)0));
-                REDLib.NetworkingTests.WaitFor(() => fighter.Closed);
             }
         }
     }

@@ -72,13 +72,6 @@ namespace ZoneServer.Tests.Zone
 
         private static long Query(string sql) => Convert.ToInt64(ZoneFixture.Query(sql));
 
-        /// <summary>Logs a moved character out and waits for the zone to have saved it, before the next test seeds it again.</summary>
-        private static void LogOut(TestClient client)
-        {
-            client.Send(NETCOMMAND.NC_USER_NORMALLOGOUT_CMD, m => m.Write((byte)0));
-            NetworkingTests.WaitFor(() => client.Closed);
-        }
-
         [Fact]
         public void PartyOfTheWorldManagerReachesItsMembersUntilTheyLeave()
         {
@@ -201,7 +194,6 @@ namespace ZoneServer.Tests.Zone
                 Zone2.Send("NC_LOCAL_PLAYERFIND_ACK bool:1 str20:Admin str20:Archer str12:RouVal01 i32:200 i32:210");
                 Assert.Equal("Archer is at RouVal01/200/210", Notice(admin.Expect(NETCOMMAND.NC_ACT_NOTICE_CMD)));
                 admin.Expect(NETCOMMAND.NC_MAP_LINKSAME_CMD);
-                LogOut(admin);
             }
         }
 
@@ -258,7 +250,6 @@ namespace ZoneServer.Tests.Zone
                 Assert.Equal(1, fighter.Expect(NETCOMMAND.NC_KQ_TEAM_TYPE_CMD).ReadByte());
                 fighter.Expect(NETCOMMAND.NC_MAP_KQTEAMBATTLEZONE_ON_CMD);
                 Assert.Equal(2, fighter.Expect(NETCOMMAND.NC_KQ_RESTDEADNUM_CMD).ReadInt32());
-                LogOut(fighter);
             }
         }
 
@@ -273,7 +264,6 @@ namespace ZoneServer.Tests.Zone
                 FromWorldManager(NETCOMMAND.NC_LOCAL_CHAR_BLOCKDATA_ERR, m => m.Write("Fighter", 20));
                 var link = fighter.Expect(NETCOMMAND.NC_MAP_LINKSAME_CMD);
                 Assert.Equal(new[] { 1, 500, 500 }, new[] { link.ReadUInt16(), link.ReadInt32(), link.ReadInt32() });
-                LogOut(fighter);
             }
         }
     }
