@@ -12,6 +12,7 @@ namespace REDLib.Networking
     {
         private static readonly Random Seeds = new Random();
         private readonly TcpListener TcpListener;
+        private volatile bool Stopped;
 
         public Listener(string ip, int port)
         {
@@ -32,6 +33,10 @@ namespace REDLib.Networking
                 {
                     socket = TcpListener.AcceptSocket();
                 }
+                catch (SocketException) when (!Stopped)
+                {
+                    continue; // one accept failed (a connection reset first, no free handle): listening goes on
+                }
                 catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
                 {
                     return;
@@ -50,6 +55,7 @@ namespace REDLib.Networking
 
         public void Stop()
         {
+            Stopped = true;
             TcpListener.Stop();
         }
     }

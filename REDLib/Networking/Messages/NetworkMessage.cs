@@ -84,7 +84,10 @@ namespace REDLib.Networking.Messages
         {
             var bytes = new byte[length];
             if (value != null)
-                System.Text.Encoding.UTF8.GetBytes(value, 0, value.Length, bytes, 0);
+            {
+                byte[] text = System.Text.Encoding.UTF8.GetBytes(value);
+                Buffer.BlockCopy(text, 0, bytes, 0, Math.Min(text.Length, length));
+            }
             Writer.Write(bytes);
         }
 

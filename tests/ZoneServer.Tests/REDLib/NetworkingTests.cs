@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using REDLib.Networking;
 using REDLib.Networking.Messages;
@@ -38,10 +39,11 @@ namespace ZoneServer.Tests.REDLib
             WaitFor(() => client.IsConnected && client.EncryptionTable != null);
 
             byte[] big = Enumerable.Range(0, 400).Select(i => (byte)i).ToArray();
+            string[] names = { "Name0", "Name1", "Name2 is cut to its field" };
             for (int n = 0; n < 3; n++)
             {
                 var message = new NetworkMessage(NETCOMMAND.NC_ACT_NOTICE_CMD);
-                message.Write("Name" + n, 20);
+                message.Write(names[n], 20);
                 message.Write(n == 1 ? big : new byte[] { 9 });
                 message.SendLocal(client);
             }
@@ -50,11 +52,38 @@ namespace ZoneServer.Tests.REDLib
             {
                 Assert.True(Received.TryTake(out var got, 5000));
                 Assert.NotSame(client, got.Client);
-                Assert.Equal("Name" + n, got.ReadString(20));
+                Assert.Equal(names[n].Substring(0, Math.Min(20, names[n].Length)), got.ReadString(20));
                 Assert.Equal(n == 1 ? big : new byte[] { 9 }, got.ReadBytes(got.RemainingBytes));
             }
 
             client.Disconnect();
+            listener.Stop();
+        }
+
+        [Fact]
+        public void APacketTooShortToHoldACommandIsSkipped()
+        {
+            var listener = new Listener("127.0.0.1", 0);
+            using (var peer = new TcpClient("127.0.0.1", listener.Port))
+            {
+                var stream = peer.GetStream();
+                var seedAck = new byte[5];
+                for (int read = 0; read < seedAck.Length;)
+                    read += stream.Read(seedAck, read, seedAck.Length - read);
+
+                var notice = new NetworkMessage(NETCOMMAND.NC_ACT_NOTICE_CMD);
+                notice.Write("after", 20);
+                byte[] body = notice.GetBody();
+                // lengths 0 (wide) and 1, then the notice; what follows each length is XORed from the seed on
+                byte[] packets = new byte[] { 0, 0, 0, 1, 0x55, (byte)body.Length }.Concat(body).ToArray();
+                for (int i = 4, k = seedAck[3] | (seedAck[4] << 8); i < packets.Length; i++)
+                    if (i != 5)
+                        packets[i] ^= XorKey.Table[k++ % XorKey.Length];
+                stream.Write(packets, 0, packets.Length);
+
+                Assert.True(Received.TryTake(out var got, 5000));
+                Assert.Equal("after", got.ReadString(20));
+            }
             listener.Stop();
         }
     }
