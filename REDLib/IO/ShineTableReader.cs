@@ -99,11 +99,14 @@ namespace REDLib.IO
             if (text.Length == 0 || text == "-")
                 return System.Convert.ChangeType(0, type);
             if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-                return System.Convert.ChangeType(long.Parse(text.Substring(2), NumberStyles.HexNumber), type);
+                return ChangeType(long.Parse(text.Substring(2), NumberStyles.HexNumber), type);
             if (type == typeof(float))
                 return float.Parse(text, CultureInfo.InvariantCulture);
-            return System.Convert.ChangeType(long.Parse(text, CultureInfo.InvariantCulture), type);
+            return ChangeType(long.Parse(text, CultureInfo.InvariantCulture), type);
         }
+
+        /// <summary>A WORD (kept as a short, as the loaders read it) holds 16 bits: one above 32767 keeps its bits.</summary>
+        private static object ChangeType(long value, Type type) => type == typeof(short) ? unchecked((short)value) : System.Convert.ChangeType(value, type);
 
         public void Dispose()
         {

@@ -70,7 +70,7 @@ namespace ZoneServer.Tests.REDLib
                 "#columntype\tINDEX\tBYTE\tWORD\tDWORD",
                 "#columnname\tMapIDClient\tType\tSeconds\tX",
                 "#record\tRou\t1\t-5\t12000\t; trailing comment",
-                "#record\tEldGbl01\t0\t3\t-7",
+                "#record\tEldGbl01\t0\t40000\t-7",
                 "#table\tOther",
                 "#columntype\tSTRING[16]",
                 "#columnname\tName",
@@ -88,6 +88,7 @@ namespace ZoneServer.Tests.REDLib
                     Assert.Equal((short)-5, reader.GetInt16(2));
                     Assert.Equal(12000, reader.GetInt32(3));
                     Assert.True(reader.Read());
+                    Assert.Equal((ushort)40000, (ushort)reader.GetInt16(2));
                     Assert.Equal(-7, reader.GetInt32(3));
                     Assert.False(reader.Read());
                 }
