@@ -41,8 +41,6 @@ namespace REDLib.Networking.Messages.Structures.Trade
     /// <summary>The other trader put an item on their board: the board slot and the item.</summary>
     public class PROTO_NC_TRADE_OPPOSITUPBOARD_CMD : NetworkMessage
     {
-        /// <summary>NC_TRADE_OPPOSITUPBOARD_CMD (19 &lt;&lt; 10 | 16), which the NETCOMMAND enum does not hold.</summary>
-
         public PROTO_NC_TRADE_OPPOSITUPBOARD_CMD() : base(NETCOMMAND.NC_TRADE_OPPOSITUPBOARD_CMD) { }
 
         public PROTO_NC_TRADE_OPPOSITUPBOARD_CMD(byte boardSlot, ItemInstance item) : this()
