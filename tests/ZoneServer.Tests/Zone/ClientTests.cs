@@ -191,6 +191,16 @@ namespace ZoneServer.Tests.Zone
                 // a stat with no points in it is not lowered
                 fighter.Send(NETCOMMAND.NC_CHAR_STAT_DECPOINT_REQ, m => m.Write((byte)1));
                 Assert.Null(fighter.Next(NETCOMMAND.NC_CHAR_STAT_DECPOINTSUC_ACK, 2000));
+
+                // a stat out of range moves no point, and a point that is not there is not spent
+                fighter.Send(NETCOMMAND.NC_CHAR_STAT_DECPOINT_REQ, m => m.Write((byte)7));
+                fighter.Send(NETCOMMAND.NC_CHAR_STAT_INCPOINT_REQ, m => m.Write((byte)7));
+                for (int i = 0; i < 6; i++)
+                    fighter.Send(NETCOMMAND.NC_CHAR_STAT_INCPOINT_REQ, m => m.Write((byte)2));
+                for (int i = 0; i < 5; i++)
+                    Assert.Equal(2, fighter.Expect(NETCOMMAND.NC_CHAR_STAT_INCPOINTSUC_ACK).ReadByte());
+                Assert.Null(fighter.Next(NETCOMMAND.NC_CHAR_STAT_INCPOINTSUC_ACK, 2000));
+                NetworkingTests.WaitFor(() => Convert.ToInt32(ZoneFixture.Query("SELECT nDEX * 10 + nFreeStat FROM tCharacter WHERE sID = 'Fighter'")) == 50);
             }
         }
 

@@ -259,6 +259,7 @@ namespace ZoneServer.Tests.Zone
         {
             using (var fighter = new TestClient())
             using (var rider = new TestClient())
+            using (var archer = new TestClient())
             {
                 fighter.Login("Fighter", 2);
                 fighter.Expect(NETCOMMAND.NC_BAT_LPCHANGE_CMD); // on its map: the world manager's messages reach it
@@ -270,6 +271,12 @@ namespace ZoneServer.Tests.Zone
 
                 LinkSame(rider, "Rider", "RouVal01", 0, 200, 200);
                 rider.Expect(NETCOMMAND.NC_MOVER_RIDE_ON_CMD);
+
+                // a linked mount's cell that holds no mount leaves the rest of the login: the character is online
+                WorldManagerLinks.Send(NETCOMMAND.NC_LOCAL_LINKING_MOUNT_CMD, m => { m.Write("Archer", 20); m.Write((byte)0); });
+                WorldManagerLinks.Handled(fighter, "Fighter");
+                archer.Login("Archer", 3);
+                WorldManagerLinks.Handled(archer, "Archer");
             }
         }
     }

@@ -228,11 +228,9 @@ namespace ZoneServer.Logic
                 if (item != null)
                 {
                     if (item.Item.Class != ItemClass.Mover)
-                    {
                         Log.Warn($"{Character.Name}'s linked mount is not a mount. -> {item.Item.IndxName}");
-                        return;
-                    }
-                    MoverService.Mount(Character, item.Mount, mSlot, true);
+                    else
+                        MoverService.Mount(Character, item.Mount, mSlot, true);
                 }
                 else
                     Log.Warn($"{Character.Name}'s linked mount item does not exist in slot. -> {mSlot}");
@@ -369,6 +367,7 @@ namespace ZoneServer.Logic
 
         internal static void IncreaseFreeStat(Character Character, byte Stat)
         {
+            if (Character.FreeStatPoints < 1) return;
             switch (Stat)
             {
                 case 0:
@@ -386,6 +385,8 @@ namespace ZoneServer.Logic
                 case 4:
                     Character.Stats.FreeSPR++;
                     break;
+                default:
+                    return;
             }
 
             Character.FreeStatPoints--;
@@ -420,6 +421,8 @@ namespace ZoneServer.Logic
                     if (Character.Stats.FreeSPR < 1) return;
                     Character.Stats.FreeSPR--;
                     break;
+                default:
+                    return;
             }
 
             Character.FreeStatPoints++;
