@@ -45,34 +45,37 @@ namespace ZoneServer.Services {
             if (map.Field.Type == FieldMapType.City) {
                 if (map.IndxName == "Job1_Dn01") {
                     LoadScript("Promote/JobChange1", mapInstance);
-                    return;
+                } else {
+                    var kqs =
+                            Program.KingdomQuest
+                                    .Filter(kq => kq.Map?.BaseMap == indxName);
+                    var kingdomQuest = kqs[0];
+                    if (kingdomQuest != null)
+                        LoadScript(kingdomQuest.ScriptName, mapInstance);
                 }
-                var kqs =
-                        Program.KingdomQuest
-                                .Filter(kq => kq.Map?.BaseMap == indxName);
-                var kingdomQuest = kqs[0];
-                if (kingdomQuest == null)
-                    return;
-                LoadScript(kingdomQuest.ScriptName, mapInstance);
             }
 
             if (map.Field.Type == FieldMapType.InstanceDungeon) {
                 FastDictionary<byte, InstanceDungeon> instanceDungeons;
                 InstanceDungeon instanceDungeon;
-                if (!Program.InstanceDungeon.TryGetValue(indxName, out instanceDungeons) ||
-                    !instanceDungeons.TryGetValue(mode, out instanceDungeon))
-                    return;
-                LoadScript(instanceDungeon.ScriptName, mapInstance);
+                if (Program.InstanceDungeon.TryGetValue(indxName, out instanceDungeons) &&
+                    instanceDungeons.TryGetValue(mode, out instanceDungeon))
+                    LoadScript(instanceDungeon.ScriptName, mapInstance);
             }
 
             if (map.Field.Type == FieldMapType.Field) {
                 if (!String.IsNullOrEmpty(map.Field.ScriptName) && map.Field.ScriptName != "-")
                     LoadScript(map.Field.ScriptName, mapInstance);
-                mapInstance.MobRegens = new FastList<MobRegen>(map.MobRegens);
+                mapInstance.MobRegens = new FastList<MobRegen>(map.MobRegens.Select(r => r.Duplicate()));
                 FastList<NPCInstance> NPCInstances;
                 if (Program.NPC.TryGetValue(indxName, out NPCInstances)) {
                     for (var i = 0; i < NPCInstances.Count; i++) {
-                        var NPC = NPCInstances[i];
+                        var template = NPCInstances[i];
+                        var NPC = new NPCInstance(template.Mob) {
+                                Position = new Position(template.Position.X, template.Position.Y, template.Position.D),
+                                Role = template.Role, RoleArg = template.RoleArg, Gate = template.Gate, Quests = template.Quests, Flag = template.Flag
+                        };
+                        NPC.ShopItems.AddRange(template.ShopItems);
                         StatService.Calculate(NPC);
                         NPC.Stats.CurrentHP = NPC.Stats.CurrentMaxHP;
                         NPC.Stats.CurrentSP = NPC.Stats.CurrentMaxSP;

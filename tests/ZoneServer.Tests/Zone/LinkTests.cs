@@ -279,5 +279,20 @@ namespace ZoneServer.Tests.Zone
                 WorldManagerLinks.Handled(archer, "Archer");
             }
         }
+
+        [Fact]
+        public void ASecondInstanceOfAFieldLeavesTheFirstItsNPCs()
+        {
+            using (var fighter = new TestClient())
+            using (var archer = new TestClient())
+            {
+                fighter.Login("Fighter", 2);
+                archer.Login("Archer", 3);
+                LinkSame(fighter, "Fighter", "RouVal01", 0, 180, 205);
+                LinkSame(archer, "Archer", "RouVal01", 9, 180, 205);
+                fighter.Send(NETCOMMAND.NC_ACT_NPCCLICK_CMD, m => m.Write((ushort)6)); // the valley's gate keeper
+                fighter.Expect(NETCOMMAND.NC_MENU_SERVERMENU_REQ);
+            }
+        }
     }
 }

@@ -319,5 +319,17 @@ namespace ZoneServer.Tests.Zone
             LocalHandlers.NC_LOCAL_MAP_DECSUB_CMD(new NetworkMessage(null, message.Command, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(message.GetBody(), 2))));
             Assert.Equal(new[] { 2 }, Program.Field["KQRou"].SubHandles.ToArray());
         }
+
+        [Fact]
+        public void ACityMapsInstanceIsKeptWithOrWithoutItsScript()
+        {
+            Program.KingdomQuest = new FastList<global::REDLib.KQ.KingdomQuest>();
+            Program.MapInfo = new FastConcurrentDictionary<string, Map>();
+            foreach (var name in new[] { "Job1_Dn01", "Town" })
+            {
+                Program.MapInfo[name] = new Map { IndxName = name, Field = new Field { Type = FieldMapType.City } };
+                Assert.Same(MapService.Find(name, 3), MapService.Find(name, 3));
+            }
+        }
     }
 }
