@@ -40,6 +40,9 @@ REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (300, 23, 
 REPLACE INTO tSkill (nCharNo, nSkillNo, nSkillLevel) VALUES (1, 1001, 1), (1, 1002, 1), (2, 1001, 1), (2, 1002, 1);
 
 REPLACE INTO tGuild (nNo, sName, sIntro) VALUES (1, 'Founders', 'The first guild');
+DELETE FROM tGuildMember WHERE nNo = 1;
+DELETE o FROM tItemOptions o JOIN tItem i ON i.nItemKey = o.nItemKey WHERE i.nGuildNo = 1;
+DELETE FROM tItem WHERE nGuildNo = 1;
 REPLACE INTO tGuildMember (nNo, nCharNo, nGrade) VALUES (1, 1, 0), (1, 2, 1);
 
 -- Admin's reward box (13) holds SP potions and Admin has a storage card's charged buff (the account storage opens

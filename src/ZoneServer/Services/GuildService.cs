@@ -217,7 +217,7 @@ namespace ZoneServer.Services
                 character.GuildMember = guild.Members.Filter(m => m.CharNo == character.CharNo)[0];
                 if (character.GuildMember == null)
                 {
-                    character.GuildMember = new GuildMember();
+                    character.GuildMember = new GuildMember { CharNo = character.CharNo, Name = character.Name, Guild = guild };
                     guild.Members.RemoveAll(member => member.CharNo == character.CharNo);
                     guild.Members.Add(character.GuildMember);
                     GuildMembers[character.CharNo] = character.GuildMember;
@@ -231,7 +231,7 @@ namespace ZoneServer.Services
                 character.GuildAcademyMember = acade.GuildAcademy.Members.Filter(m => m.CharNo == character.CharNo)[0];
                 if (character.GuildAcademyMember == null)
                 {
-                    character.GuildAcademyMember = new GuildAcademyMember();
+                    character.GuildAcademyMember = new GuildAcademyMember { CharNo = character.CharNo, Name = character.Name, GuildAcademy = acade.GuildAcademy };
                     acade.GuildAcademy.Members.RemoveAll(member => member.CharNo == character.CharNo);
                     acade.GuildAcademy.Members.Add(character.GuildAcademyMember);
                     GuildAcademyMembers[character.CharNo] = character.GuildAcademyMember;
@@ -314,7 +314,7 @@ namespace ZoneServer.Services
                         while (r.Read())
                         {
                             if (!Program.ItemInfo.TryGetValue(Convert.ToUInt16(r.GetValue(2)), out Item item))
-                                return;
+                                continue;
                             var instance = new ItemInstance(item)
                             {
                                 Key          = Convert.ToInt64(r.GetValue(0)),

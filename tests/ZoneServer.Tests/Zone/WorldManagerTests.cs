@@ -130,8 +130,12 @@ namespace ZoneServer.Tests.Zone
                 change.ReadUInt16();
                 Assert.Equal(1u, change.ReadUInt32());
 
+                // an item that the item table lacks is passed over: the potion after it is stored
+                ZoneFixture.Query("INSERT INTO tItem (nGuildNo, nStorageType, nStorage, nItemID) VALUES (1, 10, 0, 9999), (1, 10, 1, 3)");
                 admin.Send(NETCOMMAND.NC_GUILD_ACADEMY_REWARD_STORAGE_OPEN_REQ);
-                Assert.Equal(0UL, admin.Expect(NETCOMMAND.NC_GUILD_ACADEMY_REWARD_STORAGE_OPEN_ACK).ReadUInt64());
+                var storage = admin.Expect(NETCOMMAND.NC_GUILD_ACADEMY_REWARD_STORAGE_OPEN_ACK);
+                Assert.Equal(0UL, storage.ReadUInt64());
+                Assert.Equal(1, storage.ReadByte());
 
                 admin.Send(NETCOMMAND.NC_ITEM_GUILD_ACADEMY_REWARD_STORAGE_DEPOSIT_REQ, m => m.Write(400L));
                 Assert.Equal(600UL, admin.Expect(NETCOMMAND.NC_CHAR_CENCHANGE_CMD).ReadUInt64());
@@ -156,6 +160,24 @@ namespace ZoneServer.Tests.Zone
                 fighter.Expect(NETCOMMAND.NC_GUILD_ACADEMY_REWARD_STORAGE_WITHDRAW_CMD);
                 Assert.Equal(7, admin.Expect(NETCOMMAND.NC_ITEM_CELLCHANGE_CMD).ReadByte());
                 Assert.Null(fighter.Next(NETCOMMAND.NC_ITEM_CELLCHANGE_CMD, 2000));
+            }
+        }
+
+        [Fact]
+        public void ACharacterThatJoinsALoadedGuildIsOneMemberOfIt()
+        {
+            using (var archer = new TestClient())
+            using (var admin = new TestClient())
+            {
+                admin.Login("Admin", 1);
+                ZoneFixture.Query("INSERT INTO tGuildMember (nNo, nCharNo, nGrade) VALUES (1, 3, 2)");
+                archer.Login("Archer", 3);
+                FromWorldManager(NETCOMMAND.NC_LOCAL_GUILD_MEMBER_CHANGE_CMD, m => m.Write("Archer", 20));
+                admin.Expect(NETCOMMAND.NC_CHAR_SOMEONEGUILDCHANGE_CMD);
+
+                FromWorldManager(NETCOMMAND.NC_LOCAL_GUILD_STORAGE_NOTIFY_DEPOSIT, m => { m.Write(1); m.Write((byte)2); m.Write("Fighter", 20); m.Write(ushort.MaxValue); m.Write((byte)0); m.Write(5L); m.Write(5L); });
+                archer.Expect(NETCOMMAND.NC_GUILD_ACADEMY_REWARD_STORAGE_DEPOSIT_CMD);
+                Assert.Null(archer.Next(NETCOMMAND.NC_GUILD_ACADEMY_REWARD_STORAGE_DEPOSIT_CMD, 2000));
             }
         }
 
