@@ -211,9 +211,10 @@ BEGIN
     SET nRet = IF(ROW_COUNT() > 0, 0, 1);
 END //
 
-CREATE OR REPLACE PROCEDURE usp_Character_setChatColor(IN nCharNo INT, IN nFontColor TINYINT UNSIGNED, IN nBalloonColor TINYINT UNSIGNED)
+CREATE OR REPLACE PROCEDURE usp_Character_setChatColor(IN nCharNo INT, IN nFontColor TINYINT UNSIGNED, IN nBalloonColor TINYINT UNSIGNED, INOUT nRet INT)
 BEGIN
     UPDATE tCharacter c SET c.nChatFontColor = nFontColor, c.nChatBalloonColor = nBalloonColor WHERE c.nCharNo = nCharNo;
+    SET nRet = IF(ROW_COUNT() > 0, 0, 1);
 END //
 
 CREATE OR REPLACE PROCEDURE p_User_MoneyGet(IN nUserNo INT, INOUT nUserMoney BIGINT, INOUT nRet TINYINT)

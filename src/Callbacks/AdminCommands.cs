@@ -144,9 +144,9 @@ namespace ZoneServer.Callbacks
             int Levels = int.Parse(Args[1]);
             int Level  = Character.Level + Levels;
 
-            while (Level > 255)
+            if (Level > 255)
             {
-                Level -= 255;
+                Level = 255;
             }
 
             BattleService.LevelUp(Character, Level, null, true);

@@ -17,7 +17,10 @@ namespace ZoneServer.Services
             var PlayerCharacter = Client.Character;
             var TargetCharacter = PlayerCharacter.VisibleObjects.Find(o => CharacterEngine.ByHandle(o, Target)) as REDLib.GameObjects.Characters.Character;
 
-            if(TargetCharacter.Party.ID != 0)
+            if (TargetCharacter == null)
+                return false;
+
+            if(TargetCharacter.Party != null)
             {
                 new PROTO_NC_PARTY_INVITE_ACK(TargetCharacter.Name, -1).Send(Client);
                 return false;

@@ -1950,16 +1950,14 @@ namespace ZoneServer
                 if (!MapInfo.TryGetValue(Path.GetFileNameWithoutExtension(file), out var map))
                     continue;
 
-                ThreadPool.Instance.QueueWorkItem(() =>
+                // read before the move blocks' work items, which merge these into theirs
+                using (var ms = new MemoryStream(File.ReadAllBytes(file)))
+                using (var br = new BinaryReader(ms))
                 {
-                    using (var ms = new MemoryStream(File.ReadAllBytes(file)))
-                    using (var br = new BinaryReader(ms))
-                    {
-                        var rectWidth = br.ReadInt32();
-                        var rectHeight = br.ReadInt32();
-                        map.BlockInfo.AttackBlockBytes = br.ReadBytes(rectWidth * rectHeight);
-                    }
-                });
+                    var rectWidth = br.ReadInt32();
+                    var rectHeight = br.ReadInt32();
+                    map.BlockInfo.AttackBlockBytes = br.ReadBytes(rectWidth * rectHeight);
+                }
             }
 
             foreach (var file in moveBlockFiles)

@@ -578,7 +578,7 @@ namespace ZoneServer.Services
             Character.Cen = Math.Max(Money, 0);
             SaveMoney(Character);
 
-            new PROTO_NC_CHAR_CENCHANGE_CMD(Money).Send(Character, true);
+            new PROTO_NC_CHAR_CENCHANGE_CMD(Character.Cen).Send(Character, true);
         }
 
         internal static void ChangeFame(Character Character, int Fame)
@@ -683,6 +683,7 @@ namespace ZoneServer.Services
                 stored.AddParameter("nCharNo", character.CharNo);
                 stored.AddParameter("nFontColor", character.ChatFontColor);
                 stored.AddParameter("nBalloonColor", character.ChatBalloonColor);
+                stored.AddOutput<int>("nRet", -1);
                 if (stored.Run().GetOutput<int>("nRet") < 0)
                 {
                     Log.Warn($"Failed to save a character's chat colors. {character.Name}");

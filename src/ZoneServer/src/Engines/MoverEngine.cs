@@ -28,6 +28,7 @@ namespace ZoneServer.Engines
                 if (Mover == null)
                 {
                     Remove(CharacterOnMover);
+                    x--;
                     continue;
                 }
 
