@@ -322,6 +322,12 @@ namespace ZoneServer.Logic
                 Log.Warn(string.Format("'{0}' tried to place an item out of inventory bounds.", Character.Name));
                 return;
             }
+            if ((ToInventory.Type == InventoryType.Storage || FromInventory.Type == InventoryType.Storage) && !Character.IsStorageOpen ||
+                (ToInventory.Type == InventoryType.GuildStorage || FromInventory.Type == InventoryType.GuildStorage) && !Character.IsGuildStorageOpen ||
+                (ToInventory.Type == InventoryType.Storage || ToInventory.Type == InventoryType.GuildStorage) && (FromItem.Item.Binding.NoStorage || FromItem.Item.Binding.PutOnBelonged == 1))
+            {
+                return;
+            }
             if (ToItem != null)
             {
                 if (FromItem.Item.ID == ToItem.Item.ID && ToItem.Lot < ToItem.Item.MaxLot)
@@ -331,10 +337,12 @@ namespace ZoneServer.Logic
                     {
                         ToItem.Lot += Lot;
                         FromItem.Lot -= Lot;
-                        ThreadPool.Instance.QueueWorkItem(() => ItemService.Save(FromItem));
+                        ItemInstance Rest = FromItem.Lot > 0 ? FromItem : null;
+                        if (Rest == null) FromInventory.RemoveItem(FromItem);
+                        ThreadPool.Instance.QueueWorkItem(() => { if (Rest != null) ItemService.Save(FromItem); else ItemService.Delete(FromItem); });
                         ThreadPool.Instance.QueueWorkItem(() => ItemService.Save(ToItem));
                         new PROTO_NC_ITEM_CELLCHANGE_CMD(ToCell, ToState, ToCell, ToState, ToItem).Send(Character);
-                        new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, FromItem).Send(Character);                        
+                        new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, Rest).Send(Character);                        
                         if (Character.IsGuildStorageOpen)
                         {
                             if (FromState == ItemState.GuildStorage || ToState == ItemState.GuildStorage)
@@ -346,11 +354,11 @@ namespace ZoneServer.Logic
                                         if (guildMember.Character.IsGuildStorageOpen)
                                         {
                                             new PROTO_NC_ITEM_CELLCHANGE_CMD(ToCell, ToState, ToCell, ToState, ToItem).Send(guildMember.Character);
-                                            new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, FromItem).Send(guildMember.Character);
+                                            new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, Rest).Send(guildMember.Character);
                                         }
                                     });
                                     new PROTO_NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(Character.GuildNo, ToCell, ToState, ToCell, ToState, ToItem).Broadcast(ZoneService.OtherZones);
-                                    new PROTO_NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(Character.GuildNo, FromCell, FromState, FromCell, FromState, FromItem).Broadcast(ZoneService.OtherZones);
+                                    new PROTO_NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(Character.GuildNo, FromCell, FromState, FromCell, FromState, Rest).Broadcast(ZoneService.OtherZones);
                                 }
                                 else if (FromState == ItemState.GuildStorage)
                                 {
@@ -358,12 +366,12 @@ namespace ZoneServer.Logic
                                     {
                                         if (guildMember.Character.IsGuildStorageOpen)
                                         {
-                                            new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, FromItem).Send(guildMember.Character);
+                                            new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, Rest).Send(guildMember.Character);
                                         }
                                         new PROTO_NC_GUILD_ACADEMY_REWARD_STORAGE_WITHDRAW_CMD(1, Character.Name, FromItem.Item.ID, FromCell, Lot, Character.Guild.Money).Send(guildMember.Character);
                                     });
                                     new PROTO_NC_LOCAL_GUILD_STORAGE_NOTIFY_WITHDRAW(Character.GuildNo, 1, Character.Name, FromItem.Item.ID, FromCell, Lot, Character.Guild.Money).Broadcast(ZoneService.OtherZones);
-                                    new PROTO_NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(Character.GuildNo, FromCell, FromState, FromCell, FromState, null).Broadcast(ZoneService.OtherZones);
+                                    new PROTO_NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(Character.GuildNo, FromCell, FromState, FromCell, FromState, Rest).Broadcast(ZoneService.OtherZones);
                                 }
                                 else if (ToState == ItemState.GuildStorage)
                                 {
@@ -429,9 +437,9 @@ namespace ZoneServer.Logic
                                         {
                                             new PROTO_NC_ITEM_CELLCHANGE_CMD(ToCell, ToState, ToCell, ToState, ToItem).Send(guildMember.Character);
                                         }
-                                        new PROTO_NC_GUILD_ACADEMY_REWARD_STORAGE_DEPOSIT_CMD(1, Character.Name, FromItem.Item.ID, FromCell, Lot, Character.Guild.Money).Send(guildMember.Character);
+                                        new PROTO_NC_GUILD_ACADEMY_REWARD_STORAGE_DEPOSIT_CMD(1, Character.Name, FromItem.Item.ID, FromCell, QuantityToAdd, Character.Guild.Money).Send(guildMember.Character);
                                     });
-                                    new PROTO_NC_LOCAL_GUILD_STORAGE_NOTIFY_DEPOSIT(Character.GuildNo, 1, Character.Name, FromItem.Item.ID, FromCell, Lot, Character.Guild.Money).Broadcast(ZoneService.OtherZones);
+                                    new PROTO_NC_LOCAL_GUILD_STORAGE_NOTIFY_DEPOSIT(Character.GuildNo, 1, Character.Name, FromItem.Item.ID, FromCell, QuantityToAdd, Character.Guild.Money).Broadcast(ZoneService.OtherZones);
                                     new PROTO_NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(Character.GuildNo, ToCell, ToState, ToCell, ToState, ToItem).Broadcast(ZoneService.OtherZones);
                                 }
                             }
@@ -502,6 +510,8 @@ namespace ZoneServer.Logic
                 return;
             }
             FromItem.Lot -= Lot;
+            ItemInstance Left = FromItem.Lot > 0 ? FromItem : null;
+            if (Left == null) FromInventory.RemoveItem(FromItem);
             ItemInstance Item = FromItem.Duplicate();
             Item.Key = 0;
             Item.Lot = Lot;
@@ -509,10 +519,10 @@ namespace ZoneServer.Logic
             Item.InventoryNo = ToCell;
             Item.Owner = Character;
             ToInventory.Items.Add(Item);
-            ThreadPool.Instance.QueueWorkItem(() => ItemService.Save(FromItem));
+            ThreadPool.Instance.QueueWorkItem(() => { if (Left != null) ItemService.Save(FromItem); else ItemService.Delete(FromItem); });
             ThreadPool.Instance.QueueWorkItem(() => ItemService.Save(Item));
             new PROTO_NC_ITEM_CELLCHANGE_CMD(ToCell, ToState, ToCell, ToState, Item).Send(Character);
-            new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, FromItem).Send(Character);
+            new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, Left).Send(Character);
             if (Character.IsGuildStorageOpen)
             {
                 if (FromState == ItemState.GuildStorage || ToState == ItemState.GuildStorage)
@@ -524,11 +534,11 @@ namespace ZoneServer.Logic
                             if (guildMember.Character.IsGuildStorageOpen)
                             {
                                 new PROTO_NC_ITEM_CELLCHANGE_CMD(ToCell, ToState, ToCell, ToState, Item).Send(guildMember.Character);
-                                new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, FromItem).Send(guildMember.Character);
+                                new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, Left).Send(guildMember.Character);
                             }
                         });
                         new PROTO_NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(Character.GuildNo, ToCell, ToState, ToCell, ToState, Item).Broadcast(ZoneService.OtherZones);
-                        new PROTO_NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(Character.GuildNo, FromCell, FromState, FromCell, FromState, FromItem).Broadcast(ZoneService.OtherZones);
+                        new PROTO_NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(Character.GuildNo, FromCell, FromState, FromCell, FromState, Left).Broadcast(ZoneService.OtherZones);
                     }
                     else if (FromState == ItemState.GuildStorage)
                     {
@@ -536,12 +546,12 @@ namespace ZoneServer.Logic
                         {
                             if (guildMember.Character.IsGuildStorageOpen)
                             {
-                                new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, FromItem).Send(guildMember.Character);
+                                new PROTO_NC_ITEM_CELLCHANGE_CMD(FromCell, FromState, FromCell, FromState, Left).Send(guildMember.Character);
                             }
                             new PROTO_NC_GUILD_ACADEMY_REWARD_STORAGE_WITHDRAW_CMD(1, Character.Name, FromItem.Item.ID, FromCell, Lot, Character.Guild.Money).Send(guildMember.Character);
                         });
                         new PROTO_NC_LOCAL_GUILD_STORAGE_NOTIFY_WITHDRAW(Character.GuildNo, 1, Character.Name, FromItem.Item.ID, FromCell, Lot, Character.Guild.Money).Broadcast(ZoneService.OtherZones);
-                        new PROTO_NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(Character.GuildNo, FromCell, FromState, FromCell, FromState, FromItem).Broadcast(ZoneService.OtherZones);
+                        new PROTO_NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD(Character.GuildNo, FromCell, FromState, FromCell, FromState, Left).Broadcast(ZoneService.OtherZones);
                     }
                     else if (ToState == ItemState.GuildStorage)
                     {

@@ -76,6 +76,29 @@ namespace ZoneServer.Tests.Zone
         }
 
         [Fact]
+        public void AWholeStackSplitLeavesItsCellEmptyAndASplitIntoAClosedStorageIsRefused()
+        {
+            using (var admin = new TestClient())
+            {
+                admin.Login("Admin", 1);
+                admin.Send(NETCOMMAND.NC_ITEM_SPLIT_REQ, m => { m.Write((byte)0); m.Write(Bag); m.Write((byte)4); m.Write(Storage); m.Write(1); });
+                Assert.Null(admin.Next(NETCOMMAND.NC_ITEM_SPLIT_ACK, 1000));
+
+                // all 3 HP stones into a free cell, then 4 HP potions split off and all 4 put back onto their stack
+                Split(admin, 2, 6, 3);
+                Assert.Equal((6, 5, 3), CellChange(admin));
+                Assert.Equal((2, ushort.MaxValue, 0), CellChange(admin));
+                Split(admin, 0, 7, 4);
+                Assert.Equal((7, 3, 4), CellChange(admin));
+                Assert.Equal((0, 3, 6), CellChange(admin));
+                Split(admin, 7, 0, 4);
+                Assert.Equal((0, 3, 10), CellChange(admin));
+                Assert.Equal((7, ushort.MaxValue, 0), CellChange(admin));
+                NetworkingTests.WaitFor(() => Bagged(1) == "0:3x10,1:4x5,6:5x3");
+            }
+        }
+
+        [Fact]
         public void ADroppedItemIsSeenAndLoggedAndPickedUpAgainButAnItemThatIsNotThereIsNot()
         {
             using (var other = new TestClient())
