@@ -599,15 +599,6 @@ namespace ZoneServer.Logic
                 }
             }
             ItemState FromState = FromItem.GetState();
-            ItemInstance ToItem = EquipBag.GetItem(ToCell);
-            if (ToItem != null) //There's item at that destination
-            {
-                ToItem.InventoryNo = FromCell;
-                ToItem.Inventory = ItemBag;
-                EquipBag.RemoveItem(ToItem);
-                ItemBag.Items.Add(ToItem); //Swap
-                ThreadPool.Instance.QueueWorkItem(() => ItemService.Save(ToItem));
-            }
             ItemInstance Companion = EquipBag.GetItem((byte)ItemSlot.Head);
             ItemInstance Overall = EquipBag.GetItem((byte)ItemSlot.Top);
             ItemInstance Gloves = EquipBag.GetItem((byte)ItemSlot.Wrist);
@@ -699,6 +690,15 @@ namespace ZoneServer.Logic
                     Unequip(Character, HelmetHiding.InventoryNo, ToCell_);
                 }
             }
+            ItemInstance ToItem = EquipBag.GetItem(ToCell);
+            if (ToItem != null) //There's item at that destination
+            {
+                ToItem.InventoryNo = FromCell;
+                ToItem.Inventory = ItemBag;
+                EquipBag.RemoveItem(ToItem);
+                ItemBag.Items.Add(ToItem); //Swap
+                ThreadPool.Instance.QueueWorkItem(() => ItemService.Save(ToItem));
+            }
             FromItem.InventoryNo = ToCell;
             FromItem.Inventory = EquipBag;
             ItemBag.RemoveItem(FromItem);
@@ -769,13 +769,13 @@ namespace ZoneServer.Logic
 
         internal static void Pick(Character Character, ushort Handle)
         {
-            DropItem Item = (DropItem)MapService.FindObject(Character.Position.Map, Handle);
+            DropItem Item = MapService.FindObject(Character.Position.Map, Handle) as DropItem;
             if (Item == null)
             {
                 return;
             }
             int Lot = Item.ItemInstance.Lot;
-            ItemInstance ItemToStack = Character.GetInventory(InventoryType.ItemBag).Items.Find(e => e.Item.ID == Item.ItemInstance.Item.ID && e.Lot <= e.Item.MaxLot);
+            ItemInstance ItemToStack = Character.GetInventory(InventoryType.ItemBag).Items.Find(e => e.Item.ID == Item.ItemInstance.Item.ID && e.Lot < e.Item.MaxLot);
             if(Vector2.Distance((Vector2)Item.Position, (Vector2)Character.Position) > 75)
             {
                 new PROTO_NC_ITEM_PICK_ACK(Item, Lot, (ushort)836).Send(Character);
@@ -1119,7 +1119,11 @@ namespace ZoneServer.Logic
             {
                 return;
             }
-            ItemInstance pendingReroll = character.GetInventory(InventoryType.ItemBag).GetItem(character.PendingReroll.InventoryNo);
+            ItemInstance pendingReroll = character.GetInventory(InventoryType.ItemBag).Items.Find(i => i.Key == character.PendingReroll.Key);
+            if (pendingReroll == null)
+            {
+                return;
+            }
             pendingReroll.Stats = character.PendingReroll.Stats;
             character.PendingReroll = null;
             ItemService.Save(pendingReroll);

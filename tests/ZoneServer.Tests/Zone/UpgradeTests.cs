@@ -71,6 +71,9 @@ namespace ZoneServer.Tests.Zone
                 NetworkingTests.WaitFor(() => Option(515, 22) == 1 && Option(507, 20) == 2);
                 Assert.Equal(0, Option(515, 1));
 
+                // moved to cell 20 before the accept, it keeps the options rolled for it
+                smith.Send(NETCOMMAND.NC_ITEM_RELOC_REQ, m => { m.Write((byte)15); m.Write(Bag); m.Write((byte)20); m.Write(Bag); });
+                smith.Expect(NETCOMMAND.NC_ITEM_RELOC_ACK);
                 smith.Send(NETCOMMAND.NC_ITEM_RANDOMOPTION_CHANGE_ACCEPT_REQ);
                 Assert.Equal(12872, smith.Expect(NETCOMMAND.NC_ITEM_RANDOMOPTION_CHANGE_ACCEPT_ACK).ReadUInt16());
                 // ClaymoreOption rolls both of its options, STR and DEX, from 1 to 5
