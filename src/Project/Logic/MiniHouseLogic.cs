@@ -66,8 +66,9 @@ namespace ZoneServer.Logic
             Inventory inv = character.GetInventory(InventoryType.MiniHouse);
             if (!inv.TryGetItem(0, out ItemInstance activeMiniHouse) || !inv.TryGetItem(slot, out ItemInstance newActive)) return;
 
-            character.MiniHouse = new MiniHouseInstance(Program.MiniHouse.Values.FirstOrDefault(mh => mh.Item.ID == newActive.Item.ID));
-            if (character.MiniHouse.MiniHouse == null) return;
+            var miniHouse = Program.MiniHouse.Values.FirstOrDefault(mh => mh.Item.ID == newActive.Item.ID);
+            if (miniHouse == null) return;
+            character.MiniHouse = new MiniHouseInstance(miniHouse);
 
             newActive.InventoryNo = 0;
             activeMiniHouse.InventoryNo = slot;
@@ -120,7 +121,7 @@ namespace ZoneServer.Logic
 
         internal static void EnterBooth(Character character, ushort handle)
         {
-            Character tgt = (Character)MapService.FindObject(character.Position.Map, handle);
+            Character tgt = MapService.FindObject(character.Position.Map, handle) as Character;
             if (tgt?.Booth == null) return;
 
             if (tgt.Booth.Type == BoothType.SearchBuy)
@@ -145,7 +146,7 @@ namespace ZoneServer.Logic
 
         internal static void Refresh(Character character, ushort handle)
         {
-            Character tgt = (Character)MapService.FindObject(character.Position.Map, handle);
+            Character tgt = MapService.FindObject(character.Position.Map, handle) as Character;
             if (tgt?.Booth == null) return;
 
             if (tgt.Booth.Type == BoothType.SearchBuy)
@@ -170,12 +171,12 @@ namespace ZoneServer.Logic
 
         internal static void BoothTrade(Character character, ushort handle, byte slot, ushort lot)
         {
-            Character tgt = (Character)MapService.FindObject(character.Position.Map, handle);
+            Character tgt = MapService.FindObject(character.Position.Map, handle) as Character;
 
             BoothItem item = tgt?.Booth?.Items.First(i => i.BoothSlot == slot);
             ItemInstance sellItem = character.GetInventory(InventoryType.Sell).GetItem(slot);
 
-            if (item == null && (tgt == null || tgt.Booth?.Type != BoothType.SearchSell || sellItem == null)) return;
+            if ((item == null || tgt.Booth.Type != BoothType.SearchBuy) && (tgt?.Booth?.Type != BoothType.SearchSell || sellItem == null)) return;
 
             if (item != null && tgt.Booth.Type == BoothType.SearchBuy)
             {
@@ -266,6 +267,12 @@ namespace ZoneServer.Logic
                     new PROTO_NC_ITEM_CELLCHANGE_CMD(sellItem.InventoryNo, sellItem.GetState(), sellItem.InventoryNo, sellItem.GetState(), null).Send(character);
                 }
                 else new PROTO_NC_ITEM_CELLCHANGE_CMD(sellItem.InventoryNo, sellItem.GetState(), sellItem.InventoryNo, sellItem.GetState(), sellItem).Send(character);
+                if (give != sellItem)
+                {
+                    give.Key = 0;
+                    if (sellItem.Lot > 0) ItemService.Save(sellItem);
+                    else ItemService.Delete(sellItem);
+                }
 
                 CharacterService.ChangeCen(character, character.Cen + cost);
                 CharacterService.ChangeCen(tgt, tgt.Cen - cost);
