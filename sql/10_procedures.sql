@@ -160,6 +160,11 @@ BEGIN
     SET nRet = 0;
 END //
 
+CREATE OR REPLACE PROCEDURE usp_Gamble_addCoin(IN nCharNo INT, IN nCoin BIGINT)
+BEGIN
+    INSERT INTO tGambleCoin (nCharNo, dDate, nCoin) VALUES (nCharNo, NOW(), nCoin);
+END //
+
 CREATE OR REPLACE PROCEDURE p_Skill_GetAll(IN nCharNo INT)
 BEGIN
     SELECT s.nSkillNo, s.nSkillLevel, s.nSkillEXP, s.nSkillWriteTime, s.nSkillCoolTime, s.nSkillPowerDemage,

@@ -158,6 +158,10 @@ namespace ZoneServer.Controllers
             {
                 CharacterService.ChangeFame(Character, Character.Fame - Fame);
             }
+            if (GBCoin > 0)
+            {
+                CharacterService.ChangeGambleCoin(Character, Character.GambleCoin - GBCoin);
+            }
 
             foreach (ItemInstance TItem in Items)
             {
@@ -273,6 +277,10 @@ namespace ZoneServer.Controllers
             if (Fame > 0)
             {
                 CharacterService.ChangeFame(Character, Character.Fame - Fame);
+            }
+            if (GBCoin > 0)
+            {
+                CharacterService.ChangeGambleCoin(Character, Character.GambleCoin - GBCoin);
             }
 
             foreach (ItemInstance TItem in Items)

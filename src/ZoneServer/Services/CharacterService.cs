@@ -590,6 +590,19 @@ namespace ZoneServer.Services
             new PROTO_NC_CHAR_FAMECHANGE_CMD(Fame).Send(Character, true);
         }
 
+        internal static void ChangeGambleCoin(Character Character, long Coin)
+        {
+            using (var stored = new StoredProcedure("usp_Gamble_addCoin", Program.ServerInstance.ODBCConnection))
+            {
+                stored.AddParameter("nCharNo", Character.CharNo);
+                stored.AddParameter("nCoin", Coin - Character.GambleCoin);
+                stored.Run();
+            }
+            Character.GambleCoin = Coin;
+
+            new REDLib.Networking.Messages.Structures.Gamble.PROTO_NC_GAMBLE_EXCHANGECOIN_CHANGE_CMD(Coin).Send(Character);
+        }
+
         internal static void ChangeHP(Character Character, int HP)
         {
             Character.Stats.CurrentHP = Math.Max(HP, Character.Stats.CurrentMinHP);

@@ -94,6 +94,29 @@ namespace ZoneServer.Tests.Zone
         }
 
         [Fact]
+        public void AnItemWithAGambleCoinPriceCostsItsCoinsBoughtAndBoughtBack()
+        {
+            ZoneFixture.Query("UPDATE tCharacter SET nMoney = 1000 WHERE nCharNo = 50");
+            ZoneFixture.Query("DELETE FROM tGambleCoin WHERE nCharNo = 50");
+            ZoneFixture.Query("INSERT INTO tGambleCoin (nCharNo, dDate, nCoin) VALUES (50, NOW(), 12)");
+            using (var shopper = OpenShop())
+            {
+                Buy(shopper, RedGem, 1); // 200 cen and 5 coins
+                Assert.Equal(800, Cen(shopper));
+                shopper.Expect(NETCOMMAND.NC_ITEM_BUY_ACK);
+                Sell(shopper, 0, 1);
+                Assert.Equal(850, Cen(shopper));
+                shopper.Send(NETCOMMAND.NC_ITEM_REPURCHASE_REQ, m => m.Write((ushort)0)); // 50 cen and 5 coins
+                Assert.Equal(800, Cen(shopper));
+                shopper.Expect(NETCOMMAND.NC_ITEM_REPURCHASE_ACK);
+
+                Buy(shopper, RedGem, 1); // 2 coins left
+                Assert.Null(shopper.Next(NETCOMMAND.NC_ITEM_BUY_ACK, 2000));
+                NetworkingTests.WaitFor(() => Convert.ToInt32(ZoneFixture.Query("SELECT SUM(nCoin) FROM tGambleCoin WHERE nCharNo = 50")) == 2);
+            }
+        }
+
+        [Fact]
         public void GateAsksAndTheYesMovesToTheFieldTheNoStaysAndOthersLevelsAreTold()
         {
             using (var other = new TestClient())
