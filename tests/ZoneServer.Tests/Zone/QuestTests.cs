@@ -157,6 +157,44 @@ namespace ZoneServer.Tests.Zone
         }
 
         [Fact]
+        public void AScriptJumpsToTheRowAfterItsLabel()
+        {
+            using (var quester = new TestClient())
+            {
+                quester.Login("Quester", 1);
+                Accept(quester, 3, 7);
+            }
+        }
+
+        [Fact]
+        public void AQuestWhoseItemsAreGoneStillEndsAndADoneQuestIsNotGivenUp()
+        {
+            using (var quester = new TestClient())
+            {
+                quester.Login("Quester", 1);
+                Accept(quester, 2, 4);
+                NetworkingTests.WaitFor(() => Status(2) == (int)QuestStatus.SUCCESSED);
+                // the 5 HP potions of bag cell 1 onto the ground
+                quester.Send(NETCOMMAND.NC_ITEM_DROP_REQ, m => { m.Write((byte)1); m.Write((byte)(9 << 2)); m.Write(5); m.Write(300); m.Write(320); });
+                quester.Expect(NETCOMMAND.NC_MENU_SERVERMENU_REQ);
+                quester.Send(NETCOMMAND.NC_MENU_SERVERMENU_ACK, m => m.Write((byte)0));
+                quester.Expect(NETCOMMAND.NC_ITEM_CELLCHANGE_CMD);
+
+                Send(quester, NETCOMMAND.NC_QUEST_START_REQ, 2);
+                Assert.Equal((Caption, 6), Step(quester));
+                Answer(quester, 2, 1, 60);
+                Assert.Equal((Finish, 2), Step(quester));
+                NetworkingTests.WaitFor(() => Status(2) == (int)QuestStatus.DONE);
+
+                Send(quester, NETCOMMAND.NC_QUEST_GIVE_UP_REQ, 2);
+                var refused = quester.Expect(NETCOMMAND.NC_QUEST_GIVE_UP_ACK);
+                refused.ReadUInt16();
+                Assert.Equal(2885, refused.ReadUInt16());
+                Assert.Equal((int)QuestStatus.DONE, Status(2));
+            }
+        }
+
+        [Fact]
         public void MobKillsALevelUpAndTheAdminCommandGiveTitlesShownAtTheNextLogin()
         {
             using (var quester = new TestClient())

@@ -218,6 +218,8 @@ namespace ZoneServer.Services
                             ushort itemID = quest.ScriptParser.GetUInt16(1);
                             ItemInstance itm = me.GetInventory(InventoryType.Quest)
                                 .Items.First(i => i.Item.ID == itemID);
+                            if (itm == null)
+                                continue;
 
                             int lot = -1;
                             if (quest.ScriptParser.GetString(2) != "ALL")
@@ -419,7 +421,7 @@ namespace ZoneServer.Services
                     double chance = action.ThenPercent / 10000.0;
                     if (character.Stats.DropRate > 1.0)
                     {
-                        chance *= (character.Stats.DropRate - 1);
+                        chance *= character.Stats.DropRate;
                     }
                     if (Mathd.Odds(chance))
                     {
@@ -433,7 +435,7 @@ namespace ZoneServer.Services
                             if (!Program.ItemInfo.TryGetValue((ushort)action.ThenTarget, out Item info))
                                 continue;
 
-                            byte lot = (byte)Mathd.Rnd.Next(action.ThenMinCount, action.ThenMaxCount);
+                            byte lot = (byte)Mathd.Rnd.Next(action.ThenMinCount, action.ThenMaxCount + 1);
                             ItemInstance itm = ItemService.Instantiate(info, false, false, null);
                             itm.Owner = mob;
                             itm.Lot = lot;
@@ -510,11 +512,10 @@ namespace ZoneServer.Services
                         while (quest.ScriptParser.Read() != QuestScriptCommand.NONE && quest.ScriptParser.GetString(0) != $":{jumpPoint}")
                         {
                             //Read until :<jumpPoint>
-                            quest.ScriptParser.Read();
                         }
 
-                        //return true when no rows are left
-                        return quest.ScriptParser.Read() == QuestScriptCommand.NONE;
+                        //the caller reads on from the label (or finds no rows left)
+                        return true;
                     }
             }
 
@@ -709,7 +710,7 @@ namespace ZoneServer.Services
 
         internal static void Abort(Character character, ushort questID)
         {
-            QuestInstance quest = character.Quests.First(q => q.Quest.ID == questID);
+            QuestInstance quest = character.Quests.First(q => q.Quest.ID == questID && q.Status != QuestStatus.DONE);
 
             if (quest == null)
             {
