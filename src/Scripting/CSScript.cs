@@ -103,6 +103,7 @@ namespace ZoneServer.Scripting
             if (PlayerEliminatePlayer.IsDead)
             {
                 Log.Warn($"{PlayerEliminatePlayer.Handle} -> is dead");
+                IsPlayerEliminateSet = false;
                 Host.Call(OnPlayerEliminate);
             }
         }
@@ -112,6 +113,7 @@ namespace ZoneServer.Scripting
             if (now > TimeOutExpireTime)
             {
                 Log.Warn($"Timer expired");
+                IsTimeOutSet = false;
                 Host.Call(OnTimeOut);
             }
         }
@@ -124,7 +126,9 @@ namespace ZoneServer.Scripting
                 if (objs[i].IsDead)
                 {
                     Log.Warn($"{objs[i].Mob.IndxName} -> is dead");
+                    IsDeadIndexSet = false;
                     Host.Call(OnDeadIndex);
+                    return;
                 }
             }
         }

@@ -179,13 +179,14 @@ function State() return Turns, Entered, LoggedIn end");
         }
 
         [Fact]
-        public void InterruptsRunWhileTheLoopIsPausedUntilCleared()
+        public void InterruptsRunOnceWhileTheLoopIsPaused()
         {
             var map = NewMap();
             var script = new InterruptScript();
             script.Host = new CSScriptFile(Path.Combine(Path.GetTempPath(), "none.cs")) { Map = map, Script = script };
             var slime = AddMob(map, "Slime", 7);
             script.Objects.Add(slime);
+            script.Objects.Add(AddMob(map, "Slime", 8));
 
             script.TimeLimit(0);
             script.InterruptSet(InterruptType.TimeOut, true, "OnTimeOut");
@@ -195,15 +196,16 @@ function State() return Turns, Entered, LoggedIn end");
             script.PauseLoop();
             long now = Time.Milliseconds() + 1;
             script.Main(now);
-            slime.IsDead = true;
+            script.Objects.ForEach(o => o.IsDead = true);
             script.Main(now);
-            // the loop stayed paused; a low HP fires once, the others on each turn until cleared
-            Assert.Equal(new[] { 0, 2, 1, 1, 1 }, new[] { script.Turns, script.TimeOuts, script.HPLows, script.Deaths, script.Eliminations });
+            script.Main(now);
+            // the loop stayed paused; each interrupt fires once, for however many of its mobs are dead
+            Assert.Equal(new[] { 0, 1, 1, 1, 1 }, new[] { script.Turns, script.TimeOuts, script.HPLows, script.Deaths, script.Eliminations });
 
             script.ResumeLoop();
             script.InterruptClear();
             script.Main(now);
-            Assert.Equal(new[] { 1, 2, 1, 1, 1 }, new[] { script.Turns, script.TimeOuts, script.HPLows, script.Deaths, script.Eliminations });
+            Assert.Equal(new[] { 1, 1, 1, 1, 1 }, new[] { script.Turns, script.TimeOuts, script.HPLows, script.Deaths, script.Eliminations });
         }
     }
 }
