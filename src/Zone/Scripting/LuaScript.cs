@@ -379,7 +379,7 @@ namespace ZoneServer.Scripting
             if (player == null || player.Type != GameObjectType.Character)
                 return;
 
-            new PROTO_NC_KQ_SCORE_INFO_CMD(teamScores).Broadcast(Map);
+            new PROTO_NC_KQ_SCORE_INFO_CMD(teamScores).Send(player as Character);
         }
 
         public void cScoreInfo_AllInMap(object map, int teamCount, params int[] teamScores)

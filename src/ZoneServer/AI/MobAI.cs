@@ -502,7 +502,7 @@ namespace ZoneServer.AI
 
             if(killer.Stats.DropRate > 1)
             {
-                DropService.Refresh(Mob, killer.Stats.DropRate - 1);
+                DropService.Refresh(Mob, killer.Stats.DropRate);
             }
 
             for(int i = Mob.ItemsToDrop.GetUpperBound(); i >= 0; i--)

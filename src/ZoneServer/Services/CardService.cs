@@ -95,15 +95,15 @@ namespace ZoneServer.Services {
         }
 
         internal static void GetReward(Character character, ushort rewardID, ushort itemID) {
+            if (!Program.ItemInfo.TryGetValue(itemID, out Item item)
+                || !Program.CollectCardReward.TryGetValue(rewardID, out CardReward reward)) return;
+
             using (var sp = new StoredProcedure("usp_Collection_setReward", Program.ServerInstance.ODBCConnection)) {
                 sp.AddParameter("nCharNo", character.CharNo);
                 sp.AddParameter("nReward", (int) rewardID);
                 sp.AddOutput<int>("nRet");
                 sp.Run();
             }
-
-            if (!Program.ItemInfo.TryGetValue(itemID, out Item item)
-                || !Program.CollectCardReward.TryGetValue(rewardID, out CardReward reward)) return;
 
             character.Rewards.Add(reward);
             ItemService.Give(ItemService.Instantiate(item), reward.RewardLot, character, InventoryType.Card);
