@@ -418,7 +418,7 @@ namespace ZoneServer.Services
                 {
                     var action = actions[aID];
 
-                    double chance = action.ThenPercent / 10000.0;
+                    double chance = action.ThenPercent / 100.0;
                     if (character.Stats.DropRate > 1.0)
                     {
                         chance *= character.Stats.DropRate;
