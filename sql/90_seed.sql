@@ -36,8 +36,10 @@ DELETE FROM tItem WHERE nCharNo = 30;
 REPLACE INTO tItem (nItemKey, nCharNo, nUserNo, nGuildNo, nStorageType, nStorage, nItemID) VALUES
     (300, 30, 1, NULL, 12, 0, 80), (301, 30, 1, NULL, 12, 1, 31000);
 REPLACE INTO tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (300, 23, 1);
--- Admin and Fighter know the attack skill Power Strike (1001) and the field skill Ground Slam (1002).
+-- Admin and Fighter know the attack skill Power Strike (1001) and the field skill Ground Slam (1002); Admin the
+-- two-hit Double Strike (1005), Fighter its one production skill, Potion Production (1003).
 REPLACE INTO tSkill (nCharNo, nSkillNo, nSkillLevel) VALUES (1, 1001, 1), (1, 1002, 1), (2, 1001, 1), (2, 1002, 1);
+REPLACE INTO tSkill (nCharNo, nSkillNo, nSkillLevel) VALUES (1, 1005, 1), (2, 1003, 1);
 
 REPLACE INTO tGuild (nNo, sName, sIntro) VALUES (1, 'Founders', 'The first guild');
 REPLACE INTO tGuildMember (nNo, nCharNo, nGrade) VALUES (1, 1, 0), (1, 2, 1);

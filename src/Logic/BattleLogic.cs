@@ -159,7 +159,8 @@ namespace ZoneServer.Logic
                             character.CancelledGather = false;
                             new PROTO_NC_ACT_GATHERSTART_ACK(newGatherTime, objHandle, (ushort)canGather).Send(character);
                             new PROTO_NC_ACT_SOMEONEGATHERSTART_CMD(character.Handle, objHandle, newGatherTime).Broadcast(character, character.Client);
-                            REDLib.DelayedAction.Add(() => CompleteGather(character), character.IsLightningPick ? 3500 : 7000);
+                            int gatherNo = ++character.GatherNo;
+                            REDLib.DelayedAction.Add(() => { if (character.GatherNo == gatherNo) CompleteGather(character); }, character.IsLightningPick ? 3500 : 7000);
                             break;
                         default:
                             new PROTO_NC_ACT_GATHERSTART_ACK(ushort.MaxValue, objHandle, (ushort)REDLib.GameObjects.GatherType.NoGatherable).Send(character);

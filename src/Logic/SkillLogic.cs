@@ -26,7 +26,7 @@ namespace ZoneServer.Logic
                 }
 
                 // Check to see if character can enable another production skill
-                if (character.ActiveSkills.Keys.ToFastList().Filter(IsProductionSkill).Count > character.MaxProductSkill)
+                if (character.ActiveSkills.Keys.ToFastList().Filter(IsProductionSkill).Count >= character.MaxProductSkill)
                 {
                     new PROTO_NC_SKILL_PRODUCTFIELD_ACK(skill, (ushort)2836).Send(character);
                     return;

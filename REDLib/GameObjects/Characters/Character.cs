@@ -253,6 +253,8 @@ namespace REDLib.GameObjects.Characters
 
         public MobInstance Gathering { get; set; }
         public bool CancelledGather { get; set; }
+        /// <summary>Counts the gathers started: a delayed completion is for the gather of its number only.</summary>
+        public int GatherNo { get; set; }
         public bool IsLightningPick { get; set; }
 
         /// <summary>The mount to ride again once the link to this zone completes.</summary>

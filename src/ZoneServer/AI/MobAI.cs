@@ -362,7 +362,7 @@ namespace ZoneServer.AI
                     return;
                 }
 
-                var message = Mob.Mob.ChatMessages[Mob.MobState][Mathd.Rnd.Next(Mob.Mob.ChatMessages[Mob.MobState].Count - 1)];
+                var message = Mob.Mob.ChatMessages[Mob.MobState][Mathd.Rnd.Next(Mob.Mob.ChatMessages[Mob.MobState].Count)];
 
                 if (!Mathd.Odds(message.Rate))
                 {
@@ -403,8 +403,11 @@ namespace ZoneServer.AI
 
             var point = Vector2.Point(Mob.Position, (isWalking ? Mob.DetectRange / 2 : Mob.DetectRange) * Mathd.Next(Mathd.Rnd, 0.5, 1), Mathd.Rnd.Next(0, 360));
             
-            while(!Mob.Position.Map.Map.BlockInfo.BlockCheck(point.X, point.Y))
+            for (int tries = 1; !Mob.Position.Map.Map.BlockInfo.BlockCheck(point.X, point.Y); tries++)
             {
+                if (tries >= 10)
+                    return;
+
                 point = Vector2.Point(Mob.Position, (isWalking ? Mob.DetectRange / 2 : Mob.DetectRange) * Mathd.Next(Mathd.Rnd, 0.5, 1), Mathd.Rnd.Next(0, 360));
             }
 

@@ -231,13 +231,14 @@ namespace ZoneServer.Services {
                             }
                         } else {
                             LicenseService.Update(Killer as Character, (MobInstance) Dead);
-                            CharacterTitleService.MobKill(Killer as Character, (MobInstance) Dead);
 
                             GainEXP(Killer as Character, ((MobInstance) Dead).Mob.EXP, Dead);
-
-                            if (Program.MobKillAnnounce.TryGetValue(((MobInstance) Dead).Mob.ID, out ushort noticeID))
-                                new PROTO_NC_LOCAL_MOB_KILL_ANNOUNCE_CMD(noticeID).SendLocal(Program.ServerInstance.WMServer);
                         }
+
+                        CharacterTitleService.MobKill(Killer as Character, (MobInstance) Dead);
+
+                        if (Program.MobKillAnnounce.TryGetValue(((MobInstance) Dead).Mob.ID, out ushort noticeID))
+                            new PROTO_NC_LOCAL_MOB_KILL_ANNOUNCE_CMD(noticeID).SendLocal(Program.ServerInstance.WMServer);
                     }
 
                     break;
@@ -279,7 +280,7 @@ namespace ZoneServer.Services {
             Character.Stats.CurrentEXP += EXP;
             new PROTO_NC_BAT_EXPGAIN_CMD((int) EXP, Killed).Send(Character);
 
-            if (Character.Stats.CurrentEXP >= Program.ChrCommon.GetNextEXP(Character.Level))
+            while (Character.Level < Program.ChrCommon.LevelLimit && Character.Stats.CurrentEXP >= Program.ChrCommon.GetNextEXP(Character.Level))
                 LevelUp(Character, Character.Level + 1, Killed);
 
             CharacterService.SaveLevelEXPFame(Character);
@@ -314,7 +315,7 @@ namespace ZoneServer.Services {
             new PROTO_NC_LOCAL_CHAR_LEVELUP_CMD(Character.Name, Character.Level).SendLocal(Program.ServerInstance.WMServer);
             new PROTO_NC_BAT_LEVELUP_CMD(Character, Killed, Program.ChrCommon).Send(Character);
             new PROTO_NC_CHAR_STAT_REMAINPOINT_CMD(Character).Send(Character);
-            new PROTO_NC_BAT_FAMEGAIN_CMD(100).Send(Character);
+            if (!FromCommand) new PROTO_NC_BAT_FAMEGAIN_CMD(100).Send(Character);
             new PROTO_NC_CHAR_FAMECHANGE_CMD(Character.Fame).Send(Character);
             new REDLib.Networking.Messages.Structures.Gamble.PROTO_NC_GAMBLE_EXCHANGECOIN_CHANGE_CMD(Character.GambleCoin).Send(Character);
 

@@ -191,7 +191,7 @@ namespace ZoneServer.Services
             switch (action.Condition.ConditionActivity)
             {
                 case ActionActivityType.AttackType:
-                    if ((hit?.AttackType & (AttackType)action.Condition.ConditionActivityValue) == 0)
+                    if (((hit?.AttackType ?? 0) & (AttackType)action.Condition.ConditionActivityValue) == 0)
                         return;
                     break;
                 case ActionActivityType.SkillGroupType:
@@ -200,7 +200,7 @@ namespace ZoneServer.Services
                     break;
             }
 
-            if (Mathd.Odds(action.Condition.ActivityRate / 10.0) && args.Subject.Position.DistanceTo(args.Object.Position) <=  action.Condition.Range)
+            if (args.Object != null && Mathd.Odds(action.Condition.ActivityRate / 10.0) && args.Subject.Position.DistanceTo(args.Object.Position) <=  action.Condition.Range)
                 ApplyEffect(args);
         }
 

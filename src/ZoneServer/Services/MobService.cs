@@ -210,7 +210,7 @@ internal static class MobService
     {
         Mob mob;
         if (!Program.MobInfo.TryGetValue(indxName, out mob)) { return null; }
-        MobInstance mobIns = new(mob) { Position = new(map, x, y, d), IsAIEnabled = true };
+        MobInstance mobIns = new(mob) { Position = new(map, x, y, d), IsAIEnabled = ai };
         Respawn(mobIns, map, null, false, true);
         return mobIns;
     }

@@ -1,6 +1,9 @@
 using System;
+using System.Threading.Tasks;
+using REDLib.Battle;
 using REDLib.Collections;
 using REDLib.GameObjects;
+using REDLib.GameObjects.Characters;
 using REDLib.GameObjects.Effects;
 using REDLib.GameObjects.Items;
 using REDLib.GameObjects.Mobs;
@@ -9,6 +12,7 @@ using REDLib.Platform;
 using REDLib.Skills;
 using REDLib.World;
 using Xunit;
+using ZoneServer.AI;
 using ZoneServer.Engines;
 using ZoneServer.Services;
 using ZoneServer.Tests.REDLib;
@@ -59,8 +63,8 @@ namespace ZoneServer.Tests.Zone
         }
 
         /// <summary>Breeds a mob of that ID at Admin's place; its handle, not that of the valley's own Kebing coming back meanwhile
-        /// at its regen (300, 200).</summary>
-        private static ushort Breed(TestClient admin, string name, ushort id)
+        /// at its regen (300, 200), nor that of another bred before.</summary>
+        private static ushort Breed(TestClient admin, string name, ushort id, ushort other = 0)
         {
             admin.Chat("&mobbreed " + name + " 1 1");
             ushort handle = 0;
@@ -68,7 +72,7 @@ namespace ZoneServer.Tests.Zone
             {
                 handle = m.ReadUInt16();
                 m.ReadByte();
-                return m.ReadUInt16() == id && (m.ReadUInt32(), m.ReadUInt32()) != (300u, 200u);
+                return m.ReadUInt16() == id && (m.ReadUInt32(), m.ReadUInt32()) != (300u, 200u) && handle != other;
             });
             return handle;
         }
@@ -184,6 +188,58 @@ namespace ZoneServer.Tests.Zone
         }
 
         [Fact]
+        public void ASwingHitsTheTargetItWasAimedAtAndEachHitOfASkillIsReportedOnce()
+        {
+            using (var admin = new TestClient())
+            {
+                ToValley(admin);
+                ushort first = Breed(admin, "Kebing", Kebing), second = Breed(admin, "Kebing", Kebing, first);
+                admin.Chat("&immortal");
+                admin.Send(NETCOMMAND.NC_BAT_TARGETTING_REQ, m => m.Write(first));
+                admin.Send(NETCOMMAND.NC_BAT_HIT_REQ);
+                Until(admin, NETCOMMAND.NC_BAT_SWING_START_CMD, m => { m.ReadUInt16(); return m.ReadUInt16() == first; });
+                var aimed = DateTime.UtcNow;
+
+                // the sword hits 0.1 s into the swing: the second mob, targeted meanwhile, is first hit by the next swing
+                admin.Send(NETCOMMAND.NC_BAT_TARGETTING_REQ, m => m.Write(second));
+                Until(admin, NETCOMMAND.NC_BAT_SWING_DAMAGE_CMD, m => { m.ReadUInt16(); return m.ReadUInt16() == second; });
+                Assert.True((DateTime.UtcNow - aimed).TotalMilliseconds > 600);
+
+                // Double Strike hits twice, each hit with its own result
+                Cast(admin, 1005, second);
+                for (int hit = 0; hit < 2; hit++)
+                {
+                    var damage = admin.Expect(NETCOMMAND.NC_BAT_SKILLBASH_HIT_DAMAGE_CMD);
+                    damage.ReadUInt32();
+                    Assert.Equal(1, damage.ReadByte());
+                }
+                End(admin, second);
+            }
+        }
+
+        [Fact]
+        public void AKillInAPartyCountsForTheKillersTitles()
+        {
+            using (var fighter = new TestClient())
+            using (var admin = new TestClient())
+            {
+                ToValley(admin, fighter);
+                WorldManagerLinks.Send(NETCOMMAND.NC_LOCAL_PARTY_CREATE_CMD, m => { m.Write("Admin", 20); m.Write((byte)1); m.Write((byte)1); });
+                WorldManagerLinks.Send(NETCOMMAND.NC_LOCAL_PARTY_MEMBER_JOIN_CMD, m => { m.Write("Admin", 20); m.Write("Fighter", 20); m.Write((byte)1); m.Write((byte)1); });
+                fighter.Expect(NETCOMMAND.NC_PARTY_MEMBERINFORM_CMD);
+
+                ushort kebing = Breed(admin, "Kebing", Kebing);
+                admin.Chat("&staticdamage 2000");
+                admin.Send(NETCOMMAND.NC_BAT_TARGETTING_REQ, m => m.Write(kebing));
+                admin.Send(NETCOMMAND.NC_BAT_HIT_REQ);
+                fighter.Expect(NETCOMMAND.NC_BAT_EXPGAIN_CMD);
+                NetworkingTests.WaitFor(() => Convert.ToInt32(ZoneFixture.Query("SELECT nValue0 FROM tCharTitle WHERE nCharNo = 1 AND nType = 1")) == 1);
+                WorldManagerLinks.Send(NETCOMMAND.NC_LOCAL_PARTY_MEMBER_LEAVE_CMD, m => m.Write("Fighter", 20));
+                WorldManagerLinks.Handled(fighter, "Fighter");
+            }
+        }
+
+        [Fact]
         public void AMobKilledGivesExperienceLevelsUpDropsAndComesBackAndAMobKillsACharacterThatComesBack()
         {
             using (var admin = new TestClient())
@@ -241,10 +297,12 @@ namespace ZoneServer.Tests.Zone
                 Assert.Equal(2817, start.ReadUInt16());
                 admin.Send(NETCOMMAND.NC_ACT_GATHERCANCEL_CMD);
                 fighter.Expect(NETCOMMAND.NC_ACT_SOMEONEGATHERCANCEL_CMD);
-                Assert.Null(admin.Next(NETCOMMAND.NC_ACT_GATHERCOMPLETE_ACK, 8000));
+                Assert.Null(admin.Next(NETCOMMAND.NC_ACT_GATHERCOMPLETE_ACK, 3000));
 
+                // started again: the cancelled gather's 7 seconds end meanwhile and complete nothing
                 admin.Send(NETCOMMAND.NC_ACT_GATHERSTART_REQ, m => m.Write(herb));
                 admin.Expect(NETCOMMAND.NC_ACT_GATHERSTART_ACK);
+                Assert.Null(admin.Next(NETCOMMAND.NC_ACT_GATHERCOMPLETE_ACK, 5000));
                 admin.Send(NETCOMMAND.NC_ACT_GATHERCOMPLETE_REQ);
                 var done = admin.Expect(NETCOMMAND.NC_ACT_GATHERCOMPLETE_ACK);
                 Assert.Equal(2817, done.ReadUInt16());
@@ -267,6 +325,15 @@ namespace ZoneServer.Tests.Zone
                 var refused = admin.Expect(NETCOMMAND.NC_SKILL_PRODUCTFIELD_ACK);
                 refused.ReadUInt16();
                 Assert.Equal(2834, refused.ReadUInt16());
+            }
+            // Fighter has Potion Production, as many production skills as it may: another is refused
+            using (var fighter = new TestClient())
+            {
+                fighter.Login("Fighter", 2);
+                fighter.Send(NETCOMMAND.NC_SKILL_PRODUCTFIELD_REQ, m => m.Write((ushort)1004));
+                var full = fighter.Expect(NETCOMMAND.NC_SKILL_PRODUCTFIELD_ACK);
+                full.ReadUInt16();
+                Assert.Equal(2836, full.ReadUInt16());
             }
         }
     }
@@ -336,6 +403,50 @@ namespace ZoneServer.Tests.Zone
         }
 
         [Fact]
+        public void AMobWithNowhereToRoamStaysWhereItIs()
+        {
+            var mob = Mob();
+            mob.Position.Map.Map.BlockInfo = new BlockInfo { ShortWidth = 1, Height = 1, MoveBlockBytes = new byte[] { 0xFF } };
+            mob.Mob.Stats.BaseWalkSpeed = 30;
+            mob.DetectRange = 100;
+            mob.VisibleObjects.Add(new Character());
+            var ai = new MobAI();
+            ai.Init(mob);
+            long now = Time.Milliseconds();
+            var roaming = Task.Run(() => { for (int i = 1; i <= 40; i++) ai.Main(now + 20000 * i); });
+            Assert.True(roaming.Wait(10000));
+            Assert.Equal(0, mob.Position.X);
+        }
+
+        [Fact]
+        public void AnItemActionOnAnAttackFiresOnlyOnSuchAnAttack()
+        {
+            var me = new Character { MiniHouse = new global::REDLib.MiniHouse.MiniHouseInstance(new global::REDLib.MiniHouse.MiniHouse()), Position = new Position(new MapInstance(new Map { IndxName = "RouVal01", Sight = 500 }), 0, 0, 0), Target = Mob() };
+            me.Stats.CurrentHP = 100;
+            me.Stats.CurrentMaxHP = 1000;
+            var action = new ItemAction
+            {
+                Condition = new ItemActionCondition
+                {
+                    SubjectTarget = ActionTargetType.TargetType, SubjectTargetValue = (uint)TargetType.Me,
+                    ObjectTarget = ActionTargetType.TargetType, ObjectTargetValue = (uint)TargetType.Me,
+                    ConditionActivity = ActionActivityType.AttackType, ConditionActivityValue = (uint)AttackType.Normal,
+                    ActivityRate = 1000, Range = 100
+                },
+                Effect = new ItemActionEffect
+                {
+                    EffectTarget = ActionTargetType.TargetType, EffectTargetValue = (uint)TargetType.Me,
+                    EffectActivity = ActionActivityType.HpChange, EffectActivityValue = (uint)RecoverType.HpUp, Value = 50
+                }
+            };
+
+            ItemActionService.Check(action, me);
+            Assert.Equal(100, me.Stats.CurrentHP);
+            ItemActionService.Check(action, me, new HitResult { Attacker = me, Defender = me.Target, AttackType = AttackType.Normal });
+            Assert.Equal(150, me.Stats.CurrentHP);
+        }
+
+        [Fact]
         public void AMobDropsWhatItsTableRollsTimesTheKillersDropRate()
         {
             var potions = new ItemDropGroup { IndxName = "PotionGroup", MinQtty = 2, MaxQtty = 5 };
@@ -349,7 +460,14 @@ namespace ZoneServer.Tests.Zone
             DropService.Refresh(mob);
             var drop = Assert.Single(mob.ItemsToDrop);
             Assert.Equal(3, drop.Item.ID);
-            Assert.InRange(drop.Lot, 2, 4);
+            Assert.InRange(drop.Lot, 2, 5);
+            bool most = false;
+            for (int roll = 0; roll < 200 && !most; roll++)
+            {
+                DropService.Refresh(mob);
+                most = mob.ItemsToDrop[0].Lot == 5;
+            }
+            Assert.True(most); // the group's maximum drops too
 
             DropService.Refresh(mob, 0);
             Assert.Empty(mob.ItemsToDrop);

@@ -102,7 +102,7 @@ namespace ZoneServer.Services
                 if (Mathd.Odds(drop.DropRate * dropRate) && drop.DropGroup.Items.Count > 0)
                 {
                     var itemToDrop = drop.DropGroup.Items.Shuffle()[0];
-                    var qty = (byte)Mathd.Rnd.Next(drop.DropGroup.MinQtty, drop.DropGroup.MaxQtty);
+                    var qty = (byte)Mathd.Rnd.Next(drop.DropGroup.MinQtty, drop.DropGroup.MaxQtty + 1);
 
                     var newItem = ItemService.Instantiate(itemToDrop, true, true, mob.Mob.IndxName);
 

@@ -80,6 +80,9 @@ namespace ZoneServer.Controllers
 
             for (Int32 i = RemovedEffects.UpperBound; i >= 0; --i)
                 PendingEffects.Remove(RemovedEffects[i]);
+
+            RemovedBlasts.Clear();
+            RemovedEffects.Clear();
         }
 
         public void SetSwingTime(long time)
@@ -180,6 +183,7 @@ namespace ZoneServer.Controllers
         {
             var me = Object as Character;
             if (me == null) return;
+            var target = Object.Target;
 
             Object.LastActionCode = Object.NextActionCode;
             Object.NextActionCode = BattleService.GetActionCode(me);
@@ -198,9 +202,9 @@ namespace ZoneServer.Controllers
             {
                 BashDamageFlags flags;
                 int damage;
-                GetSwingInfo(Object.Target, out flags, out damage);
+                GetSwingInfo(target, out flags, out damage);
 
-                DelayedAction.Add(() => PostSwing(Object.Target, (ushort)flags, (ushort)damage), 500);
+                DelayedAction.Add(() => PostSwing(target, (ushort)flags, (ushort)damage), 500);
                 return;
             }
 
@@ -216,10 +220,10 @@ namespace ZoneServer.Controllers
                     return;
                 }
 
-                GetSwingInfo(Object.Target, out flags, out damage);
+                GetSwingInfo(target, out flags, out damage);
                 damage = (int)(damage * (1d / me.Weapon.Item.WeaponAttribute.HitRate.Count));
 
-                DelayedAction.Add(() => PostSwing(Object.Target, (ushort)flags, (ushort)damage), (int)me.Weapon.Item.WeaponAttribute.HitRate[j]);
+                DelayedAction.Add(() => PostSwing(target, (ushort)flags, (ushort)damage), (int)me.Weapon.Item.WeaponAttribute.HitRate[j]);
             }
         }
 
@@ -240,8 +244,9 @@ namespace ZoneServer.Controllers
                 0)
             .Broadcast(Object);
 
-            GetSwingInfo(Object.Target, out flags, out damage, skill);
-            DelayedAction.Add(() => PostSwing(Object.Target, (ushort)flags, (ushort)damage, skill), skill.HitTime);
+            var target = Object.Target;
+            GetSwingInfo(target, out flags, out damage, skill);
+            DelayedAction.Add(() => PostSwing(target, (ushort)flags, (ushort)damage, skill), skill.HitTime);
         }
 
         private void GetSwingInfo(GameObject target, out BashDamageFlags flags, out int damage, MobSkill mobSkill = null)
@@ -558,6 +563,9 @@ namespace ZoneServer.Controllers
 
         private void ApplyEffect(SkillEffect skillEffect)
         {
+            // each hit of a skill reports and applies its own results
+            skillEffect.Blast.Results.Clear();
+
             if (skillEffect.Blast.Target == null)
             {
                 ApplyEffect(skillEffect, skillEffect.Blast.TargetLocation);

@@ -43,6 +43,8 @@ namespace ZoneServer.Engines
             {
                 MagicFields.Remove(MagicFieldsToRemove[x]);
             }
+
+            MagicFieldsToRemove.Clear();
         }
     }
 }
