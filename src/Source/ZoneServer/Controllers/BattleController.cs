@@ -184,6 +184,11 @@ namespace ZoneServer.Controllers
             var me = Object as Character;
             if (me == null) return;
             var target = Object.Target;
+            if (target == null)
+            {
+                BattleLogic.CeaseFire(Object);
+                return;
+            }
 
             Object.LastActionCode = Object.NextActionCode;
             Object.NextActionCode = BattleService.GetActionCode(me);
@@ -616,7 +621,7 @@ namespace ZoneServer.Controllers
 
             if (skill.SkillDegree == 360)
             {
-                skillBlast.Targets = Position.AllInRange(Object.Position.Map, skillBlast.TargetLocation, skill.Area >> 1);
+                skillBlast.Targets = Position.AllInRange(Object.Position.Map, skillBlast.TargetLocation, skill.Area >> 1).Filter(obj => !obj.IsDead);
 
                 if (scanFlag == ScanFlag.Everyone)
                 {
@@ -701,7 +706,7 @@ namespace ZoneServer.Controllers
 
             if (skill.SkillDegree == 360)
             {
-                skillBlast.Targets = Position.AllInRange(Object.Position.Map, targetLocation, skill.Area >> 1);
+                skillBlast.Targets = Position.AllInRange(Object.Position.Map, targetLocation, skill.Area >> 1).Filter(obj => !obj.IsDead);
 
                 if (scanFlag == ScanFlag.Everyone)
                 {
