@@ -52,7 +52,7 @@ namespace ZoneServer.Services
                     }
             }
 
-            return 2818;
+            return (ushort)GatherType.NoGatherable;
         }
 
         internal static ushort CheckGather(Character character, GatherType type, out ushort tool)
@@ -65,7 +65,7 @@ namespace ZoneServer.Services
 
             tool = (gather.Tools.Count <= 0 ? ushort.MaxValue : gather.Tools.Last());
 
-            return 2817; // GATHER_ACK_SUCC
+            return (ushort)GatherType.Gatherable; // GATHER_ACK_SUCC
         }
 
         internal static bool HasAllItems(Character character, Gather gather)

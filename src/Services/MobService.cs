@@ -62,8 +62,8 @@ internal static class MobService
 
             if (group.RegenRegion.Rectangular.Width > 0)
             {
-                offsetX = Mathd.Rnd.Next(2147483647) % (2 * group.RegenRegion.Rectangular.Width) - group.RegenRegion.Rectangular.Width;
-                offsetY = Mathd.Rnd.Next(2147483647) % (2 * group.RegenRegion.Rectangular.Height) - group.RegenRegion.Rectangular.Height;
+                offsetX = Mathd.Rnd.Next(int.MaxValue) % (2 * group.RegenRegion.Rectangular.Width) - group.RegenRegion.Rectangular.Width;
+                offsetY = Mathd.Rnd.Next(int.MaxValue) % (2 * group.RegenRegion.Rectangular.Height) - group.RegenRegion.Rectangular.Height;
             }
 
             long pnt = offsetY * group.RegenRegion.Rectangular.SinD1024 + offsetX * group.RegenRegion.Rectangular.CosD1024;
