@@ -152,7 +152,7 @@ namespace ZoneServer.Services
                             Master       = guild.Members.FirstOrDefault(m => m.CharNo == r.GetInt32(1)) ?? guild.Master, //nLeaderUid 
                             MaxMembers   = (ushort)r.GetInt16(2), //nMaxMemberCount 
                             Rank         = 1, //nRank 
-                            Points       = (int)r.GetInt32(4), //nReputePoint
+                            Points       = r.GetInt32(4), //nReputePoint
                             BuffEndDate  = r.GetDateTime(5), //dtBoostEndDate 
                             NoticeDate   = r.GetDateTime(6), //dtWriteDate 
                             Notice       = r.GetString(7), //szNotice 

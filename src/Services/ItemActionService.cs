@@ -113,7 +113,7 @@ namespace ZoneServer.Services
                 }
 
                 case ActionActivityType.StateChange:
-                 AbStateService.Set(args.Me, target, Program.AbStateByIndx[args.Effect.EffectActivityValue]?.IndxName, (int)args.Effect.Value);
+                 AbStateService.Set(args.Me, target, Program.AbStateByIndx[args.Effect.EffectActivityValue]?.IndxName, args.Effect.Value);
                  break;
             }
         }

@@ -114,7 +114,7 @@ internal static class MobService
         mob.Stats.CurrentSP = mob.Stats.CurrentMaxSP;
 
         if (newHandle)
-            mob.Handle = (int)GameObjectAllocator.Allocate(GameObjectType.Mob);
+            mob.Handle = GameObjectAllocator.Allocate(GameObjectType.Mob);
 
         AbStateService.Set(mob, mob, "StaImmortal", 1, mob.Position.Map.Map.Field.ImmortalSeconds);
         mob.SpawnPoint = new(mob.Position);

@@ -31,7 +31,7 @@ internal static class MoverService
         mount.InventorySlot = invSlot;
         mount.Owner = character;
         mount.Position = character.Position;
-        mount.Handle = (int)GameObjectAllocator.Allocate(GameObjectType.Mover);
+        mount.Handle = GameObjectAllocator.Allocate(GameObjectType.Mover);
         mount.Position.Map.ActiveObjects.Add(mount);
         mount.Stats.CurrentRunSpeed = (int)(character.Stats.CurrentRunSpeed * ((mount.Mover.RunSpeed / 100.0D) + (Program.MoverUpgradeEffect[mount.Grade].RunSpeedPlus / 100.0D)));
         mount.Stats.CurrentWalkSpeed = (int)(character.Stats.CurrentWalkSpeed * (mount.Mover.WalkSpeed / 100.0D));

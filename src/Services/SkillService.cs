@@ -22,7 +22,7 @@ namespace ZoneServer.Services
                     pQuery.AddParameter("nSkillLevel", (int) inst.Level);
                     pQuery.AddParameter("nSkillEXP", inst.EXP);
                     pQuery.AddParameter("nSkillWriteTime", (int) inst.WriteTime);
-                    pQuery.AddParameter("nSkillCoolTime", (int) inst.RemainingCoolTime);
+                    pQuery.AddParameter("nSkillCoolTime", inst.RemainingCoolTime);
                     pQuery.AddParameter("nSkillPowerDemage", (int) inst.EmpowerPower);
                     pQuery.AddParameter("nSkillPowerSP", (int) inst.EmpowerSP);
                     pQuery.AddParameter("nSkillPowerKeepTime", (int) inst.EmpowerKeepTime);
@@ -79,7 +79,7 @@ namespace ZoneServer.Services
                 pQuery.AddParameter("nSkillLevel", (int) Skill.Level);
                 pQuery.AddParameter("nSkillEXP", Skill.EXP);
                 pQuery.AddParameter("nSkillWriteTime", (int) Skill.WriteTime);
-                pQuery.AddParameter("nSkillCoolTime", (int) Skill.RemainingCoolTime);
+                pQuery.AddParameter("nSkillCoolTime", Skill.RemainingCoolTime);
                 pQuery.AddParameter("nSkillPowerDemage", (int) Skill.EmpowerPower);
                 pQuery.AddParameter("nSkillPowerSP", (int) Skill.EmpowerSP);
                 pQuery.AddParameter("nSkillPowerKeepTime", (int) Skill.EmpowerKeepTime);

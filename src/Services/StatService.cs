@@ -572,12 +572,12 @@ namespace ZoneServer.Services
                     else if (Character.Stats.FreeDEX <= 67)
                     {
                         int val = ((Character.Stats.FreeDEX - 33) * 2);
-                        return (int)(99 + val);
+                        return 99 + val;
                     }
                     else if (Character.Stats.FreeDEX > 67)
                     {
                         int val = (Character.Stats.FreeDEX - 67);
-                        return (int)(233 + val);
+                        return 233 + val;
                     }
                     break;
                 case StatType.WastingRate:
@@ -588,7 +588,7 @@ namespace ZoneServer.Services
                     else if (Character.Stats.FreeDEX > 50)
                     {
                         int val = (Character.Stats.FreeDEX - 50);
-                        return (int)(100 + val);
+                        return 100 + val;
                     }
                     break;
                 case StatType.ScoreRate:
@@ -599,7 +599,7 @@ namespace ZoneServer.Services
                     else if (Character.Stats.FreeSPR <= 61)
                     {
                         int val = (Character.Stats.FreeSPR - 25);
-                        return (int)(50 + val);
+                        return 50 + val;
                     }
                     else if (Character.Stats.FreeSPR > 61)
                     {
