@@ -470,9 +470,9 @@ namespace ZoneServer.Services
                 }
             }
 
-            foreach (var abStateInfo in Character.ActiveSkills.Values)
+            foreach (var skill in Character.ActiveSkills.Values)
             {
-                SkillService.Save(Character, abStateInfo);
+                SkillService.Save(Character, skill);
             }
 
             foreach (var qInstance in Character.Quests)

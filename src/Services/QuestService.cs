@@ -60,17 +60,17 @@ namespace ZoneServer.Services
             Quest startQuest = GetNewQuest(character, npc);
 
             //Get quest in progress
-            QuestInstance readigQuest = character.Quests.Filter(q => (q.Status == QuestStatus.DOING || q.Status == QuestStatus.FAILED || q.Status == QuestStatus.SUCCESSED) && IsNPCInQuest(npc.Mob.ID, q))[0];
+            QuestInstance doingQuest = character.Quests.Filter(q => (q.Status == QuestStatus.DOING || q.Status == QuestStatus.FAILED || q.Status == QuestStatus.SUCCESSED) && IsNPCInQuest(npc.Mob.ID, q))[0];
             //Get end quest
             QuestInstance endQuest = character.Quests.Filter(q => q.Status == QuestStatus.SUCCESSED && IsNPCInQuest(npc.Mob.ID, q))[0];
 
             //No quest avaliable
-            if (startQuest == null && readigQuest == null && endQuest == null)
+            if (startQuest == null && doingQuest == null && endQuest == null)
                 return false;
-            else if (startQuest != null && readigQuest == null && endQuest == null)
+            else if (startQuest != null && doingQuest == null && endQuest == null)
                 character.Quests.RemoveAll(q => q.Quest.ID == startQuest.ID);
 
-            quest = endQuest ?? readigQuest ?? new QuestInstance(startQuest, character) { Status = QuestStatus.AVAILABLE };
+            quest = endQuest ?? doingQuest ?? new QuestInstance(startQuest, character) { Status = QuestStatus.AVAILABLE };
             character.Quests.AddSafe(quest);
             return true;
         }

@@ -23,8 +23,8 @@ namespace ZoneServer.Services
             activeMobs.AddRange(Character.Position.Map.ActiveObjects.Where(Object => Object is NPCInstance));
             activeMobs.AddRange(Character.VisibleObjects.Where(Object =>
             {
-                var NPC = Object as MobInstance;
-                return NPC != null && NPC.Flag != MobFlag.Boss && Object.Type != GameObjectType.NPC;
+                var Mob = Object as MobInstance;
+                return Mob != null && Mob.Flag != MobFlag.Boss && Object.Type != GameObjectType.NPC;
             }));
 
             if (activeMobs.Count <= 0)
