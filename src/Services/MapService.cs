@@ -141,7 +141,7 @@ namespace ZoneServer.Services {
         }
 
         internal static GameObject FindObject(MapInstance map, ushort handle) {
-            return map.ActiveObjects.Find(Object => Object?.Handle == handle) ?? null;
+            return map.ActiveObjects.Find(Object => Object?.Handle == handle);
         }
     }
 }

@@ -47,7 +47,6 @@ namespace ZoneServer.Services
             if (obj.Type == GameObjectType.Item || obj.Type == GameObjectType.NPC )
                 return;
 
-            var FoundIndex = new FastList<GameObject>();
             var RemoveList = obj.VisibleObjects.Filter(Obj =>
             {
                 if (Vector2.Distance(obj.Position, Obj.Position) > obj.Position.Map.Map.Sight || !Obj.IsVisible || !obj.Position.Map.ActiveObjects.Contains(Obj))
