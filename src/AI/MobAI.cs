@@ -186,7 +186,7 @@ namespace ZoneServer.AI
         private void SelectTarget()
         {
             GameObject target = null;
-            var dmgCount = int.MinValue;
+            var topAggro = int.MinValue;
             foreach (var kvp in new FastList<KeyValuePair<GameObject, int>>(Aggro))
             {
                 if (
@@ -203,10 +203,10 @@ namespace ZoneServer.AI
                     Damage.Remove(kvp.Key);
                     Aggro.Remove(kvp.Key);
                 }
-                else if (kvp.Value >= dmgCount)
+                else if (kvp.Value >= topAggro)
                 {
                     target = kvp.Key;
-                    dmgCount = kvp.Value;
+                    topAggro = kvp.Value;
                 }
             }
 
@@ -376,9 +376,9 @@ namespace ZoneServer.AI
                     return;
                 }
 
-                var faction = scripts[Mathd.Rnd.Next(scripts.Count)];
+                var line = scripts[Mathd.Rnd.Next(scripts.Count)];
 
-                new PROTO_NC_ACT_SOMEONECHAT_CMD(Mob, 0, (byte)faction.Length, 0, 0, faction).Broadcast(Mob);
+                new PROTO_NC_ACT_SOMEONECHAT_CMD(Mob, 0, (byte)line.Length, 0, 0, line).Broadcast(Mob);
             }
             catch
             {
