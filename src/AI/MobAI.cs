@@ -163,7 +163,7 @@ namespace ZoneServer.AI
                     DelayedAction.Add(() =>
                     {
                         TurnTo(enemy);
-                    }, (int)(Mob.Mob.TurnSpeed * 10));
+                    }, Mob.Mob.TurnSpeed * 10);
                 }
                 else
                 {
