@@ -288,20 +288,20 @@ namespace ZoneServer.Scripting
 
         public void cDirectionalArrow(int handle, int x, int y)
         {
-            var client = MapService.FindObject(Map, (ushort)handle);
-            if (client == null || client.Type != GameObjectType.Character)
+            var target = MapService.FindObject(Map, (ushort)handle);
+            if (target == null || target.Type != GameObjectType.Character)
                 return;
 
-            new PROTO_NC_SCENARIO_DIRECTIONAL_ARROW_CMD(new Vector2(x, y)).Send(client as Character);
+            new PROTO_NC_SCENARIO_DIRECTIONAL_ARROW_CMD(new Vector2(x, y)).Send(target as Character);
         }
 
         public void cDelDirectionalArrow(int handle)
         {
-            var client = MapService.FindObject(Map, (ushort)handle);
-            if (client == null || client.Type != GameObjectType.Character)
+            var target = MapService.FindObject(Map, (ushort)handle);
+            if (target == null || target.Type != GameObjectType.Character)
                 return;
 
-            new PROTO_NC_SCENARIO_DEL_DIRECTIONAL_ARROW_CMD().Send(client as Character);
+            new PROTO_NC_SCENARIO_DEL_DIRECTIONAL_ARROW_CMD().Send(target as Character);
         }
 
         public void cTimer(object map, int seconds)
