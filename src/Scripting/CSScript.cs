@@ -145,15 +145,15 @@ namespace ZoneServer.Scripting
         }
         public Door DoorBuild(string index, int x, int y, int dir, int scale, string block)
         {
-            var _object = DoorService.Build(index, Map, x, y, dir, (ushort)scale);
+            var door = DoorService.Build(index, Map, x, y, dir, (ushort)scale);
 
-            if (_object == null)
+            if (door == null)
                 return null;
 
-            _object.Block = block;
-            Objects.Add(_object);
+            door.Block = block;
+            Objects.Add(door);
 
-            return _object;
+            return door;
         }
         public void DoorClose(Door door, string block)
         {
