@@ -35,9 +35,9 @@ namespace ZoneServer.Engines
 
                 for (int y = 0; y < LuaScript.Objects.Count; y++)
                 {
-                    ScriptObject NPCGame = LuaScript.Objects[y];
+                    ScriptObject ScriptObject = LuaScript.Objects[y];
 
-                    NPCGame.Perform("Entrance", new object[] { NPCGame.Handle, LuaScript.Handle });
+                    ScriptObject.Perform("Entrance", new object[] { ScriptObject.Handle, LuaScript.Handle });
                 }
             }
 
