@@ -1600,11 +1600,11 @@ namespace ZoneServer
 
                                 for (var i = 3; i < 7; i++)
                                 {
-                                    var iS = Convert.ToString(reader.GetValue(i));
-                                    if (string.IsNullOrEmpty(iS))
+                                    var script = Convert.ToString(reader.GetValue(i));
+                                    if (string.IsNullOrEmpty(script))
                                         continue;
 
-                                    mobChat.Scripts.Add(iS);
+                                    mobChat.Scripts.Add(script);
                                 }
 
                                 if (!mob.ChatMessages.ContainsKey(state))
