@@ -89,20 +89,17 @@ namespace ZoneServer.Engines
         {
             if (abstate.Owner.Type == GameObjectType.Player)
             {
-                PROTO_NC_BAT_ABSTATEINFORM_NOEFFECT_CMD AbStateInformNoEffect = new PROTO_NC_BAT_ABSTATEINFORM_NOEFFECT_CMD(abstate);
-                AbStateInformNoEffect.Send((Character)abstate.Owner);
+                new PROTO_NC_BAT_ABSTATEINFORM_NOEFFECT_CMD(abstate).Send((Character)abstate.Owner);
             }
 
-            PROTO_NC_BRIEFINFO_ABSTATE_CHANGE_CMD PacketAbstateChange = new PROTO_NC_BRIEFINFO_ABSTATE_CHANGE_CMD(abstate);
-            PacketAbstateChange.Broadcast(abstate.Owner);
+            new PROTO_NC_BRIEFINFO_ABSTATE_CHANGE_CMD(abstate).Broadcast(abstate.Owner);
 
             abstate.LastUpdateTime = Time.Milliseconds();
         }
 
         public static void Add(AbStateInstance abstate)
         {
-            PROTO_NC_BAT_ABSTATESET_CMD PacketAbstateSet = new PROTO_NC_BAT_ABSTATESET_CMD(abstate);
-            PacketAbstateSet.Broadcast(abstate.Owner, (abstate.Owner as Character)?.Client);
+            new PROTO_NC_BAT_ABSTATESET_CMD(abstate).Broadcast(abstate.Owner, (abstate.Owner as Character)?.Client);
 
             AbStates.Add(abstate);
             abstate.Owner.AbStates.Add(abstate);
@@ -116,8 +113,7 @@ namespace ZoneServer.Engines
         {
             if (withPacket)
             {
-                PROTO_NC_CHARGED_BUFFSTART_CMD PacketChargedBuff = new PROTO_NC_CHARGED_BUFFSTART_CMD(chargedBuff);
-                PacketChargedBuff.Send(chargedBuff.Owner);
+                new PROTO_NC_CHARGED_BUFFSTART_CMD(chargedBuff).Send(chargedBuff.Owner);
             }
 
             ChargedBuffs.Add(chargedBuff);
@@ -141,8 +137,7 @@ namespace ZoneServer.Engines
 
             if (withUpdate && abstate.Owner?.Handle != null)
             {
-                PROTO_NC_BAT_ABSTATERESET_CMD AbStateReset = new PROTO_NC_BAT_ABSTATERESET_CMD(abstate);
-                AbStateReset.Broadcast(abstate.Owner);
+                new PROTO_NC_BAT_ABSTATERESET_CMD(abstate).Broadcast(abstate.Owner);
             }
 
             if (abstate.Owner?.Type == GameObjectType.Player)
@@ -165,8 +160,7 @@ namespace ZoneServer.Engines
 
             if (withUpdate)
             {
-                PROTO_NC_CHARGED_BUFFTERMINATE_CMD ChargedBuffTerminated = new PROTO_NC_CHARGED_BUFFTERMINATE_CMD(chargedBuff.Key);
-                ChargedBuffTerminated.Send(chargedBuff.Owner);
+                new PROTO_NC_CHARGED_BUFFTERMINATE_CMD(chargedBuff.Key).Send(chargedBuff.Owner);
             }
 
             if (withDelete)

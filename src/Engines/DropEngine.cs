@@ -28,8 +28,7 @@ namespace ZoneServer.Engines
                 {
                     ItemDrop.IsLootable = true;
 
-                    PROTO_NC_BRIEFINFO_DROPEDITEM_CMD DropStart = new PROTO_NC_BRIEFINFO_DROPEDITEM_CMD(ItemDrop, DropState.Start);
-                    DropStart.Broadcast(ItemDrop);
+                    new PROTO_NC_BRIEFINFO_DROPEDITEM_CMD(ItemDrop, DropState.Start).Broadcast(ItemDrop);
                 }
             }
         }

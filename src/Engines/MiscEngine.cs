@@ -83,8 +83,7 @@ namespace ZoneServer.Engines
                 }
                 else
                 {
-                    PROTO_NC_MISC_HEARTBEAT_REQ Heartbeat = new PROTO_NC_MISC_HEARTBEAT_REQ();
-                    Heartbeat.Send(PingedClient);
+                    new PROTO_NC_MISC_HEARTBEAT_REQ().Send(PingedClient);
 
                     PingService.GetClientsToPing()[PingedClient] = now;
                 }
