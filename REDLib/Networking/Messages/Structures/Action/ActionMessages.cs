@@ -136,7 +136,7 @@ namespace REDLib.Networking.Messages.Structures.Action
     {
         public PROTO_NC_ACT_NPCMENUOPEN_REQ(NPCInstance npc) : base(NETCOMMAND.NC_ACT_NPCMENUOPEN_REQ)
         {
-            Write((ushort)npc.Mob.ID);
+            Write(npc.Mob.ID);
         }
     }
 
@@ -242,7 +242,7 @@ namespace REDLib.Networking.Messages.Structures.Action
         public PROTO_NC_BAT_SKILLBASH_HIT_OBJ_START_CMD(ActiveSkillInstance skill, GameObject target, ushort skillIndex)
             : base(NETCOMMAND.NC_BAT_SKILLBASH_HIT_OBJ_START_CMD)
         {
-            Write((ushort)skill.ActiveSkill.ID);
+            Write(skill.ActiveSkill.ID);
             Write((ushort)target.Handle);
             Write(skillIndex);
         }
@@ -254,7 +254,7 @@ namespace REDLib.Networking.Messages.Structures.Action
             : base(NETCOMMAND.NC_BAT_SOMEONESKILLBASH_HIT_OBJ_START_CMD)
         {
             Write((ushort)caster.Handle);
-            Write((ushort)skill.ActiveSkill.ID);
+            Write(skill.ActiveSkill.ID);
             Write((ushort)target.Handle);
             Write(skillIndex);
         }
@@ -265,7 +265,7 @@ namespace REDLib.Networking.Messages.Structures.Action
         public PROTO_NC_BAT_SKILLBASH_HIT_FLD_START_CMD(ActiveSkillInstance skill, Vector2 targetLocation, ushort skillIndex)
             : base(NETCOMMAND.NC_BAT_SKILLBASH_HIT_FLD_START_CMD)
         {
-            Write((ushort)skill.ActiveSkill.ID);
+            Write(skill.ActiveSkill.ID);
             Write((uint)targetLocation.X);
             Write((uint)targetLocation.Y);
             Write(skillIndex);
@@ -278,7 +278,7 @@ namespace REDLib.Networking.Messages.Structures.Action
             : base(NETCOMMAND.NC_BAT_SOMEONESKILLBASH_HIT_FLD_START_CMD)
         {
             Write((ushort)caster.Handle);
-            Write((ushort)skill.ActiveSkill.ID);
+            Write(skill.ActiveSkill.ID);
             Write((uint)targetLocation.X);
             Write((uint)targetLocation.Y);
             Write(skillIndex);
@@ -292,7 +292,7 @@ namespace REDLib.Networking.Messages.Structures.Action
         {
             Write(skillIndex);
             Write((ushort)caster.Handle);
-            Write((ushort)skill.ActiveSkill.ID);
+            Write(skill.ActiveSkill.ID);
         }
     }
 
@@ -348,8 +348,8 @@ namespace REDLib.Networking.Messages.Structures.Action
         {
             Write((uint)character.CharNo);
             Write(character.Name, 20);
-            Write((byte)character.Slot);
-            Write((byte)character.Level);
+            Write(character.Slot);
+            Write(character.Level);
             Write((ulong)character.Stats.CurrentEXP);
             Write((ushort)0); // power stones
             Write((ushort)0); // guard stones
@@ -368,11 +368,11 @@ namespace REDLib.Networking.Messages.Structures.Action
             Write((byte)character.Stats.FreeDEX);
             Write((byte)character.Stats.FreeINT);
             Write((byte)character.Stats.FreeSPR);
-            Write((byte)character.FreeStatPoints);
+            Write(character.FreeStatPoints);
             Write((byte)0); // pk yellow time
             Write((uint)character.Stats.KillPoints);
-            Write((ushort)character.PrisonMins);
-            Write((byte)character.AdminLevel);
+            Write(character.PrisonMins);
+            Write(character.AdminLevel);
             Write(0u); // flags
         }
     }
@@ -397,17 +397,17 @@ namespace REDLib.Networking.Messages.Structures.Action
             Write((byte)quests.Count);
             foreach (var quest in quests)
             {
-                Write((ushort)quest.Quest.ID);
+                Write(quest.Quest.ID);
                 Write((byte)quest.Status);
-                Write((long)quest.StartTime);
-                Write((long)quest.EndTime);
+                Write(quest.StartTime);
+                Write(quest.EndTime);
                 Write((uint)quest.RepeatCount);
-                Write((byte)quest.Step);
+                Write(quest.Step);
                 var counts = new byte[5];
                 if (quest.NPCMobCount != null)
                     global::System.Array.Copy(quest.NPCMobCount, counts, global::System.Math.Min(5, quest.NPCMobCount.Length));
                 Write(counts);
-                Write((ushort)quest.RunningTime);
+                Write(quest.RunningTime);
             }
         }
     }
@@ -425,8 +425,8 @@ namespace REDLib.Networking.Messages.Structures.Action
             Write(0);
             foreach (var quest in quests)
             {
-                Write((ushort)quest.Quest.ID);
-                Write((long)quest.EndTime);
+                Write(quest.Quest.ID);
+                Write(quest.EndTime);
             }
         }
     }
@@ -440,7 +440,7 @@ namespace REDLib.Networking.Messages.Structures.Action
             Write((uint)character.CharNo);
             Write((ushort)quests.Count);
             foreach (var quest in quests)
-                Write((ushort)quest.Quest.ID);
+                Write(quest.Quest.ID);
         }
     }
 
@@ -455,7 +455,7 @@ namespace REDLib.Networking.Messages.Structures.Action
             Write((ushort)skills.Count);
             foreach (var skill in skills)
             {
-                Write((ushort)skill.ActiveSkill.ID);
+                Write(skill.ActiveSkill.ID);
                 Write(0u); // cool time left
                 Write((ushort)0); // empower
                 Write(0u); // mastery
@@ -471,7 +471,7 @@ namespace REDLib.Networking.Messages.Structures.Action
 
             Write((ushort)skills.Count);
             foreach (var id in skills)
-                Write((ushort)id);
+                Write(id);
         }
     }
 
@@ -496,13 +496,13 @@ namespace REDLib.Networking.Messages.Structures.Action
         {
             var active = character.ActiveTitle;
             Write(active == null ? (byte)0 : (byte)active.Title.Type);
-            Write(active == null ? (byte)0 : (byte)active.ElementNo);
+            Write(active == null ? (byte)0 : active.ElementNo);
             Write((ushort)0); // title mob
             Write((ushort)character.Titles.Count);
             foreach (var title in character.Titles)
             {
                 Write((byte)title.Title.Type);
-                Write((byte)title.ElementNo);
+                Write(title.ElementNo);
                 Write((byte)title.ElementValue);
             }
         }
@@ -543,9 +543,9 @@ namespace REDLib.Networking.Messages.Structures.Action
             Write((ushort)character.Cards.Count);
             foreach (var card in character.Cards)
             {
-                Write((ushort)card.Card.ID);
+                Write(card.Card.ID);
                 Write((ulong)card.Serial);
-                Write((byte)card.StarCount);
+                Write(card.StarCount);
             }
         }
     }
@@ -558,7 +558,7 @@ namespace REDLib.Networking.Messages.Structures.Action
             foreach (var card in character.FavoriteCards)
             {
                 Write((ushort)card.BookmarkSlot);
-                Write((ushort)card.Card.ID);
+                Write(card.Card.ID);
             }
         }
     }
@@ -569,7 +569,7 @@ namespace REDLib.Networking.Messages.Structures.Action
         {
             Write((ushort)character.Rewards.Count);
             foreach (var reward in character.Rewards)
-                Write((ushort)reward.ID);
+                Write(reward.ID);
         }
     }
 

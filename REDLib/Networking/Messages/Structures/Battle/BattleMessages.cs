@@ -31,7 +31,7 @@ namespace REDLib.Networking.Messages.Structures.Battle
             Write((uint)target.Stats.CurrentMaxSP);
             Write((uint)target.Stats.CurrentLP);
             Write((uint)target.Stats.CurrentMaxLP);
-            Write((byte)target.Level);
+            Write(target.Level);
             Write((ushort)0);
         }
     }
@@ -135,7 +135,7 @@ namespace REDLib.Networking.Messages.Structures.Battle
         /// <summary>The new level, the mob that gave it, and the character's parameters at that level.</summary>
         public PROTO_NC_BAT_LEVELUP_CMD(Character character, GameObject killed, CharacterCommon chrCommon) : base(NETCOMMAND.NC_BAT_LEVELUP_CMD)
         {
-            Write((byte)character.Level);
+            Write(character.Level);
             Write(killed == null ? ushort.MaxValue : (ushort)killed.Handle);
             Write((ulong)chrCommon.GetNextEXP(character.Level - 1));
             Write((ulong)chrCommon.GetNextEXP(character.Level));
@@ -167,7 +167,7 @@ namespace REDLib.Networking.Messages.Structures.Battle
         public PROTO_NC_BAT_SUMEONELEVELUP_CMD(Character character, GameObject killed) : base(NETCOMMAND.NC_BAT_SUMEONELEVELUP_CMD)
         {
             Write((ushort)character.Handle);
-            Write((byte)character.Level);
+            Write(character.Level);
             Write(killed == null ? ushort.MaxValue : (ushort)killed.Handle);
         }
     }
@@ -258,7 +258,7 @@ namespace REDLib.Networking.Messages.Structures.Battle
     {
         public PROTO_NC_CHAR_STAT_REMAINPOINT_CMD(Character character) : base(NETCOMMAND.NC_CHAR_STAT_REMAINPOINT_CMD)
         {
-            Write((byte)character.FreeStatPoints);
+            Write(character.FreeStatPoints);
         }
     }
 }

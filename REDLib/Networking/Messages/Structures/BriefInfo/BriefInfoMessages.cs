@@ -39,22 +39,22 @@ namespace REDLib.Networking.Messages.Structures.BriefInfo
             msg.Write((byte)equipment.Count);
             foreach (var item in equipment)
             {
-                msg.Write((byte)item.InventoryNo);
-                msg.Write((ushort)item.Item.ID);
-                msg.Write((byte)item.Upgrades);
+                msg.Write(item.InventoryNo);
+                msg.Write(item.Item.ID);
+                msg.Write(item.Upgrades);
             }
 
             MessageWriter.WriteCamp(msg, character);
             msg.Write(character.MiniHouse?.Title ?? "", 21);
-            msg.Write((byte)character.EmoticonID);
+            msg.Write(character.EmoticonID);
             var title = character.ActiveTitle;
             msg.Write(title == null ? (byte)0 : (byte)title.Title.Type);
-            msg.Write(title == null ? (byte)0 : (byte)title.ElementNo);
+            msg.Write(title == null ? (byte)0 : title.ElementNo);
             msg.Write((ushort)0);
             WriteStateBits(msg, character);
             msg.Write((uint)character.GuildNo);
             msg.Write(character.IsAcademyMember);
-            msg.Write((byte)character.Level);
+            msg.Write(character.Level);
             msg.Write(character.AnimationIndx ?? "", 32);
             msg.Write(HandleOf(character.Mount));
         }
@@ -71,7 +71,7 @@ namespace REDLib.Networking.Messages.Structures.BriefInfo
         {
             msg.Write((ushort)mob.Handle);
             msg.Write((byte)mob.MobState);
-            msg.Write((ushort)mob.Mob.ID);
+            msg.Write(mob.Mob.ID);
             WriteCoord(msg, mob.Position);
             msg.Write((byte)mob.Flag);
             WriteStateBits(msg, mob);
@@ -85,7 +85,7 @@ namespace REDLib.Networking.Messages.Structures.BriefInfo
         internal static void WriteMover(NetworkMessage msg, MoverInstance mover)
         {
             msg.Write((ushort)mover.Handle);
-            msg.Write((uint)mover.Mover.ID);
+            msg.Write(mover.Mover.ID);
             WriteCoord(msg, mover.Position);
             msg.Write(HandleOf(mover.Owner));
             msg.Write(mover.Grade);
@@ -96,7 +96,7 @@ namespace REDLib.Networking.Messages.Structures.BriefInfo
         internal static void WriteDoor(NetworkMessage msg, Door door)
         {
             msg.Write((ushort)door.Handle);
-            msg.Write(door.Mob == null ? ushort.MaxValue : (ushort)door.Mob.ID);
+            msg.Write(door.Mob == null ? ushort.MaxValue : door.Mob.ID);
             WriteCoord(msg, door.Position);
             msg.Write(door.IsOpen);
             msg.Write(door.Block ?? "", 32);
@@ -107,7 +107,7 @@ namespace REDLib.Networking.Messages.Structures.BriefInfo
         internal static void WriteDrop(NetworkMessage msg, DropItem drop, byte state)
         {
             msg.Write((ushort)drop.Handle);
-            msg.Write((ushort)drop.ItemInstance.Item.ID);
+            msg.Write(drop.ItemInstance.Item.ID);
             msg.Write((uint)drop.Position.X);
             msg.Write((uint)drop.Position.Y);
             msg.Write(HandleOf(drop.DroppedBy));
@@ -153,7 +153,7 @@ namespace REDLib.Networking.Messages.Structures.BriefInfo
         public PROTO_NC_BRIEFINFO_LEVELCHANGE_CMD(MobInstance mob) : base(NETCOMMAND.NC_BRIEFINFO_LEVELCHANGE_CMD)
         {
             Write((ushort)mob.Handle);
-            Write((byte)mob.Level);
+            Write(mob.Level);
         }
     }
 
@@ -299,7 +299,7 @@ namespace REDLib.Networking.Messages.Structures.BriefInfo
         {
             Write((ushort)field.Handle);
             Write((ushort)caster.Handle);
-            Write(field.Skill == null ? ushort.MaxValue : (ushort)field.Skill.ActiveSkill.ID);
+            Write(field.Skill == null ? ushort.MaxValue : field.Skill.ActiveSkill.ID);
             Write((uint)field.Position.X);
             Write((uint)field.Position.Y);
             Write((uint)global::System.Math.Max(0, field.KeepTime));

@@ -8,7 +8,7 @@ namespace REDLib.Networking.Messages.Structures.CT
         public PROTO_NC_CT_SET_CMD(CharacterTitleInstance title) : base(NETCOMMAND.NC_CT_SET_CMD)
         {
             Write((byte)title.Title.Type);
-            Write((byte)title.ElementNo);
+            Write(title.ElementNo);
             Write((byte)title.ElementValue);
         }
     }

@@ -7,9 +7,9 @@ namespace REDLib.Networking.Messages.Structures.Collect
         /// <summary>A card item registered into the collection: its card, serial and stars.</summary>
         public PROTO_NC_COLLECT_CARDREGIST_ACK(ItemInstance card) : base(NETCOMMAND.NC_COLLECT_CARDREGIST_ACK)
         {
-            Write((ushort)card.CardID);
+            Write(card.CardID);
             Write((ulong)card.Serial);
-            Write((byte)card.StarCount);
+            Write(card.StarCount);
         }
     }
 

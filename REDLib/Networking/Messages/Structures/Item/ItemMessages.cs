@@ -73,15 +73,15 @@ namespace REDLib.Networking.Messages.Structures.Item
                 return;
             }
 
-            msg.Write((ushort)item.Item.ID);
+            msg.Write(item.Item.ID);
             if (IsStackable(item))
             {
-                msg.Write((byte)item.Lot);
+                msg.Write(item.Lot);
                 return;
             }
 
-            msg.Write((byte)item.Upgrades);
-            msg.Write((byte)item.RerollCount);
+            msg.Write(item.Upgrades);
+            msg.Write(item.RerollCount);
             var options = Options(item);
             msg.Write((byte)options.Count);
             foreach (var option in options)
@@ -91,7 +91,7 @@ namespace REDLib.Networking.Messages.Structures.Item
             }
             msg.Write((byte)item.Sockets.Count);
             foreach (var socket in item.Sockets)
-                msg.Write((ushort)socket.ID);
+                msg.Write(socket.ID);
         }
 
         /// <summary>PROTO_ITEMPACKET_INFORM: the size of what follows, the cell, the item info.</summary>
@@ -106,15 +106,15 @@ namespace REDLib.Networking.Messages.Structures.Item
         internal static void WriteShape(NetworkMessage msg, Character character)
         {
             msg.Write((byte)(0x01 | (((byte)character.Class & 0x1F) << 2) | (((byte)character.Gender & 0x01) << 7)));
-            msg.Write((byte)character.Hair);
-            msg.Write((byte)character.HairColor);
-            msg.Write((byte)character.Face);
+            msg.Write(character.Hair);
+            msg.Write(character.HairColor);
+            msg.Write(character.Face);
         }
 
         /// <summary>CHARBRIEFINFO_CAMP: the mini house a character has pitched.</summary>
         internal static void WriteCamp(NetworkMessage msg, Character character)
         {
-            msg.Write(character.MiniHouse?.MiniHouse == null ? ushort.MaxValue : (ushort)character.MiniHouse.MiniHouse.Item.ID);
+            msg.Write(character.MiniHouse?.MiniHouse == null ? ushort.MaxValue : character.MiniHouse.MiniHouse.Item.ID);
             msg.Write(new byte[10]);
         }
 
@@ -132,7 +132,7 @@ namespace REDLib.Networking.Messages.Structures.Item
         internal static void WriteChargedBuff(NetworkMessage msg, ChargedBuff buff)
         {
             msg.Write((uint)buff.Key);
-            msg.Write((ushort)buff.ID);
+            msg.Write(buff.ID);
             msg.Write(ShineDateTime(buff.UseDate));
             msg.Write(ShineDateTime(buff.EndDate));
         }
@@ -232,7 +232,7 @@ namespace REDLib.Networking.Messages.Structures.Item
         public PROTO_NC_ITEM_RANDOMOPTION_CHANGE_ACK(ushort error, ItemInstance item) : base(NETCOMMAND.NC_ITEM_RANDOMOPTION_CHANGE_ACK)
         {
             Write(error);
-            Write(item == null ? (byte)0 : (byte)item.InventoryNo);
+            Write(item == null ? (byte)0 : item.InventoryNo);
             MessageWriter.WriteItemInfo(this, item);
         }
     }
@@ -319,7 +319,7 @@ namespace REDLib.Networking.Messages.Structures.Item
         public PROTO_NC_ITEM_ENCHANT_ADD_GEM_ACK(ushort error, ItemInstance equip, ushort gemID, byte socketIndex) : base(NETCOMMAND.NC_ITEM_ENCHANT_ADD_GEM_ACK)
         {
             Write(error);
-            Write(equip == null ? (byte)0 : (byte)equip.InventoryNo);
+            Write(equip == null ? (byte)0 : equip.InventoryNo);
             Write(gemID);
             Write(socketIndex);
         }
@@ -346,8 +346,8 @@ namespace REDLib.Networking.Messages.Structures.Item
         public PROTO_NC_ITEM_MOVER_UPGRADE_ACK(ushort error, ItemInstance mover) : base(NETCOMMAND.NC_ITEM_MOVER_UPGRADE_ACK)
         {
             Write(error);
-            Write(mover == null ? (byte)0 : (byte)mover.InventoryNo);
-            Write(mover == null ? (byte)0 : (byte)mover.Upgrades);
+            Write(mover == null ? (byte)0 : mover.InventoryNo);
+            Write(mover == null ? (byte)0 : mover.Upgrades);
         }
     }
 
@@ -355,7 +355,7 @@ namespace REDLib.Networking.Messages.Structures.Item
     {
         public PROTO_NC_ITEM_PICK_ACK(DropItem drop, int lot, ushort error) : base(NETCOMMAND.NC_ITEM_PICK_ACK)
         {
-            Write((ushort)drop.ItemInstance.Item.ID);
+            Write(drop.ItemInstance.Item.ID);
             Write((uint)lot);
             Write(error);
             Write((ushort)drop.Handle);
@@ -413,7 +413,7 @@ namespace REDLib.Networking.Messages.Structures.Item
         {
             Write(error);
             Write(MessageWriter.Location(inventoryType, item?.InventoryNo ?? 0));
-            Write(item == null ? ushort.MaxValue : (ushort)item.Item.ID);
+            Write(item == null ? ushort.MaxValue : item.Item.ID);
         }
     }
 }

@@ -99,8 +99,8 @@ namespace REDLib.Networking.Messages.Structures.Menu
             message.Write((ushort)npc.ShopItems.Count);
             foreach (var menuItem in npc.ShopItems)
             {
-                message.Write((byte)menuItem.InventoryNo);
-                message.Write((ushort)menuItem.ID);
+                message.Write(menuItem.InventoryNo);
+                message.Write(menuItem.ID);
             }
         }
     }

@@ -9,8 +9,8 @@ namespace REDLib.Networking.Messages.Structures.Mover
         public static void Write(NetworkMessage message, MoverInstance mount, bool isPassenger)
         {
             message.Write((ushort)mount.Handle);
-            message.Write((ushort)mount.Mover.Item.ID);
-            message.Write((byte)mount.Grade);
+            message.Write(mount.Mover.Item.ID);
+            message.Write(mount.Grade);
             message.Write(isPassenger);
         }
     }

@@ -43,7 +43,7 @@ namespace REDLib.Networking.Messages.Structures.Quest
             Write(mobID);
             Write((byte)quests.Count);
             foreach (var quest in quests)
-                Write((ushort)quest.Quest.ID);
+                Write(quest.Quest.ID);
         }
     }
 

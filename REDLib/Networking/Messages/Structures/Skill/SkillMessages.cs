@@ -13,7 +13,7 @@ namespace REDLib.Networking.Messages.Structures.Skill
         public PROTO_NC_SKILL_COOLTIME_CMD(ActiveSkillInstance skill, int coolTime) : this()
         {
             Write((ushort)1);
-            Write((ushort)skill.ActiveSkill.ID);
+            Write(skill.ActiveSkill.ID);
             Write((uint)Math.Max(coolTime, 0));
         }
     }

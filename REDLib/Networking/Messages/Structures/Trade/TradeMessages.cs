@@ -13,16 +13,16 @@ namespace REDLib.Networking.Messages.Structures.Trade
         public static void WriteInfo(NetworkMessage message, ItemInstance item)
         {
             message.Write(InfoSize);
-            message.Write((ushort)item.Item.ID);
-            message.Write((byte)item.Lot);
+            message.Write(item.Item.ID);
+            message.Write(item.Lot);
         }
 
         public static void WriteWithCell(NetworkMessage message, ItemInstance item, int inventoryType)
         {
             message.Write((byte)(InfoSize + 2));
             message.Write((ushort)((inventoryType << 10) | (item.InventoryNo & 0x3FF)));
-            message.Write((ushort)item.Item.ID);
-            message.Write((byte)item.Lot);
+            message.Write(item.Item.ID);
+            message.Write(item.Lot);
         }
     }
 
