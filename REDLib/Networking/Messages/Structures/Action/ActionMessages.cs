@@ -163,7 +163,7 @@ namespace REDLib.Networking.Messages.Structures.Action
             : base(NETCOMMAND.NC_ACT_SOMEONESHOUT_CMD)
         {
             Write(itemLinkDataCount);
-            Write(speaker.Name, 20);
+            Write(speaker.Name, Constants.NAME_LENGTH);
             Write((byte)0);
             Write(length);
             MessageWriter.WriteFixed(this, content, length);
@@ -347,7 +347,7 @@ namespace REDLib.Networking.Messages.Structures.Action
         public PROTO_NC_CHAR_CLIENT_BASE_CMD(Character character) : base(NETCOMMAND.NC_CHAR_CLIENT_BASE_CMD)
         {
             Write((uint)character.CharNo);
-            Write(character.Name, 20);
+            Write(character.Name, Constants.NAME_LENGTH);
             Write(character.Slot);
             Write(character.Level);
             Write((ulong)character.Stats.CurrentEXP);
@@ -360,7 +360,7 @@ namespace REDLib.Networking.Messages.Structures.Action
             Write((uint)character.Stats.CurrentLP);
             Write((uint)character.Fame);
             Write((ulong)character.Cen);
-            Write(character.MapIndx, 12);
+            Write(character.MapIndx, Constants.IDENTIFIER_LENGTH);
             Write((uint)character.Position.X);
             Write((uint)character.Position.Y);
             Write((byte)character.Stats.FreeSTR);
@@ -403,9 +403,9 @@ namespace REDLib.Networking.Messages.Structures.Action
                 Write(quest.EndTime);
                 Write((uint)quest.RepeatCount);
                 Write(quest.Step);
-                var counts = new byte[5];
+                var counts = new byte[QuestEndCondition.MaxNPCMobs];
                 if (quest.NPCMobCount != null)
-                    global::System.Array.Copy(quest.NPCMobCount, counts, global::System.Math.Min(5, quest.NPCMobCount.Length));
+                    global::System.Array.Copy(quest.NPCMobCount, counts, global::System.Math.Min(QuestEndCondition.MaxNPCMobs, quest.NPCMobCount.Length));
                 Write(counts);
                 Write(quest.RunningTime);
             }

@@ -29,7 +29,7 @@ namespace REDLib.Networking.Messages.Structures.BriefInfo
         internal static void WriteCharacter(NetworkMessage msg, Character character)
         {
             msg.Write((ushort)character.Handle);
-            msg.Write(character.Name, 20);
+            msg.Write(character.Name, Constants.NAME_LENGTH);
             WriteCoord(msg, character.Position);
             msg.Write((byte)character.State);
             msg.Write((byte)character.Class);

@@ -9,7 +9,7 @@ namespace REDLib.Networking.Messages.Structures.GuildAcademy
         public static void Write(NetworkMessage message, byte type, string name, ushort itemID, byte slot, long amount, long money)
         {
             message.Write(type);
-            message.Write(name, 20);
+            message.Write(name, Constants.NAME_LENGTH);
             message.Write(itemID);
             message.Write(slot);
             message.Write(amount);

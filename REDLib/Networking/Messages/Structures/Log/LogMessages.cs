@@ -7,7 +7,7 @@ namespace REDLib.Networking.Messages.Structures.Log
         {
             message.Write((int)type);
             message.Write(charNo);
-            message.Write(mapIndx, 12);
+            message.Write(mapIndx, Constants.IDENTIFIER_LENGTH);
             message.Write((int)x);
             message.Write((int)y);
             message.Write(direction);

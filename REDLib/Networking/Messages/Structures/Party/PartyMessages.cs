@@ -8,7 +8,7 @@ namespace REDLib.Networking.Messages.Structures.Party
         public PROTO_NC_PARTY_MEMBERINFORM_CMD(byte memberNo, PartyMember member) : this()
         {
             Write(memberNo);
-            Write(member.Name, 20);
+            Write(member.Name, Constants.NAME_LENGTH);
             Write((uint)member.CurrentHP);
             Write((uint)member.CurrentSP);
             Write((uint)member.CurrentLP);
@@ -23,7 +23,7 @@ namespace REDLib.Networking.Messages.Structures.Party
         public PROTO_NC_PARTY_MEMBERCLASS_CMD(byte memberNo, PartyMember member, bool isLevelUp = false) : this()
         {
             Write(memberNo);
-            Write(member.Name, 20);
+            Write(member.Name, Constants.NAME_LENGTH);
             Write((byte)member.Class);
             Write(member.Level);
             Write((uint)member.CurrentMaxHP);
@@ -41,7 +41,7 @@ namespace REDLib.Networking.Messages.Structures.Party
         public PROTO_NC_PARTY_MEMBERLOCATION_CMD(byte memberNo, PartyMember member) : this()
         {
             Write(memberNo);
-            Write(member.Name, 20);
+            Write(member.Name, Constants.NAME_LENGTH);
             Write((int)(member.Position?.X ?? 0));
             Write((int)(member.Position?.Y ?? 0));
         }
@@ -54,7 +54,7 @@ namespace REDLib.Networking.Messages.Structures.Party
 
         public PROTO_NC_PARTY_MEMBERMAPOUT(PartyMember member) : this()
         {
-            Write(member.Name, 20);
+            Write(member.Name, Constants.NAME_LENGTH);
         }
     }
 
@@ -66,7 +66,7 @@ namespace REDLib.Networking.Messages.Structures.Party
         public PROTO_NC_PARTY_SPAWN_INFO_CMD(PartyMember member) : this()
         {
             Write(member.Character == null ? ushort.MaxValue : (ushort)member.Character.Handle);
-            Write(member.Name, 20);
+            Write(member.Name, Constants.NAME_LENGTH);
         }
     }
 
@@ -77,7 +77,7 @@ namespace REDLib.Networking.Messages.Structures.Party
 
         public PROTO_NC_PARTY_INVITE_ACK(string name, int result) : this()
         {
-            Write(name, 20);
+            Write(name, Constants.NAME_LENGTH);
             Write((ushort)result);
         }
     }
