@@ -69,7 +69,7 @@ namespace REDLib.GameObjects.Characters
                     return Class;
                 }
 
-                return id >= 26 ? (CharacterClass)26 : (CharacterClass)((id - 1) / 5 * 5 + 1);
+                return id >= 26 ? CharacterClass.Crusader : (CharacterClass)((id - 1) / 5 * 5 + 1);
             }
         }
 
