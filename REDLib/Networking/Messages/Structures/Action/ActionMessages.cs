@@ -322,7 +322,7 @@ namespace REDLib.Networking.Messages.Structures.Action
             Write((ushort)defender.Handle);
             Write(flags);
             Write(damage);
-            Write((uint)global::System.Math.Max(defender.Stats.CurrentHP - damage, 0));
+            Write((uint)System.Math.Max(defender.Stats.CurrentHP - damage, 0));
             Write(hpChangeOrder);
             Write(attackSequence);
         }
@@ -405,7 +405,7 @@ namespace REDLib.Networking.Messages.Structures.Action
                 Write(quest.Step);
                 var counts = new byte[QuestEndCondition.MaxNPCMobs];
                 if (quest.NPCMobCount != null)
-                    global::System.Array.Copy(quest.NPCMobCount, counts, global::System.Math.Min(QuestEndCondition.MaxNPCMobs, quest.NPCMobCount.Length));
+                    System.Array.Copy(quest.NPCMobCount, counts, System.Math.Min(QuestEndCondition.MaxNPCMobs, quest.NPCMobCount.Length));
                 Write(counts);
                 Write(quest.RunningTime);
             }

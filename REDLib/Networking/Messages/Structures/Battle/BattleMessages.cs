@@ -41,7 +41,7 @@ namespace REDLib.Networking.Messages.Structures.Battle
         public PROTO_NC_BAT_ABSTATEINFORM_NOEFFECT_CMD(AbStateInstance abstate) : base(NETCOMMAND.NC_BAT_ABSTATEINFORM_NOEFFECT_CMD)
         {
             Write((uint)abstate.AbState.Index);
-            Write((uint)global::System.Math.Max(0, abstate.KeepTime));
+            Write((uint)System.Math.Max(0, abstate.KeepTime));
         }
     }
 
@@ -194,7 +194,7 @@ namespace REDLib.Networking.Messages.Structures.Battle
             Write((ushort)target.Handle);
             Write((ushort)flags);
             Write((uint)hpChange);
-            Write((uint)global::System.Math.Max(restHP, 0));
+            Write((uint)System.Math.Max(restHP, 0));
             Write((ushort)0);
         }
 
@@ -223,7 +223,7 @@ namespace REDLib.Networking.Messages.Structures.Battle
                 Write((ushort)result.Target.Handle);
                 Write(flags);
                 Write((uint)result.HPChange);
-                Write((uint)global::System.Math.Max(result.RestHP, 0));
+                Write((uint)System.Math.Max(result.RestHP, 0));
                 Write((ushort)0);
             }
         }

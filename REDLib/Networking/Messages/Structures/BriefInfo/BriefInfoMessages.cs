@@ -302,7 +302,7 @@ namespace REDLib.Networking.Messages.Structures.BriefInfo
             Write(field.Skill == null ? ushort.MaxValue : field.Skill.ActiveSkill.ID);
             Write((uint)field.Position.X);
             Write((uint)field.Position.Y);
-            Write((uint)global::System.Math.Max(0, field.KeepTime));
+            Write((uint)System.Math.Max(0, field.KeepTime));
         }
     }
 

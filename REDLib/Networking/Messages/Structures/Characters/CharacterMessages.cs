@@ -9,7 +9,7 @@ namespace REDLib.Networking.Messages.Structures.Characters
     {
         public PROTO_NC_CHAR_CENCHANGE_CMD(long cen) : base(NETCOMMAND.NC_CHAR_CENCHANGE_CMD)
         {
-            Write((ulong)global::System.Math.Max(0, cen));
+            Write((ulong)System.Math.Max(0, cen));
         }
     }
 
@@ -37,7 +37,7 @@ namespace REDLib.Networking.Messages.Structures.Characters
         /// <summary>The guild storage's money and items.</summary>
         public PROTO_NC_GUILD_ACADEMY_REWARD_STORAGE_OPEN_ACK(Character character) : base(NETCOMMAND.NC_GUILD_ACADEMY_REWARD_STORAGE_OPEN_ACK)
         {
-            Write((ulong)global::System.Math.Max(0, character.Guild?.Money ?? 0));
+            Write((ulong)System.Math.Max(0, character.Guild?.Money ?? 0));
             var items = character.GetInventory(InventoryType.Guild)?.Items.Take(255).ToList();
             Write((byte)(items?.Count ?? 0));
             if (items == null)

@@ -13,7 +13,7 @@ namespace REDLib.Networking.Messages.Structures.Item
         /// <summary>A text prefixed with its length in one byte (at most 255 bytes).</summary>
         internal static void WriteText(NetworkMessage msg, string text)
         {
-            byte[] bytes = global::System.Text.Encoding.UTF8.GetBytes(text ?? "");
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text ?? "");
             int length = Math.Min(bytes.Length, 255);
             msg.Write((byte)length);
             msg.Write(bytes.Take(length).ToArray());
@@ -22,9 +22,9 @@ namespace REDLib.Networking.Messages.Structures.Item
         /// <summary>A text in exactly length bytes, cut or padded with 0 bytes (safe for any text).</summary>
         internal static void WriteFixed(NetworkMessage msg, string text, int length)
         {
-            byte[] bytes = global::System.Text.Encoding.UTF8.GetBytes(text ?? "");
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text ?? "");
             var field = new byte[length];
-            global::System.Array.Copy(bytes, field, Math.Min(bytes.Length, length));
+            Array.Copy(bytes, field, Math.Min(bytes.Length, length));
             msg.Write(field);
         }
 

@@ -10,7 +10,7 @@ namespace REDLib.Networking.Messages.Structures.Party
         public byte Level { get; set; }
         public CharacterClass Class { get; set; }
 
-        public global::REDLib.Party.Party Party { get; set; }
+        public REDLib.Party.Party Party { get; set; }
 
         /// <summary>The member's character while it is online in this zone, else null.</summary>
         public Character Character { get; set; }

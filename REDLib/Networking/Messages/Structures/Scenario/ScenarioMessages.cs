@@ -10,7 +10,7 @@ namespace REDLib.Networking.Messages.Structures.Scenario
     {
         public static void WriteShort(NetworkMessage message, string text)
         {
-            byte[] bytes = global::System.Text.Encoding.UTF8.GetBytes(text ?? "");
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text ?? "");
             if (bytes.Length > byte.MaxValue)
                 Array.Resize(ref bytes, byte.MaxValue);
             message.Write((byte)bytes.Length);
@@ -19,7 +19,7 @@ namespace REDLib.Networking.Messages.Structures.Scenario
 
         public static void WriteLong(NetworkMessage message, string text)
         {
-            byte[] bytes = global::System.Text.Encoding.UTF8.GetBytes(text ?? "");
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text ?? "");
             if (bytes.Length > ushort.MaxValue)
                 Array.Resize(ref bytes, ushort.MaxValue);
             message.Write((ushort)bytes.Length);
