@@ -9,8 +9,8 @@ namespace REDLib.Networking.Messages.Structures.Local
     /// <summary>Sizes of the fixed strings in the server-to-server messages.</summary>
     internal static class LocalLength
     {
-        public const int Name = 20;
-        public const int MapName = 12;
+        public const int Name = Constants.NAME_LENGTH;
+        public const int MapName = Constants.IDENTIFIER_LENGTH;
         public const int Address = 16;
 
         /// <summary>The payload of a message, without its command.</summary>
