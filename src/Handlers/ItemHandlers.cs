@@ -11,17 +11,17 @@ namespace ZoneServer.Handlers
         [MessageHandler(NETCOMMAND.NC_ITEM_BUY_REQ)]
         public static void NC_ITEM_BUY_REQ(NetworkMessage Msg)
         {
-            ushort shopTypeID = Msg.ReadUInt16();
-            int itemID = Msg.ReadInt32();
-            TradeLogic.BuyItem(Msg.Client.Character, shopTypeID, itemID);
+            ushort itemID = Msg.ReadUInt16();
+            int lot = Msg.ReadInt32();
+            TradeLogic.BuyItem(Msg.Client.Character, itemID, lot);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_SELL_REQ)]
         public static void NC_ITEM_SELL_REQ(NetworkMessage Msg)
         {
             byte cell = Msg.ReadByte();
-            int time = Msg.ReadInt32();
-            TradeLogic.SellItem(Msg.Client.Character, cell, time);
+            int lot = Msg.ReadInt32();
+            TradeLogic.SellItem(Msg.Client.Character, cell, lot);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_RELOC_REQ)]
@@ -48,31 +48,31 @@ namespace ZoneServer.Handlers
         [MessageHandler(NETCOMMAND.NC_ITEM_EQUIP_REQ)]
         public static void NC_ITEM_EQUIP_REQ(NetworkMessage Msg)
         {
-            byte time = Msg.ReadByte();
-            ItemLogic.Equip(Msg.Client.Character, time);
+            byte cell = Msg.ReadByte();
+            ItemLogic.Equip(Msg.Client.Character, cell);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_MINIMON_EQUIP_REQ)]
         public static void NC_ITEM_MINIMON_EQUIP_REQ(NetworkMessage Msg)
         {
-            byte time = Msg.ReadByte();
-            byte type = Msg.ReadByte();
-            ItemLogic.Equip(Msg.Client.Character, time, type);
+            byte cell = Msg.ReadByte();
+            byte toCell = Msg.ReadByte();
+            ItemLogic.Equip(Msg.Client.Character, cell, toCell);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_UNEQUIP_REQ)]
         public static void NC_ITEM_UNEQUIP_REQ(NetworkMessage Msg)
         {
             byte cell = Msg.ReadByte();
-            byte time = Msg.ReadByte();
-            ItemLogic.Unequip(Msg.Client.Character, cell, time);
+            byte toCell = Msg.ReadByte();
+            ItemLogic.Unequip(Msg.Client.Character, cell, toCell);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_REPURCHASE_REQ)]
         public static void NC_ITEM_REPURCHASE_REQ(NetworkMessage Msg)
         {
-            ushort notSureWhatThisIs = Msg.ReadUInt16();
-            TradeLogic.RePurchaseItem(Msg.Client.Character, notSureWhatThisIs);
+            ushort handle = Msg.ReadUInt16();
+            TradeLogic.RePurchaseItem(Msg.Client.Character, handle);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_DROP_REQ)]
@@ -80,17 +80,17 @@ namespace ZoneServer.Handlers
         {
             byte itemCell = Msg.ReadByte();
             byte itemType = Msg.ReadByte();
-            int time = Msg.ReadInt32();
+            int lot = Msg.ReadInt32();
             int x = Msg.ReadInt32();
             int y = Msg.ReadInt32();
-            ItemLogic.Drop(Msg.Client.Character, itemCell, itemType, time, x, y);
+            ItemLogic.Drop(Msg.Client.Character, itemCell, itemType, lot, x, y);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_PICK_REQ)]
         public static void NC_ITEM_PICK_REQ(NetworkMessage Msg)
         {
-            ushort itemField1 = Msg.ReadUInt16();
-            ItemLogic.Pick(Msg.Client.Character, itemField1);
+            ushort handle = Msg.ReadUInt16();
+            ItemLogic.Pick(Msg.Client.Character, handle);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_USE_REQ)]
@@ -110,15 +110,15 @@ namespace ZoneServer.Handlers
         [MessageHandler(NETCOMMAND.NC_ITEM_REWARDINVENOPEN_REQ)]
         public static void NC_ITEM_REWARDINVENOPEN_REQ(NetworkMessage msg)
         {
-            ushort cell = msg.ReadUInt16();
-            ItemLogic.SendRewards(msg.Client.Character, cell);
+            ushort page = msg.ReadUInt16();
+            ItemLogic.SendRewards(msg.Client.Character, page);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_CHARGEDINVENOPEN_REQ)]
         public static void NC_ITEM_CHARGEDINVENOPEN_REQ(NetworkMessage msg)
         {
-            ushort cell = msg.ReadUInt16();
-            UserLogic.SendChargedItems(msg.Client.Character, cell);
+            ushort page = msg.ReadUInt16();
+            UserLogic.SendChargedItems(msg.Client.Character, page);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_CHAT_COLOR_CHANGE_REQ)]
@@ -141,21 +141,21 @@ namespace ZoneServer.Handlers
         [MessageHandler(NETCOMMAND.NC_ITEM_UPGRADE_REQ)]
         public static void NC_ITEM_UPGRADE_REQ(NetworkMessage msg)
         {
-            byte itemCell = msg.ReadByte();
-            byte itemType = msg.ReadByte();
-            byte stoneCell = msg.ReadByte();
-            byte stoneType = msg.ReadByte();
+            byte equipCell = msg.ReadByte();
+            byte enchantCell = msg.ReadByte();
+            byte redCell = msg.ReadByte();
+            byte blueCell = msg.ReadByte();
             msg.ReadInt32(); // Unknown.
-            byte boostType = msg.ReadByte();
-            ItemLogic.Enchant(msg.Client.Character, itemCell, itemType, stoneCell, boostType, stoneType);
+            byte goldCell = msg.ReadByte();
+            ItemLogic.Enchant(msg.Client.Character, equipCell, enchantCell, redCell, goldCell, blueCell);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_RANDOMOPTION_CHANGE_REQ)]
         public static void NC_ITEM_RANDOMOPTION_CHANGE_REQ(NetworkMessage msg)
         {
             byte itemCell = msg.ReadByte();
-            byte itemType = msg.ReadByte();
-            ItemLogic.ChangeRandomOptions(msg.Client.Character, itemCell, itemType);
+            byte stuffCell = msg.ReadByte();
+            ItemLogic.ChangeRandomOptions(msg.Client.Character, itemCell, stuffCell);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_RANDOMOPTION_CHANGE_ACCEPT_REQ)]
@@ -168,8 +168,8 @@ namespace ZoneServer.Handlers
         public static void NC_ITEM_MOVER_UPGRADE_REQ(NetworkMessage msg)
         {
             byte itemCell = msg.ReadByte();
-            byte stoneCell = msg.ReadByte();
-            ItemLogic.UpgradeMount(msg.Client.Character, itemCell, stoneCell);
+            byte materialCell = msg.ReadByte();
+            ItemLogic.UpgradeMount(msg.Client.Character, itemCell, materialCell);
         }
 
         [MessageHandler(NETCOMMAND.NC_ITEM_DEPOSIT_REQ)]
