@@ -40,10 +40,10 @@ namespace ZoneServer.Handlers
 		public static void NC_LOCAL_UES_FRIEND_POINT_ACK(NetworkMessage msg)
 		{
 			string consumerName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
-			ushort index = msg.ReadUInt16();
+			ushort friendPoints = msg.ReadUInt16();
 			string itemName = msg.ReadString(REDLib.Constants.ITEM_NAME_LENGTH);
-			int points = msg.ReadInt32();
-			FriendLogic.UseFriendPoints(consumerName, index, itemName, points);
+			int lot = msg.ReadInt32();
+			FriendLogic.UseFriendPoints(consumerName, friendPoints, itemName, lot);
 		}
 
 		[MessageHandler(NETCOMMAND.NC_LOCAL_CHAR_SUB_MONEY_CMD)]
@@ -69,19 +69,19 @@ namespace ZoneServer.Handlers
 		public static void NC_LOCAL_PARTY_CREATE_CMD(NetworkMessage msg)
 		{
 			string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
-			byte serverIndex = msg.ReadByte();
-			byte channelIndex = msg.ReadByte();
-			PartyLogic.Create(name, serverIndex, channelIndex);
+			byte level = msg.ReadByte();
+			byte classID = msg.ReadByte();
+			PartyLogic.Create(name, level, classID);
 		}
 
 		[MessageHandler(NETCOMMAND.NC_LOCAL_PARTY_MEMBER_JOIN_CMD)]
 		public static void NC_LOCAL_PARTY_MEMBER_JOIN_CMD(NetworkMessage msg)
 		{
-			string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			string inviter = msg.ReadString(REDLib.Constants.NAME_LENGTH);
 			string joinee = msg.ReadString(REDLib.Constants.NAME_LENGTH);
-			byte serverIndex = msg.ReadByte();
-			byte channelIndex = msg.ReadByte();
-			PartyLogic.Join(name, joinee, serverIndex, channelIndex);
+			byte level = msg.ReadByte();
+			byte classID = msg.ReadByte();
+			PartyLogic.Join(inviter, joinee, level, classID);
 		}
 
 		[MessageHandler(NETCOMMAND.NC_LOCAL_PARTY_MEMBER_LEAVE_CMD)]
@@ -104,10 +104,10 @@ namespace ZoneServer.Handlers
 			bool isOnline = msg.ReadBoolean();
 			string senderName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
 			string querName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
-			string instance = msg.ReadString(REDLib.Constants.IDENTIFIER_LENGTH);
-			int channel = msg.ReadInt32();
-			int field = msg.ReadInt32();
-			CharacterLogic.Found(isOnline, senderName, querName, instance, channel, field);
+			string mapIndx = msg.ReadString(REDLib.Constants.IDENTIFIER_LENGTH);
+			int x = msg.ReadInt32();
+			int y = msg.ReadInt32();
+			CharacterLogic.Found(isOnline, senderName, querName, mapIndx, x, y);
 		}
 
 		[MessageHandler(NETCOMMAND.NC_LOCAL_PLAYERSUMMON_REQ)]
@@ -115,10 +115,10 @@ namespace ZoneServer.Handlers
 		{
 			string senderName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
 			string querName = msg.ReadString(REDLib.Constants.NAME_LENGTH);
-			string instance = msg.ReadString(REDLib.Constants.IDENTIFIER_LENGTH);
-			int channel = msg.ReadInt32();
-			int field = msg.ReadInt32();
-			CharacterLogic.Summon(msg.Client, senderName, querName, instance, channel, field);
+			string mapIndx = msg.ReadString(REDLib.Constants.IDENTIFIER_LENGTH);
+			int x = msg.ReadInt32();
+			int y = msg.ReadInt32();
+			CharacterLogic.Summon(msg.Client, senderName, querName, mapIndx, x, y);
 		}
 
 		[MessageHandler(NETCOMMAND.NC_LOCAL_PLAYERSUMMON_ACK)]
@@ -161,14 +161,14 @@ namespace ZoneServer.Handlers
 		public static void NC_LOCAL_MAP_LINK_ACK(NetworkMessage msg)
 		{
 			ushort result = msg.ReadUInt16();
-			string destination = msg.ReadString(REDLib.Constants.NAME_LENGTH);
-			string field = msg.ReadString(REDLib.Constants.IDENTIFIER_LENGTH);
+			string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
+			string mapIndx = msg.ReadString(REDLib.Constants.IDENTIFIER_LENGTH);
 			int handle = msg.ReadInt32();
 			int x = msg.ReadInt32();
 			int y = msg.ReadInt32();
 			int charges = msg.ReadInt32();
 			byte channel = msg.ReadByte();
-			LinkService.TryLink(result, destination, field, handle, x, y, charges, channel);
+			LinkService.TryLink(result, name, mapIndx, handle, x, y, charges, channel);
 		}
 
 		[MessageHandler(NETCOMMAND.NC_LOCAL_GUILD_STORAGE_CELLCHANGE_CMD)]
@@ -210,22 +210,22 @@ namespace ZoneServer.Handlers
 		{
 			string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
 			string item = msg.ReadString(REDLib.Constants.ITEM_NAME_LENGTH);
-			byte section = msg.ReadByte();
-			byte type = msg.ReadByte();
-			int id = msg.ReadInt32();
-			int plus = msg.ReadInt32();
-			int magicLimit = msg.ReadInt32();
-			int magicHandle = msg.ReadInt32();
-			int magicValue = msg.ReadInt32();
-			ItemLogic.HolyPromiseReward(name, item, section, type, id, plus, magicLimit, magicHandle, magicValue);
+			byte lot = msg.ReadByte();
+			byte upgrade = msg.ReadByte();
+			int str = msg.ReadInt32();
+			int end = msg.ReadInt32();
+			int dex = msg.ReadInt32();
+			int @int = msg.ReadInt32();
+			int spr = msg.ReadInt32();
+			ItemLogic.HolyPromiseReward(name, item, lot, upgrade, str, end, dex, @int, spr);
 		}
 
 		[MessageHandler(NETCOMMAND.NC_LOCAL_LINKING_MOUNT_CMD)]
 		public static void NC_LOCAL_LINKING_MOUNT_CMD(NetworkMessage msg)
 		{
 			string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
-			byte type = msg.ReadByte();
-			MoverService.AddMountLink(name, type);
+			byte invSlot = msg.ReadByte();
+			MoverService.AddMountLink(name, invSlot);
 		}
 	}
 }
