@@ -11,10 +11,10 @@ namespace ZoneServer.Handlers
 		[MessageHandler(NETCOMMAND.NC_MAP_LOGIN_REQ)]
 		public static void NC_MAP_LOGIN_REQ(NetworkMessage Msg)
 		{
-			ushort index = Msg.ReadUInt16();
+			ushort wmHandle = Msg.ReadUInt16();
 			string name = Msg.ReadString(REDLib.Constants.NAME_LENGTH);
 
-			CharacterLogic.Login(Msg.Client, index, name, Msg);
+			CharacterLogic.Login(Msg.Client, wmHandle, name, Msg);
 		}
 
 		[MessageHandler(NETCOMMAND.NC_MAP_LOGINCOMPLETE_CMD)]
@@ -40,9 +40,9 @@ namespace ZoneServer.Handlers
 			int y = msg.ReadInt32();
 			byte spawnIndex = msg.ReadByte();
 
-			Character c;
-			if (CharacterService.TryGetCharacter(name, out c))
-				LinkService.LinkTo(c, dstMap, x, y, 180.0, magicHandle, spawnIndex);
+			Character character;
+			if (CharacterService.TryGetCharacter(name, out character))
+				LinkService.LinkTo(character, dstMap, x, y, 180.0, magicHandle, spawnIndex);
 		}
 	}
 }
