@@ -80,11 +80,11 @@ namespace ZoneServer.Handlers
         {
             // Read search data
             int filter = msg.ReadInt32();
-            bool params3 = msg.ReadBoolean();
-            bool params4 = msg.ReadBoolean();
+            bool myClassOnly = msg.ReadBoolean();
+            bool isOpenRequest = msg.ReadBoolean();
 
             // Proceed to execute under the logic layer
-            MiniHouseLogic.FindBooth(msg.Client.Character, (MarketSearch)filter, params3, params4);
+            MiniHouseLogic.FindBooth(msg.Client.Character, (MarketSearch)filter, myClassOnly, isOpenRequest);
         }
 
         [MessageHandler(NETCOMMAND.NC_BOOTH_SEARCH_BOOTH_POSITION_REQ)]
