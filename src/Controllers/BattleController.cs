@@ -324,7 +324,7 @@ namespace ZoneServer.Controllers
             )
             .Send(Object as Character, target as Character);
 
-            if ((flags & 8) == 0 && (flags & 4) == 0)
+            if ((flags & (ushort)BashDamageFlags.ShieldBlock) == 0 && (flags & (ushort)BashDamageFlags.Miss) == 0)
             {
                 new PROTO_NC_BAT_SOMEONESWING_DAMAGE_CMD(
                     Object,
@@ -356,13 +356,13 @@ namespace ZoneServer.Controllers
             {
                 hitResult.AttackType |= AttackType.Normal;
 
-                if ((flags & 4) != 0)
+                if ((flags & (ushort)BashDamageFlags.Miss) != 0)
                     hitResult.AttackType |= AttackType.Miss;
 
-                if ((flags & 1) != 0)
+                if ((flags & (ushort)BashDamageFlags.Critical) != 0)
                     hitResult.AttackType |= AttackType.Critical;
 
-                if ((flags & 8) != 0)
+                if ((flags & (ushort)BashDamageFlags.ShieldBlock) != 0)
                     hitResult.AttackType |= AttackType.Block;
 
                 ItemActionService.TryExecuteAll(Object, hitResult);
