@@ -640,10 +640,10 @@ namespace ZoneServer.Controllers
                                 .Filter(obj =>
                                     obj.Type == GameObjectType.Mob ||
                                     (meChar != null &&
-                                     obj is Character charChar &&
+                                     obj is Character targetChar &&
                                      obj.Position.Map.Map.Field.IsPartyBattle &&
                                      meChar.Party != null &&
-                                     !meChar.Party.Members.Contains(charChar.PartyMember)))
+                                     !meChar.Party.Members.Contains(targetChar.PartyMember)))
                                 .Take(skill.TargetNumber);
                     }
                 }
@@ -725,10 +725,10 @@ namespace ZoneServer.Controllers
                                 .Filter(obj =>
                                     obj.Type == GameObjectType.Mob ||
                                     (meChar != null &&
-                                     obj is Character charChar &&
+                                     obj is Character targetChar &&
                                      obj.Position.Map.Map.Field.IsPartyBattle &&
                                      meChar.Party != null &&
-                                     !meChar.Party.Members.Contains(charChar.PartyMember)))
+                                     !meChar.Party.Members.Contains(targetChar.PartyMember)))
                                 .Take(skill.TargetNumber);
                     }
                 }
