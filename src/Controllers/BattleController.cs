@@ -221,7 +221,7 @@ namespace ZoneServer.Controllers
 
                 if (Object.Target.IsDead || Object.Target.Stats.CurrentHP <= 0)
                 {
-                    BattleLogic.CeaseFire((Character)Object);
+                    BattleLogic.CeaseFire(Object);
                     return;
                 }
 

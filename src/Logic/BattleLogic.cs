@@ -157,7 +157,7 @@ namespace ZoneServer.Logic
                         case (ushort)REDLib.GameObjects.GatherType.Gatherable:
                             character.Gathering = obj as MobInstance;
                             character.CancelledGather = false;
-                            new PROTO_NC_ACT_GATHERSTART_ACK(newGatherTime, objHandle, (ushort)canGather).Send(character);
+                            new PROTO_NC_ACT_GATHERSTART_ACK(newGatherTime, objHandle, canGather).Send(character);
                             new PROTO_NC_ACT_SOMEONEGATHERSTART_CMD(character.Handle, objHandle, newGatherTime).Broadcast(character, character.Client);
                             int gatherNo = ++character.GatherNo;
                             REDLib.DelayedAction.Add(() => { if (character.GatherNo == gatherNo) CompleteGather(character); }, character.IsLightningPick ? 3500 : 7000);
