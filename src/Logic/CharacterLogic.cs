@@ -138,8 +138,7 @@ namespace ZoneServer.Logic
 
             for (byte i = 1; i < 30; i++)
             {
-                var unequip = new PROTO_NC_BRIEFINFO_UNEQUIP_CMD(Character, i);
-                unequip.Send(Character);
+                new PROTO_NC_BRIEFINFO_UNEQUIP_CMD(Character, i).Send(Character);
             }
 
             foreach (var itemInstance in Character.GetInventory(InventoryType.PlayerEquipment).Items)
