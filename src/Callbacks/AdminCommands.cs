@@ -292,10 +292,10 @@ namespace ZoneServer.Callbacks
             string                        CharName  = args[1];
             character.FindResponseCount             = 0;
             
-            if (CharacterService.TryGetCharacter(CharName, out Character Character))
+            if (CharacterService.TryGetCharacter(CharName, out Character player))
             {
-                new PROTO_NC_ACT_NOTICE_CMD(string.Format("{0} is at {1}/{2}/{3}", CharName, Character.Position.Map.Map.IndxName, Character.Position.X, Character.Position.Y)).Send(character);
-                LinkService.LinkTo(character, Character.Position.Map.Map.IndxName, Character.Position.X, Character.Position.Y);
+                new PROTO_NC_ACT_NOTICE_CMD(string.Format("{0} is at {1}/{2}/{3}", CharName, player.Position.Map.Map.IndxName, player.Position.X, player.Position.Y)).Send(character);
+                LinkService.LinkTo(character, player.Position.Map.Map.IndxName, player.Position.X, player.Position.Y);
             }
             else if (ZoneService.OtherZones.Count <= 0)
             {
@@ -313,9 +313,9 @@ namespace ZoneServer.Callbacks
             string CharName                         = args[1];
             character.FindResponseCount             = 0;
 
-            if (CharacterService.TryGetCharacter(CharName, out Character Character))
+            if (CharacterService.TryGetCharacter(CharName, out Character player))
             {
-                LinkService.LinkTo(Character, character.Position.Map.Map.IndxName, character.Position.X, character.Position.Y);
+                LinkService.LinkTo(player, character.Position.Map.Map.IndxName, character.Position.X, character.Position.Y);
             }
             else if (ZoneService.OtherZones.Count <= 0)
             {
