@@ -21,7 +21,7 @@ namespace ZoneServer.Logic
 
             for (int i = 0; i < playerCount; i++)
             {
-                string name = msg.ReadString(20);
+                string name = msg.ReadString(REDLib.Constants.NAME_LENGTH);
                 KQTeamType type = (KQTeamType)msg.ReadByte();
 
                 KQService.KQPlayers.Add(name, new KQPlayer() { Name = name, TeamType = type });
