@@ -221,7 +221,7 @@ namespace ZoneServer.Controllers
 
                 if (Object.Target.IsDead || Object.Target.Stats.CurrentHP <= 0)
                 {
-                    BattleLogic.CeaseFire((Character)Object);
+                    BattleLogic.CeaseFire(Object);
                     return;
                 }
 
@@ -324,7 +324,7 @@ namespace ZoneServer.Controllers
             )
             .Send(Object as Character, target as Character);
 
-            if ((flags & 8) == 0 && (flags & 4) == 0)
+            if ((flags & (ushort)BashDamageFlags.ShieldBlock) == 0 && (flags & (ushort)BashDamageFlags.Miss) == 0)
             {
                 new PROTO_NC_BAT_SOMEONESWING_DAMAGE_CMD(
                     Object,
@@ -356,13 +356,13 @@ namespace ZoneServer.Controllers
             {
                 hitResult.AttackType |= AttackType.Normal;
 
-                if ((flags & 4) != 0)
+                if ((flags & (ushort)BashDamageFlags.Miss) != 0)
                     hitResult.AttackType |= AttackType.Miss;
 
-                if ((flags & 1) != 0)
+                if ((flags & (ushort)BashDamageFlags.Critical) != 0)
                     hitResult.AttackType |= AttackType.Critical;
 
-                if ((flags & 8) != 0)
+                if ((flags & (ushort)BashDamageFlags.ShieldBlock) != 0)
                     hitResult.AttackType |= AttackType.Block;
 
                 ItemActionService.TryExecuteAll(Object, hitResult);
@@ -640,10 +640,10 @@ namespace ZoneServer.Controllers
                                 .Filter(obj =>
                                     obj.Type == GameObjectType.Mob ||
                                     (meChar != null &&
-                                     obj is Character charChar &&
+                                     obj is Character targetChar &&
                                      obj.Position.Map.Map.Field.IsPartyBattle &&
                                      meChar.Party != null &&
-                                     !meChar.Party.Members.Contains(charChar.PartyMember)))
+                                     !meChar.Party.Members.Contains(targetChar.PartyMember)))
                                 .Take(skill.TargetNumber);
                     }
                 }
@@ -725,10 +725,10 @@ namespace ZoneServer.Controllers
                                 .Filter(obj =>
                                     obj.Type == GameObjectType.Mob ||
                                     (meChar != null &&
-                                     obj is Character charChar &&
+                                     obj is Character targetChar &&
                                      obj.Position.Map.Map.Field.IsPartyBattle &&
                                      meChar.Party != null &&
-                                     !meChar.Party.Members.Contains(charChar.PartyMember)))
+                                     !meChar.Party.Members.Contains(targetChar.PartyMember)))
                                 .Take(skill.TargetNumber);
                     }
                 }
