@@ -244,7 +244,7 @@ namespace ZoneServer.Controllers
                 Object,
                 Object.Target,
                 Object.NextActionCode,
-                (ushort)skill.AttackSpeed,
+                skill.AttackSpeed,
                 0,
                 0)
             .Broadcast(Object);
