@@ -14,7 +14,7 @@ namespace ZoneServer.Services
 
             new PROTO_NC_MAP_TOWNPORTAL_ACK(REDLib.TownPortalErrorCode.Success).Send(character);
 
-            new PROTO_NC_LOCAL_MAP_LINK_REQ(character.Name, info.MapIndx, (int)info.Location.X, (int)info.Location.Y, 180).SendLocal(Program.ServerInstance.WMServer);
+            new PROTO_NC_LOCAL_MAP_LINK_REQ(character.Name, info.MapIndx, info.Location.X, info.Location.Y, 180).SendLocal(Program.ServerInstance.WMServer);
         }
     }
 }
